@@ -193,9 +193,9 @@ public sealed class CoverBodyWindow : Window
     {
         var caixas = new List<UIElement>();
         var este = _itens.Count == 1 ? "Este arquivo" : "Pelo menos um dos arquivos";
-        if (_itens.Any(i => i.Settings.Imposition == ImpositionMode.Booklet))
+        if (_itens.Any(i => i.Settings.Imposition == ImpositionMode.SaddleStitchBooklet))
             caixas.Add(Aviso(Idiomas.Idioma.F("{0} é livreto. Separar capa e miolo desmonta a dobra: cada pedaço sai como um trabalho próprio.", Idiomas.Idioma.T(este))));
-        if (_itens.Any(i => i.Settings.NUp != NUpLayout.P1x1))
+        if (_itens.Any(i => i.Settings.NUp != NUpLayout.One))
             caixas.Add(Aviso(Idiomas.Idioma.F("{0} sai com mais de uma página por folha. Separando capa e miolo, as páginas se reagrupam dentro de cada pedaço.", Idiomas.Idioma.T(este))));
         return caixas;
     }
@@ -214,7 +214,7 @@ public sealed class CoverBodyWindow : Window
 
     private List<ComboItem<ColorMode>> CoresPermitidas()
     {
-        var todas = new[] { ComboItem.Of("Colorido", ColorMode.Color), ComboItem.Of("Preto e branco", ColorMode.Monochrome) };
+        var todas = new[] { ComboItem.Of("Colorido", ColorMode.Color), ComboItem.Of("Preto e branco", ColorMode.Grayscale) };
         var a = todas.Where(o => _direitos.AllowsColor(o.Value)).ToList();
         return a.Count > 0 ? a : todas.ToList();
     }
@@ -408,7 +408,7 @@ public sealed class CoverBodyWindow : Window
         p.PaperSource = t.PaperSource;
         p.Copies = copias;
         p.PageRange = t.PageRange;
-        p.Parity = PageParity.Todas;
+        p.Parity = PageParity.All;
         return p;
     }
 
@@ -491,7 +491,7 @@ public sealed class CoverBodyWindow : Window
         int marcadas = _capa.Folha.Marcadas().Concat(_miolo.Folha.Marcadas()).Distinct(StringComparer.CurrentCultureIgnoreCase).Count();
         if (marcadas == 0) return 0;
         var quando = _capa.Folha.Ligada ? _capa.Folha.Quando : _miolo.Folha.Quando;
-        return arquivos * marcadas * (quando == SeparatorWhen.Depois ? copias : 1);
+        return arquivos * marcadas * (quando == SeparatorWhen.BetweenCopies ? copias : 1);
     }
 
     private static string NomeDaBandeja(string b) =>
@@ -712,7 +712,7 @@ public sealed class CoverBodyWindow : Window
             // Os três escolhedores passam a falar o que o driver decidiu para este pedaço.
             var s = DevModeManager.ReadSettings(maquina, resultado.DevMode);
             if (s.DuplexMode is { } dx) Selecionar(_lado, dx);
-            if (s.Color is { } eh) Selecionar(_cor, eh ? ColorMode.Color : ColorMode.Monochrome);
+            if (s.Color is { } eh) Selecionar(_cor, eh ? ColorMode.Color : ColorMode.Grayscale);
             if (!string.IsNullOrWhiteSpace(s.PaperSource)) EncherBandejas(s.PaperSource);
 
             Redesenhar();

@@ -277,7 +277,7 @@ public sealed class FlipEdgeWindow : Window
         // Booklet imposition keeps its own duplex field, so the chosen edge goes there instead of
         // Duplex.
         var configuracao = item.Settings.Clone();
-        if (configuracao.Imposition == ImpositionMode.BookletX2)
+        if (configuracao.Imposition == ImpositionMode.SaddleStitchBooklet)
             configuracao.BookletDuplex = Edge;
         else
             configuracao.Duplex = Edge;

@@ -14,8 +14,6 @@ namespace QuaroVio.App;
 
 public partial class MainWindow : Window
 {
-    // O estado de cada arquivo na fila de impressão depois que ele sai daqui.
-    private readonly SpoolTracker _rastro;
     private static readonly SolidColorBrush BolaVerde = new(System.Windows.Media.Color.FromRgb(22, 163, 74));
     private static readonly SolidColorBrush BolaVermelha = new(System.Windows.Media.Color.FromRgb(220, 38, 38));
     private static readonly SolidColorBrush VerdeDoDriver = new(System.Windows.Media.Color.FromRgb(21, 128, 61));

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             return;
         }
         ApplyToSelected(i => { i.Settings.ColorMode = cor; i.Resolver(Pendencia.Cor); });
-        Lbl_Progress.Text = cor == ColorMode.Mono
+        Lbl_Progress.Text = cor == ColorMode.Grayscale
             ? Traducao.Texto(_settings.Idioma, "O pedido inteiro foi enviado em preto e branco.")
             : Traducao.Texto(_settings.Idioma, "O pedido inteiro foi enviado em cor.");
     }
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
         trechos[indice].LimparDriver();
         // The new printer becomes the default for the segment's colour, so later divisions in that
         // colour start from it.
-        if (trechos[indice].ColorMode == ColorMode.Mono)
+        if (trechos[indice].ColorMode == ColorMode.Grayscale)
         {
             _settings.SplitMonoPrinter = nova;
         }
@@ -248,7 +248,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static int PaginasColoridas(SegmentJob j, HashSet<int> comCor)
     {
-        if (j.Profile.ColorMode != ColorMode.Mono)
+        if (j.Profile.ColorMode != ColorMode.Grayscale)
         {
             // Only pages marked as colour count; a job with 10 pages, 3 of them in the colour set,
             // gives 3.

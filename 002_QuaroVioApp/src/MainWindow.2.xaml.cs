@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             Name = $"Trecho {segs.Count + 1}",
             PageRange = "",
             PrinterName = Existe(_settings.SplitMonoPrinter) ? _settings.SplitMonoPrinter : ancora.Settings.PrinterName,
-            ColorMode = ColorMode.Bw,
+            ColorMode = ColorMode.Grayscale,
             Duplex = ancora.Settings.Duplex == Duplex.Default ? Duplex.Vertical : ancora.Settings.Duplex,
         });
         AplicarSegmentos(segs, true);
@@ -289,10 +289,10 @@ public partial class MainWindow : Window
         ComboItem<ColorMode>[] opcoesDeCor =
         {
             ComboItem.Of("Colorido", ColorMode.Color),
-            ComboItem.Of("Preto e branco", ColorMode.Bw),
+            ComboItem.Of("Preto e branco", ColorMode.Grayscale),
         };
         // Any mode other than Bw is shown as "Colorido".
-        ColorMode corDoTrecho = seg.ColorMode == ColorMode.Bw ? ColorMode.Bw : ColorMode.Color;
+        ColorMode corDoTrecho = seg.ColorMode == ColorMode.Grayscale ? ColorMode.Grayscale : ColorMode.Color;
         var corCombo = new ComboBox
         {
             Height = 28,
@@ -496,12 +496,12 @@ public partial class MainWindow : Window
         {
             // A color value changes the range only when it disagrees with the current mode; a
             // missing value leaves the mode alone.
-            if (!colorido && seg.ColorMode != ColorMode.Bw)
+            if (!colorido && seg.ColorMode != ColorMode.Grayscale)
             {
-                seg.ColorMode = ColorMode.Bw;
+                seg.ColorMode = ColorMode.Grayscale;
                 mudou.Add("cor");
             }
-            else if (colorido && seg.ColorMode == ColorMode.Bw)
+            else if (colorido && seg.ColorMode == ColorMode.Grayscale)
             {
                 seg.ColorMode = ColorMode.Color;
                 mudou.Add("cor");

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         var prof = item.Settings;
         // These are the indices of pages the document marks as coloured. Each planner's page list
         // is tested against this set with Contains.
-        var comCor = item.Pages.Where(pg => pg.Color == PageColor.Colored).Select(pg => pg.Index).ToHashSet();
+        var comCor = item.Pages.Where(pg => pg.Color == PageColor.Color).Select(pg => pg.Index).ToHashSet();
         try
         {
             // Dividido em trechos: cada trecho tem o seu perfil e as suas cópias.
@@ -49,14 +49,14 @@ public partial class MainWindow : Window
                 // single count is returned, to be multiplied by the caller.
                 if (copias.Count == 1)
                     return (jobs.Sum(j => j.Pages.Count),
-                            jobs.Sum(j => j.Profile.ColorMode == ColorMode.BlackAndWhite ? 0 : j.Pages.Count(comCor.Contains)), copias[0], jobs);
+                            jobs.Sum(j => j.Profile.ColorMode == ColorMode.Grayscale ? 0 : j.Pages.Count(comCor.Contains)), copias[0], jobs);
                 // Trechos com cópias diferentes: as contas já saem multiplicadas e a cópia fica em 1.
                 var copiasFisicas = jobs.Sum(j => j.Pages.Count * j.Profile.Copies);
                 // Segments with different copy counts are multiplied here and copies is returned
                 // as 1, so callers that multiply pages by copies (PaginasQueSaem) don't count them
                 // twice. Example: 4 pages × 2 copies plus 3 pages × 5 copies gives 23 pages and 1
                 // copy.
-                var copiasColoridas = jobs.Sum(j => (j.Profile.ColorMode == ColorMode.BlackAndWhite ? 0 : j.Pages.Count(comCor.Contains)) * j.Profile.Copies);
+                var copiasColoridas = jobs.Sum(j => (j.Profile.ColorMode == ColorMode.Grayscale ? 0 : j.Pages.Count(comCor.Contains)) * j.Profile.Copies);
                 return (copiasFisicas, copiasColoridas, 1, jobs);
             }
 
@@ -70,14 +70,14 @@ public partial class MainWindow : Window
             var paginas = SheetPlanner.ApplyParity(range, prof.Parity).ToList();
             // A black-and-white profile counts no colour pages, even when the document has
             // coloured ones.
-            int coloridas = prof.ColorMode == ColorMode.BlackAndWhite ? 0 : paginas.Count(comCor.Contains);
+            int coloridas = prof.ColorMode == ColorMode.Grayscale ? 0 : paginas.Count(comCor.Contains);
             return (paginas.Count, coloridas, copiasAls, new List<SegmentJob>());
         }
         catch
         {
             // Any failure in the planners falls back to the whole document's counts. Range, parity
             // and segments are ignored here.
-            var copias = prof.ColorMode == ColorMode.BlackAndWhite ? 0 : item.ColorPageCount;
+            var copias = prof.ColorMode == ColorMode.Grayscale ? 0 : item.ColorPageCount;
             return (item.PageCount, copias, Math.Max(1, prof.Copies), new List<SegmentJob>());
         }
     }
@@ -117,7 +117,7 @@ public partial class MainWindow : Window
     /// <summary>Nome do modo de cor para mostrar na tela.</summary>
     private static string CorTexto(ColorMode m) => m switch
     {
-        ColorMode.BlackAndWhite => "Preto e branco",
+        ColorMode.Grayscale => "Preto e branco",
         ColorMode.Color => "Colorido",
         _ => "Cor original",
     };

@@ -669,7 +669,7 @@ public partial class MainWindow : Window
                 return false;
 
         // For booklets the side comes from BookletDuplex, matching LadoDe.
-        var lado = item.Settings.Imposition == ImpositionMode.Booklet ? item.Settings.BookletDuplex : item.Settings.Duplex;
+        var lado = item.Settings.Imposition == ImpositionMode.SaddleStitchBooklet ? item.Settings.BookletDuplex : item.Settings.Duplex;
         return r.AllowsDuplex(lado) && r.AllowsColor(item.Settings.ColorMode) && r.AllowsTray(item.Settings.PaperSource);
     }
 
@@ -743,11 +743,11 @@ public partial class MainWindow : Window
     }
 
     private static Duplex LadoDe(DocumentItem item)
-        => item.Settings.Imposition == ImpositionMode.Booklet ? item.Settings.BookletDuplex : item.Settings.Duplex;
+        => item.Settings.Imposition == ImpositionMode.SaddleStitchBooklet ? item.Settings.BookletDuplex : item.Settings.Duplex;
 
     private static void GravarLado(DocumentItem item, Duplex lado)
     {
-        if (item.Settings.Imposition == ImpositionMode.Booklet)
+        if (item.Settings.Imposition == ImpositionMode.SaddleStitchBooklet)
         {
             // A booklet never takes simplex. The request is dropped and the side pending item
             // stays unresolved.

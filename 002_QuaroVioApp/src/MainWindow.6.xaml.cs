@@ -55,7 +55,7 @@ public partial class MainWindow : Window
 
         if (!ValueOr(Cmb_DocDuplex, false))
         {
-            if (alvos.Any(i => i.Settings.Imposition == ImpositionMode.Booklet))
+            if (alvos.Any(i => i.Settings.Imposition == ImpositionMode.SaddleStitchBooklet))
             {
                 Aviso.Show(this, Idioma.T("O livreto sai sempre em frente e verso. Escolha Frente e Verso e depois por qual lado a folha vira."),
                     TituloBase, MessageBoxButton.OK, MessageBoxImage.Information);

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         AplicarTiposDeArquivo();          // lista de extensões pode ter mudado em Configurações
         UpdateEmptyState();
         Lbl_Progress.Text = $"O programa lê {TiposDeArquivo.Resumo()}.  ·  " + (_settings.PrintOrderReceipt
-            ? (_settings.OrderReceiptMode == OrderReceiptMode.PerFile
+            ? (_settings.OrderReceiptMode == OrderReceiptMode.PorArquivo
                 ? "A ordem de produção vai sair a cada arquivo que terminar."
                 : "A ordem de produção vai sair a cada pedido que terminar.")
             : "A ordem de produção está desligada.");
@@ -214,8 +214,8 @@ public partial class MainWindow : Window
             {
                 // A profile that carries driver settings counts as deciding both colour and
                 // duplex, even when those two fields are not set.
-                if (setup.ColorMode.HasValue || setup.HasDriver) item.Resolver(Pendencia.Pintura);
-                if (setup.Duplex.HasValue || setup.HasDriver) item.Resolver(Pendencia.Frente);
+                if (setup.ColorMode.HasValue || setup.HasDriver) item.Resolver(Pendencia.Cor);
+                if (setup.Duplex.HasValue || setup.HasDriver) item.Resolver(Pendencia.Lado);
             }
 
             // Only items that have sheet changes from their name need them applied again and a
@@ -336,7 +336,7 @@ public partial class MainWindow : Window
         // One copy uses the singular form. Any value of 1 or less, including zero, shows "1
         // cópia".
         partes.Add(s.Copies > 1 ? $"{s.Copies} cópias" : "1 cópia");
-        partes.Add(s.ColorMode switch { ColorMode.Monochrome => "tons de cinza", ColorMode.Color => "colorido", _ => "cor como está no arquivo" });
+        partes.Add(s.ColorMode switch { ColorMode.Grayscale => "tons de cinza", ColorMode.Color => "colorido", _ => "cor como está no arquivo" });
         partes.Add(s.Duplex switch
         {
             Duplex.Vertical => "frente e verso - lado maior",
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(s.PaperSource))
             partes.Add("bandeja " + s.PaperSource);
 
-        if (s.Imposition == ImpositionMode.Booklet)
+        if (s.Imposition == ImpositionMode.SaddleStitchBooklet)
             partes.Add("livreto");
         else if (s.NUp != NUpLayout.One)
             partes.Add($"{(int)s.NUp} páginas por folha");

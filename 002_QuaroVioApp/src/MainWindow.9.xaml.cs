@@ -144,7 +144,7 @@ public partial class MainWindow : Window
             // leaves 2 barred.
             int barrados = _items.Count - p.Count - _items.Count(EmImpressao);
             int semImpressora = _items.Count(i => i.FaltaConfigurar && !EmImpressao(i)
-                                                  && i.Status is not (ItemStatus.Lendo or ItemStatus.AhSerLido));
+                                                  && i.Status is not (ItemStatus.Processing or ItemStatus.Awaiting));
             // Those lacking a printer get their own message, so they are taken out of the barred
             // count. The clamp keeps the count from going below zero if they overlap with the
             // ready or printing items.

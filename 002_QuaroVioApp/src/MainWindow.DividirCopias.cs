@@ -192,7 +192,7 @@ public partial class MainWindow
     private static string ComoSai(PrintProfile p)
     {
         var frente = p.Duplex == System.Drawing.Printing.Duplex.Simplex ? "só frente" : "frente e verso";
-        var cor = p.ColorMode == ColorMode.Mono ? "P&B" : "colorido";
+        var cor = p.ColorMode == ColorMode.Grayscale ? "P&B" : "colorido";
         return frente + ", " + cor;
     }
 

@@ -97,21 +97,21 @@ public partial class MainWindow
         return qual switch
         {
             "capa2"   => new() { Un("Capa e contracapa", "1, fim", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                 Un("Miolo", "2-penúltima", semCor, ColorMode.Mono, frente, SegmentAuto.None) },
+                                 Un("Miolo", "2-penúltima", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
             "socapa"  => new() { Un("Somente a capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None) },
 
             // O programa separa sozinho as páginas que precisam de cor.
-            "cor"     => new() { Un("Páginas com cor", "", comCor, ColorMode.Color, frente, SegmentAuto.ColorOnly),
-                                 Un("Páginas sem cor", "", semCor, ColorMode.Mono, frente, SegmentAuto.Monochrome) },
+            "cor"     => new() { Un("Páginas com cor", "", comCor, ColorMode.Color, frente, SegmentAuto.ComCor),
+                                 Un("Páginas sem cor", "", semCor, ColorMode.Grayscale, frente, SegmentAuto.SemCor) },
 
             // Se o arquivo já vinha dividido, os trechos são mantidos.
             "livre"   => SegmentPlanner.IsSplit(anchor.Settings)
                              ? anchor.Settings.Segments.Select(s => s.Clone()).ToList()
                              : new() { Un("Trecho 1", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                       Un("Trecho 2", "2-fim", semCor, ColorMode.Mono, frente, SegmentAuto.None) },
+                                       Un("Trecho 2", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
 
             _ =>        new() { Un("Capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                Un("Miolo", "2-fim", semCor, ColorMode.Mono, frente, SegmentAuto.None) },
+                                Un("Miolo", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
         };
     }
 
@@ -175,7 +175,7 @@ public partial class MainWindow
         }, true, null);
 
         // Memoriza: a próxima divisão já traz essa máquina no lugar certo.
-        if (segs[0].ColorMode == ColorMode.Mono) _settings.SplitMonoPrinter = nome;
+        if (segs[0].ColorMode == ColorMode.Grayscale) _settings.SplitMonoPrinter = nome;
         else _settings.SplitColorPrinter = nome;
 
         MontarDivisaoUI();
@@ -202,7 +202,7 @@ public partial class MainWindow
 
         // The automatic colour split is recognised by the segments' Auto flags alone, whatever
         // their ranges say.
-        if (segs[0].Auto == SegmentAuto.ColorOnly && segs[1].Auto == SegmentAuto.Monochrome) return "cor";
+        if (segs[0].Auto == SegmentAuto.ComCor && segs[1].Auto == SegmentAuto.SemCor) return "cor";
         if (r0 == "1" && r1 == "2-fim") return "capa";
         // Both spellings of "penúltima" are accepted, with and without the accent.
         if (r0 == "1,fim" && (r1 == "2-penúltima" || r1 == "2-penultima")) return "capa2";

@@ -75,7 +75,7 @@ public partial class MainWindow
         var paraVoltar = _fila.Cancelar(alvos, aParar);
         foreach (var i in paraVoltar)
         {
-            i.Status = ItemStatus.Done;
+            i.Status = ItemStatus.Cancelled;
             i.Message = "Cancelado pelo operador";
         }
 

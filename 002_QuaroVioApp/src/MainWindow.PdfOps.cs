@@ -292,7 +292,7 @@ public partial class MainWindow
                 return;
             }
 
-            var intencao = ValueOr(Cmb_DocIccIntent, IccIntent.Colorimetrico);
+            var intencao = ValueOr(Cmb_DocIccIntent, IccIntent.Colorimetrica);
             ApplyToSelected(i => i.Settings.IccIntent = intencao, false);
             return;
         }
@@ -523,8 +523,8 @@ public partial class MainWindow
 
     private ScaleMode? EscalaDoChip(object? quem)
     {
-        if (quem == Rb_EscAjustar)     return ScaleMode.FitToPrintableArea;
-        if (quem == Rb_EscReduzir)     return ScaleMode.ShrinkOversized;
+        if (quem == Rb_EscAjustar)     return ScaleMode.FitToPage;
+        if (quem == Rb_EscReduzir)     return ScaleMode.ShrinkToFit;
         if (quem == Rb_EscReal)        return ScaleMode.ActualSize;
         if (quem == Rb_EscPersonalizada) return ScaleMode.Custom;
         return null;
@@ -544,8 +544,8 @@ public partial class MainWindow
         _mexendoNaEscala = true;
         try
         {
-            Rb_EscAjustar.IsChecked = modo == ScaleMode.FitToPrintableArea;
-            Rb_EscReduzir.IsChecked = modo == ScaleMode.ShrinkOversized;
+            Rb_EscAjustar.IsChecked = modo == ScaleMode.FitToPage;
+            Rb_EscReduzir.IsChecked = modo == ScaleMode.ShrinkToFit;
             Rb_EscReal.IsChecked = modo == ScaleMode.ActualSize;
             Rb_EscPersonalizada.IsChecked = modo == ScaleMode.Custom;
         }
@@ -556,7 +556,7 @@ public partial class MainWindow
 
         // Reduzir só escolhe o modo; a porcentagem aparece quando a folha é montada, junto com a
         // escala de verdade. O Ajustar já diz a escala sozinho (85% por exemplo). O Real é 100%.
-        var automatico = modo is ScaleMode.FitToPrintableArea or ScaleMode.ShrinkOversized;
+        var automatico = modo is ScaleMode.FitToPage or ScaleMode.ShrinkToFit;
         var texto = modo switch
         {
             ScaleMode.ActualSize => "Escala: 100%",
@@ -714,7 +714,7 @@ public partial class MainWindow
         }
 
         // Any page marked black and white makes the colour count show "-" instead of a number.
-        return item.Pages.Any(p => p.Color == PageColor.BlackWhite) ? "-" : item.ColorPageCount.ToString();
+        return item.Pages.Any(p => p.Color == PageColor.Grayscale) ? "-" : item.ColorPageCount.ToString();
     }
 
     // O que o programa fez pela última vez. Se ele travar sem aviso (GC do Monitor, interop

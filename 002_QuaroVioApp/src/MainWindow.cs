@@ -151,7 +151,7 @@ public partial class MainWindow
         // mixed sides the question is still resolved but the file keeps its own value.
         if (uteis.All(t => t.Duplex is Duplex.Default or Duplex.Simplex or Duplex.Vertical or Duplex.Horizontal))
         {
-            var lados = uteis.Select(t => t.Duplex).Distinct().ToList();
+            var lados = uteis.Select(t => t.Duplex!.Value).Distinct().ToList();
             if (lados.Count == 1)
             {
                 item.Settings.Duplex = lados[0];
@@ -159,9 +159,9 @@ public partial class MainWindow
             item.Resolver(Pendencia.Lado);
         }
 
-        if (uteis.All(t => t.Cor is ColorMode.Auto or ColorMode.Monochrome or ColorMode.Color))
+        if (uteis.All(t => t.ColorMode is ColorMode.Grayscale or ColorMode.Color))
         {
-            var cores = uteis.Select(t => t.Cor).Distinct().ToList();
+            var cores = uteis.Select(t => t.ColorMode!.Value).Distinct().ToList();
             if (cores.Count == 1)
             {
                 item.Settings.ColorMode = cores[0];
@@ -335,7 +335,7 @@ public partial class MainWindow
         profile.CopyTargets = null;
         profile.Segments = null;
         profile.PageRange = "";
-        profile.Parity = PageParity.Todas;
+        profile.Parity = PageParity.All;
         profile.AppliedPreset = "";
 
         profile.Montagem = dlg.PassosDe(item);
@@ -371,7 +371,7 @@ public partial class MainWindow
         {
             // Only ready files with a non-empty plan are changed; everything else in the batch is
             // skipped.
-            if (item.Status != ItemStatus.Pronto || item.Settings.Montagem is not { Count: > 0 })
+            if (item.Status != ItemStatus.Ready || item.Settings.Montagem is not { Count: > 0 })
             {
                 continue;
             }

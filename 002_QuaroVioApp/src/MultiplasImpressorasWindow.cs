@@ -124,7 +124,7 @@ public sealed class MultiplasImpressorasWindow : Window
         _tiragemOriginal = Math.Max(1, _ancora.Settings.Copies);
         // Colour is compared as gray or not gray, the same folding that CorDe applies.
         _ladoMisto = itens.Select(i => i.Settings.Duplex).Distinct().Count() > 1;
-        _corMisto = itens.Select(i => i.Settings.ColorMode == ColorMode.Gray).Distinct().Count() > 1;
+        _corMisto = itens.Select(i => i.Settings.ColorMode == ColorMode.Grayscale).Distinct().Count() > 1;
         _papelMisto = itens.Select(i => PaperMatch.NomeCurto(i.Settings.PaperSize).ToUpperInvariant()).Distinct().Count() > 1;
 
         Title = "Impressão em múltiplas impressoras";
@@ -337,7 +337,7 @@ public sealed class MultiplasImpressorasWindow : Window
     }
 
     // Qualquer modo que não seja preto e branco vale como colorido.
-    private static ColorMode CorDe(ColorMode c) => c == ColorMode.Gray ? ColorMode.Gray : ColorMode.Color;
+    private static ColorMode CorDe(ColorMode c) => c == ColorMode.Grayscale ? ColorMode.Grayscale : ColorMode.Color;
 
     // ------------------------------------------------------------------ tela
 
@@ -983,14 +983,14 @@ public sealed class MultiplasImpressorasWindow : Window
             cores.Add(ComboItem.Of<ColorMode?>("Colorido", ColorMode.Color));
         }
 
-        if (_pode.Colors.Gray || linha.ColorMode == ColorMode.Gray)
+        if (_pode.Colors.Gray || linha.ColorMode == ColorMode.Grayscale)
         {
-            cores.Add(ComboItem.Of<ColorMode?>("Preto e branco", ColorMode.Gray));
+            cores.Add(ComboItem.Of<ColorMode?>("Preto e branco", ColorMode.Grayscale));
         }
 
         if (cores.Count == (faltaCor ? 1 : 0))
         {
-            cores.Add(ComboItem.Of<ColorMode?>("Preto e branco", ColorMode.Gray));
+            cores.Add(ComboItem.Of<ColorMode?>("Preto e branco", ColorMode.Grayscale));
         }
 
         ComboBox coresCaixa = new()
@@ -1400,7 +1400,7 @@ public sealed class MultiplasImpressorasWindow : Window
             {
                 // The driver gives back a bool, which is mapped onto the two modes this window
                 // uses.
-                linha.ColorMode = corDrv ? ColorMode.Color : ColorMode.Gray;
+                linha.ColorMode = corDrv ? ColorMode.Color : ColorMode.Grayscale;
                 Escolhido(linha, CampoCor);
             }
         }
@@ -1890,7 +1890,7 @@ public sealed class MultiplasImpressorasWindow : Window
         _sepTitulo.Foreground = Roxo;
 
         // Any value other than PerCopy is shown as "Após o trabalho".
-        string quando = _separadora.Quando == SeparatorWhen.PerCopy
+        string quando = _separadora.Quando == SeparatorWhen.BetweenCopies
             ? "Em cada cópia"
             : "Após o trabalho";
 

@@ -320,8 +320,7 @@ public sealed class OrganizadorWindow : WpfWindow
         atalhos.Children.Add(Atalho("Limpar", false, "A máquina volta a imprimir o arquivo inteiro."));
         raiz.Children.Add(atalhos);
 
-        // An unknown color in the profile is treated as color.
-        var padraoCores = padrao.ColorMode == ColorMode.Unknown ? ColorMode.Color : padrao.ColorMode;
+        var padraoCores = padrao.ColorMode;
         _cor = new WpfCombo { Height = 30, FontSize = 12.5, ItemsSource = CoresPermitidas() };
         // If the preferred color is blocked by the permissions, the box falls back to its first
         // allowed option.
@@ -561,8 +560,8 @@ public sealed class OrganizadorWindow : WpfWindow
         // steps, or empty.
         if (montagem is not null && montagem.Count > 0)
         {
-            var impressas = montagem.Where(x => x.Tipo == TipoDoPasso.FolhaDaMaquina).ToList();
-            var puxadas = montagem.Where(x => x.Tipo == TipoDoPasso.FolhaDaGaveta).ToList();
+            var impressas = montagem.Where(x => x.Tipo == TipoDoPasso.Imprimir).ToList();
+            var puxadas = montagem.Where(x => x.Tipo == TipoDoPasso.PuxarFolha).ToList();
             nova.Impressas = string.Join(", ", impressas.Select(x => x.Paginas));
             nova.Puxadas = string.Join(", ", puxadas.Select(x => x.Paginas));
             nova.BandejaImpressa = impressas.Select(x => x.Bandeja)
@@ -1153,7 +1152,7 @@ public sealed class OrganizadorWindow : WpfWindow
         var todas = new[]
         {
             ComboItem.Of("Colorido", ColorMode.Color),
-            ComboItem.Of("Preto e branco", ColorMode.Monochrome),
+            ComboItem.Of("Preto e branco", ColorMode.Grayscale),
         };
         var permitidas = todas.Where(o => _direitos.AllowsColor(o.Value)).ToList();
         // If the permissions block every color, all of them are offered anyway so the box is never
@@ -1278,7 +1277,7 @@ public sealed class OrganizadorWindow : WpfWindow
         if (ajustes.DuplexMode is { } lado)
             Selecionar(_lado, lado);
         if (ajustes.Color is { } colorido)
-            Selecionar(_cor, colorido ? ColorMode.Color : ColorMode.Monochrome);
+            Selecionar(_cor, colorido ? ColorMode.Color : ColorMode.Grayscale);
         Recalcular();
         _ = DesenharAFolhaAsync();
     }
@@ -1400,7 +1399,7 @@ public sealed class OrganizadorWindow : WpfWindow
             _folha.Source = bitmap;
             _folha.Visibility = System.Windows.Visibility.Visible;
             _semFolha.Visibility = System.Windows.Visibility.Collapsed;
-            MostrarTarja(folha.Kind == SheetKind.UmDaGaveta, Repartida.BandejaPuxada);
+            MostrarTarja(folha.Kind == SheetKind.Inserida, Repartida.BandejaPuxada);
             // `_ladoNaTela` takes the side that was actually drawn, which may be the clamped one,
             // before the slider is moved. When the slider's `ValueChanged` fires, it then finds
             // the same number and does not start a second render.
@@ -1419,7 +1418,7 @@ public sealed class OrganizadorWindow : WpfWindow
             if (_obsDaFolha is not null)
             {
                 _obsDaFolha.Text = folha.Caption;
-                _obsDaFolha.Foreground = folha.Kind == SheetKind.UmDaGaveta
+                _obsDaFolha.Foreground = folha.Kind == SheetKind.Inserida
                     ? Lic.Laranja : Paint.Faint;
             }
         }

@@ -950,11 +950,11 @@ public sealed class PartPrintWindow : Window
         var avisos = new List<UIElement>();
         var quem = _itens.Count == 1 ? "Este arquivo" : "Pelo menos um dos arquivos";
 
-        if (_itens.Any(i => i.Settings.Imposition == ImpositionMode.BookletDoubleSided))
+        if (_itens.Any(i => i.Settings.Imposition == ImpositionMode.SaddleStitchBooklet))
         {
             avisos.Add(Aviso($"{quem} é livreto. Um pedaço impresso à parte vira um caderno novo, montado só com essas páginas: a dobra não vai casar com o que já saiu."));
         }
-        if (_itens.Any(i => i.Settings.NUp != NUpLayout.OnePerSheet))
+        if (_itens.Any(i => i.Settings.NUp != NUpLayout.One))
         {
             avisos.Add(Aviso($"{quem} sai com mais de uma página por folha. Começando no meio de uma folha, as páginas se reagrupam a partir da primeira que sair."));
         }
@@ -2053,7 +2053,7 @@ public sealed class PartPrintWindow : Window
         var marcadas = _caixaDaFolha.Marcadas().ToHashSet(StringComparer.CurrentCultureIgnoreCase);
         // Once per printer per file, or once per copy with EachCopy. Two marked printers in one
         // file with 3 copies gives 2 × 3 = 6 sheets for that file.
-        var porVez = _caixaDaFolha.Quando == SeparatorWhen.EachCopy ? copias : 1;
+        var porVez = _caixaDaFolha.Quando == SeparatorWhen.BetweenCopies ? copias : 1;
         var total = 0;
         foreach (var item in valem)
         {

@@ -43,7 +43,7 @@ internal static class PerfisNaTela
     public static List<ComboItem<IccIntent>> Intencoes() => new()
     {
         ComboItem.Of<IccIntent>("Perceptual (fotos)", IccIntent.Perceptual),
-        ComboItem.Of<IccIntent>("Colorimétrica relativa (logotipos e cores de marca)", IccIntent.ColorimetricaRelativa),
+        ComboItem.Of<IccIntent>("Colorimétrica relativa (logotipos e cores de marca)", IccIntent.Colorimetrica),
         ComboItem.Of<IccIntent>("Saturação (gráficos e apresentações)", IccIntent.Saturacao)
     };
 

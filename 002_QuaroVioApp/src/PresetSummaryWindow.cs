@@ -134,11 +134,11 @@ public sealed class PresetSummaryWindow : Window
         };
 
         // O que rearranja a folha sai só quando tem algo.
-        if (p.Imposition == ImpositionMode.Livreto)
+        if (p.Imposition == ImpositionMode.SaddleStitchBooklet)
         {
             linhas.Add(("Por folha", Idioma.T("Livreto")));
         }
-        else if (p.NUp != NUpLayout.Um)
+        else if (p.NUp != NUpLayout.One)
         {
             linhas.Add(("Por folha", F("nup")));
         }
@@ -229,7 +229,7 @@ public sealed class PresetSummaryWindow : Window
         }
 
         // Anything other than PorCopia is shown as after-the-job.
-        linhas.Add(("Quando", Idioma.T(p.Quando == SeparatorWhen.PorCopia ? "Em cada cópia" : "Após o trabalho")));
+        linhas.Add(("Quando", Idioma.T(p.Quando == SeparatorWhen.BetweenCopies ? "Em cada cópia" : "Após o trabalho")));
         foreach (var (impressora, bandeja) in p.Bandejas)
             linhas.Add((impressora, Idioma.F("folha pela {0}", string.IsNullOrWhiteSpace(bandeja) ? Idioma.T("bandeja automática") : bandeja)));
         foreach (var impressora in p.SemFolha)
@@ -276,7 +276,7 @@ public sealed class PresetSummaryWindow : Window
 
     private static string Bandeja(string? b) => !string.IsNullOrWhiteSpace(b) ? b : Idioma.T("bandeja automática");
     private static string Lado(Duplex? d) => d is { } x ? Idioma.T(DocumentItem.SideText(x)) : "";
-    private static string Cor(ColorMode? c) => c switch { null => "", ColorMode.PretoBranco => Idioma.T("preto e branco"), ColorMode.Colorido => Idioma.T("colorido"), _ => Idioma.T("cor original") };
+    private static string Cor(ColorMode? c) => c switch { null => "", ColorMode.Grayscale => Idioma.T("preto e branco"), ColorMode.Color => Idioma.T("colorido"), _ => Idioma.T("cor original") };
     /// <summary>
     /// Drops empty parts. For example, ("2 cópia(s)", "", "colorido") becomes "2 cópia(s)  ·
     /// colorido".

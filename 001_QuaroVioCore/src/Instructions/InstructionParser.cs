@@ -8,6 +8,9 @@ using QuaroVio.Core.Models;
 
 namespace QuaroVio.Core.Instructions;
 
+/// <summary>Um arquivo que a ficha diz que o pedido traz, com as páginas dele quando ela diz.</summary>
+public sealed record ExpectedFile(string Name, int? Pages);
+
 /// <summary>
 /// Leitura da ficha do pedido: cabeçalho, configurações pedidas, arquivos esperados e o que
 /// ficou sem entender.
@@ -204,4 +207,18 @@ public sealed class TrayMap
 
     public bool HasRulesFor(string printerName) => Rules.Any(r => string.Equals(
         r.PrinterName, printerName, StringComparison.OrdinalIgnoreCase));
+}
+
+/// <summary>Leitura da ficha (.txt) do pedido.</summary>
+public static class InstructionParser
+{
+    /// <summary>Texto para comparar: minúsculo, sem acento e com os espaços juntados.</summary>
+    public static string Norm(string texto)
+    {
+        var sb = new System.Text.StringBuilder(texto.Length);
+        foreach (var c in texto.Normalize(System.Text.NormalizationForm.FormD))
+            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                sb.Append(char.ToLowerInvariant(c));
+        return string.Join(' ', sb.ToString().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+    }
 }

@@ -355,7 +355,7 @@ public sealed class SheetPreviewService
             parts.Add(perfil == System.Drawing.Printing.Duplex.Horizontal ? "vira pelo lado menor" : "vira pelo lado maior");
             parts.Add("a espiral marca a borda que vira");
         }
-        if (plan.Kind == SheetKind.Normal && !string.IsNullOrWhiteSpace(plan.Bandeja)) parts.Add("papel da " + plan.Bandeja);
+        if (plan.Kind == SheetKind.Content && !string.IsNullOrWhiteSpace(plan.Bandeja)) parts.Add("papel da " + plan.Bandeja);
         if (profile.Imposition == ImpositionMode.SaddleStitchBooklet) parts.Add("livreto");
         else if (profile.NUp != NUpLayout.One) parts.Add($"{(int)profile.NUp} por folha");
         if (!string.IsNullOrWhiteSpace(profile.WatermarkText)) parts.Add("com marca d'água");

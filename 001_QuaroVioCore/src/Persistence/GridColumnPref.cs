@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using QuaroVio.Core.Deadlines;
-using QuaroVio.Core.History;
 using QuaroVio.Core.Models;
 
 namespace QuaroVio.Core.Persistence;

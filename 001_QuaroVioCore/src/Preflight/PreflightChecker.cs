@@ -46,8 +46,8 @@ public static class PreflightChecker
         if (offSize.Count > 0)
         {
             var p = item.Pages.First(x => x.Index + 1 == offSize[0]);
-            // Fit/Fill encaixam a folha no papel; só o tamanho real corta de verdade.
-            var fits = profile.ScaleMode is ScaleMode.Fit or ScaleMode.Fill
+            // Ajustar e reduzir encaixam a folha no papel; só o tamanho real corta de verdade.
+            var fits = profile.ScaleMode is ScaleMode.FitToPage or ScaleMode.ShrinkToFit
                        || (profile.ScaleMode == ScaleMode.Custom && profile.ZoomPercent <= 100);
             findings.Add(new PreflightFinding(
                 fits ? PreflightSeverity.Info : PreflightSeverity.Warning,

@@ -21,7 +21,7 @@ public sealed partial class AndamentoDasImpressoes
     public Func<string, string?, LigacaoDaImpressora> Descobrir { get; set; } = Ligacoes.Descobrir;
     /// <summary>Pergunta o contador ao aparelho.</summary>
     public Func<LigacaoDaImpressora, LeituraDaImpressora?> LerContador { get; set; } =
-        l => l.Endereco is { } a ? ContadorSnmp.Ler(a, l.Comunidade, timeoutMs: 1500) : null;
+        l => l.Endereco is { } a ? ContadorSnmp.Ler(a, l.Comunidade, esperaMs: 1500) : null;
     /// <summary>O que o Windows sabe de um trabalho na fila daquela impressora.</summary>
     public Func<string, int, string, (EstadoNaFila Estado, bool Apagando)> OlharTrabalho { get; set; } = FilaDoWindows.Olhar;
     /// <summary>Se a impressora parou por pouca tinta, papel preso, papel acabou ou falha — texto do aparelho, ou null.</summary>
@@ -179,7 +179,7 @@ public sealed partial class AndamentoDasImpressoes
                     // even if a later look says otherwise.
                     if (t.Apagando) estadoNaFila = EstadoNaFila.Apagado;
                     // Quando o Windows não sabe do trabalho, fica o estado que já se tinha.
-                    if (estadoNaFila != EstadoNaFila.NaoSei) t.Estado = estadoNaFila;
+                    if (estadoNaFila != EstadoNaFila.Desconhecido) t.Estado = estadoNaFila;
                 }
                 catch { }
             }

@@ -34,5 +34,5 @@ public sealed record VistaDaImpressora(
     /// Active while any file is in progress or waiting; a printer with no files, or with only
     /// finished or failed ones, is inactive.
     /// </summary>
-    public bool Ativa => Arquivos.Any(a => a.Estado is EstadoDoArquivo.EmCurso or EstadoDoArquivo.Aguardando);
+    public bool Ativa => Arquivos.Any(a => a.Estado is EstadoDoArquivo.Imprimindo or EstadoDoArquivo.NaFila);
 }

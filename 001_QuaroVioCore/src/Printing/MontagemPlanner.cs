@@ -60,7 +60,7 @@ public static class MontagemPlanner
                 // Um passo com páginas planeja as folhas dessas páginas, e cada uma vem da pilha do passo.
                 if (!string.IsNullOrWhiteSpace(passo.Paginas) && pares.Count > 0)
                 {
-                    foreach (var folha in SheetPlanner.Plan(pares, profile, showCutLines: false, duplex: duplex))
+                    foreach (var folha in SheetPlanner.Plan(pares, profile, includeSeparator: false, duplex: duplex))
                         folhas.Add(ComoPuxada(folha, passo.Bandeja));
                 }
                 else if (string.IsNullOrWhiteSpace(passo.Paginas))
@@ -81,7 +81,7 @@ public static class MontagemPlanner
                 // already run.
                 if (paginas.Count == 0) continue;
 
-                foreach (var folha in SheetPlanner.Plan(paginas, profile, showCutLines: false, duplex: duplex))
+                foreach (var folha in SheetPlanner.Plan(paginas, profile, includeSeparator: false, duplex: duplex))
                     folhas.Add(ComBandeja(folha, passo.Bandeja));
             }
         }

@@ -47,7 +47,7 @@ public static class OrganizadorDePaginas
             if (atual.Count == 0) return;
             passos.Add(new PassoDaMontagem
             {
-                Tipo = puxando ? TipoDoPasso.PuxarDaOutraBandeja : TipoDoPasso.ImprimirTeste,
+                Tipo = puxando ? TipoDoPasso.PuxarFolha : TipoDoPasso.Imprimir,
                 Paginas = TextoDeFaixa.Compactar(atual),
                 Bandeja = (puxando ? bandejaPuxada : bandejaImpressa) ?? ""
             });

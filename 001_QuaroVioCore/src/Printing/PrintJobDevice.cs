@@ -149,8 +149,8 @@ public sealed class PrintJobDevice : IDisposable
         var m = (byte[])jobDevMode.Clone();
         // Clearing dmFields first and then setting only the orientation bit makes ResetDC change
         // just this field.
-        DevMode.WriteUInt(m, DevMode.OffDmFields, 0u);
-        DevMode.WriteShort(m, DevMode.OffOrientation, landscape ? DevMode.DMORIENT_LANDSCAPE : DevMode.DMORIENT_PORTRAIT);
+        DevMode.WriteUInt(m, DevMode.OffFields, 0u);
+        DevMode.WriteShort(m, DevMode.OffOrientation, landscape ? DevMode.ORIENT_LANDSCAPE : DevMode.ORIENT_PORTRAIT);
         DevMode.SetField(m, DevMode.DM_ORIENTATION);
 
         var pDevMode = IntPtr.Zero;
@@ -208,7 +208,7 @@ public sealed class PrintJobDevice : IDisposable
         // dmFields = DM_DEFAULTSOURCE: só a bandeja muda, o resto do trabalho fica intacto
         var m = (byte[])jobDevMode.Clone();
         // As with orientation, only the default source bit is left set in dmFields.
-        DevMode.WriteUInt(m, DevMode.OffDmFields, 0u);
+        DevMode.WriteUInt(m, DevMode.OffFields, 0u);
         DevMode.WriteShort(m, DevMode.OffDefaultSource, bandejaBruta);
         DevMode.SetField(m, DevMode.DM_DEFAULTSOURCE);
 

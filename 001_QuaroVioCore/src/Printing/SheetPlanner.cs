@@ -222,7 +222,7 @@ public static class SheetPlanner
             && profile.Imposition != ImpositionMode.SaddleStitchBooklet
             && profile.NUp == NUpLayout.One
             && profile.Duplex == System.Drawing.Printing.Duplex.Horizontal
-            && profile.ScaleMode is ScaleMode.FitToPage or ScaleMode.ShrinkOnly;
+            && profile.ScaleMode is ScaleMode.FitToPage or ScaleMode.ShrinkToFit;
     }
 
     /// <summary>
