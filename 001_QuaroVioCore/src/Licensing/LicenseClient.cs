@@ -90,7 +90,7 @@ public static class LicenseClient
         {
             // Any failure to send or a timeout (20 s) becomes the same "conexao" error, so callers
             // only check NoConnection.
-            resp = await Http.PostAsJsonAsync(LicenseKeys.ServerUrl + "/api/" + endpoint + ".php", ComIdioma(body), Json, ct);
+            resp = await Http.PostAsJsonAsync(LicenseKeys.Servidor + "/api/" + endpoint + ".php", ComIdioma(body), Json, ct);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
@@ -121,7 +121,7 @@ public static class LicenseClient
         HttpResponseMessage resp;
         try
         {
-            resp = await Http.PostAsJsonAsync(LicenseKeys.ServerUrl + "/api/" + endpoint + ".php", ComIdioma(body), Json, ct);
+            resp = await Http.PostAsJsonAsync(LicenseKeys.Servidor + "/api/" + endpoint + ".php", ComIdioma(body), Json, ct);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {

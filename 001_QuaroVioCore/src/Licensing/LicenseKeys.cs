@@ -10,9 +10,16 @@ public static class LicenseKeys
     public const string PublicKeyPem = "\n-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE4VG1y3gAHOBhlC9K8quhIV54K8b9\nDHydlz1/3cmXbXG4Q/G8jPwoDaQkRwA3wOKlW1Er9X+1xiA4BRDFge0VOA==\n-----END PUBLIC KEY-----\n";
 
     /// <summary>
-    /// Every API call is built from this as ServerUrl + "/api/" + endpoint + ".php".
+    /// The default server; every API call is built as Servidor + "/api/" + endpoint + ".php".
     /// </summary>
     public const string ServerUrl = "https://gestao-impressao.example";
+    /// <summary>
+    /// O servidor em uso: <see cref="ServerUrl"/>, ou o endereço que a variável de ambiente
+    /// QUAROVIO_SERVIDOR aponta (os testes a apontam para esta máquina).
+    /// </summary>
+    public static string Servidor =>
+        Environment.GetEnvironmentVariable("QUAROVIO_SERVIDOR") is { Length: > 0 } s ? s.TrimEnd('/') : ServerUrl;
+
     public const string ManageSubscriptionUrl = "https://www.mercadopago.com.br/subscriptions";
 
     /// <summary>
@@ -23,7 +30,7 @@ public static class LicenseKeys
     {
         "en" => "https://gestao-impressao-intl.example",
         "es" => "https://gestao-impressao-intl.example/es",
-        _ => ServerUrl,
+        _ => Servidor,
     };
 
     /// <summary>O mesmo endereço sem https://, do jeito que está escrito pra ler.</summary>
