@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using QuaroVio.Core.Config;
 using QuaroVio.Core.Idiomas;
 using QuaroVio.Core.Printing;
 using QuaroVio.Core.Users;

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using QuaroVio.Core.Models;
-using QuaroVio.Core.Services;
 using System;
 using System.ComponentModel;
 using System.Windows;

@@ -10,6 +10,7 @@ using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using QuaroVio.Core;
 using QuaroVio.Core.Costing;
+using QuaroVio.Core.Idiomas;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Printing;
 using QuaroVio.Core.Reporting;
@@ -29,16 +30,16 @@ public partial class MainWindow : Window
     /// </summary>
     private void CorDoPedido(ColorMode cor)
     {
-        if (_documents.Count == 0)
+        if (_items.Count == 0)
         {
-            Lbl_Progress.Text = Traducao.Texto(_settings.Idioma,
+            Lbl_Progress.Text = Idioma.T(
                 "Abra os documentos que serão impressos antes de escolher a cor.");
             return;
         }
         ApplyToSelected(i => { i.Settings.ColorMode = cor; i.Resolver(Pendencia.Cor); });
         Lbl_Progress.Text = cor == ColorMode.Grayscale
-            ? Traducao.Texto(_settings.Idioma, "O pedido inteiro foi enviado em preto e branco.")
-            : Traducao.Texto(_settings.Idioma, "O pedido inteiro foi enviado em cor.");
+            ? Idioma.T("O pedido inteiro foi enviado em preto e branco.")
+            : Idioma.T("O pedido inteiro foi enviado em cor.");
     }
 
     /// <summary>
@@ -261,7 +262,7 @@ public partial class MainWindow : Window
     {
         // Colour pages are multiplied by the copies; 3 colour pages with 2 copies count as 6
         // printed.
-        return PaginasColoridas(j, comCor) * CopiasDoJob(j);
+        return PaginasColoridas(j, comCor) * CopiasDoTrabalho(j);
     }
 
     // _atualizandoAndamento garante no máximo uma leitura em paralelo.

@@ -13,7 +13,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using TextBox = System.Windows.Controls.TextBox;
-using QuaroVio.App.Utils;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Printing;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using QuaroVio.App.Windows;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Printing;
 
@@ -84,7 +83,7 @@ public partial class MainWindow
             // An existing segment split is kept; only a file with none gets the default cover
             // layout.
             if (!SegmentPlanner.IsSplit(anchor.Settings))
-                AplicarSegmentos(Atalho("capa", anchor), recalc: false);
+                AplicarSegmentos(Atalho("capa", anchor), remontar: false);
             if (eraCopias)
                 Lbl_Progress.Text = $"As {Math.Max(1, anchor.Settings.Copies)} cópias continuam: agora o arquivo é repartido por páginas.";
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using QuaroVio.App.Windows;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Printing;
 
@@ -80,7 +79,7 @@ public partial class MainWindow
         var anchor = AncoraDaDivisao();
         if (anchor is null) return;
 
-        AplicarSegmentos(Atalho(qual, anchor), recalc: true);
+        AplicarSegmentos(Atalho(qual, anchor), remontar: true);
     }
 
     private List<PrintSegment> Atalho(string qual, DocumentItem anchor)
@@ -96,22 +95,22 @@ public partial class MainWindow
 
         return qual switch
         {
-            "capa2"   => new() { Un("Capa e contracapa", "1, fim", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                 Un("Miolo", "2-penúltima", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
-            "socapa"  => new() { Un("Somente a capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None) },
+            "capa2"   => new() { NovoTrecho("Capa e contracapa", "1, fim", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
+                                 NovoTrecho("Miolo", "2-penúltima", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
+            "socapa"  => new() { NovoTrecho("Somente a capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None) },
 
             // O programa separa sozinho as páginas que precisam de cor.
-            "cor"     => new() { Un("Páginas com cor", "", comCor, ColorMode.Color, frente, SegmentAuto.ComCor),
-                                 Un("Páginas sem cor", "", semCor, ColorMode.Grayscale, frente, SegmentAuto.SemCor) },
+            "cor"     => new() { NovoTrecho("Páginas com cor", "", comCor, ColorMode.Color, frente, SegmentAuto.ComCor),
+                                 NovoTrecho("Páginas sem cor", "", semCor, ColorMode.Grayscale, frente, SegmentAuto.SemCor) },
 
             // Se o arquivo já vinha dividido, os trechos são mantidos.
             "livre"   => SegmentPlanner.IsSplit(anchor.Settings)
                              ? anchor.Settings.Segments.Select(s => s.Clone()).ToList()
-                             : new() { Un("Trecho 1", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                       Un("Trecho 2", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
+                             : new() { NovoTrecho("Trecho 1", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
+                                       NovoTrecho("Trecho 2", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
 
-            _ =>        new() { Un("Capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                Un("Miolo", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
+            _ =>        new() { NovoTrecho("Capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
+                                NovoTrecho("Miolo", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
         };
     }
 
