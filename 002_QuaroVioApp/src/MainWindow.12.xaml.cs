@@ -60,6 +60,17 @@ public partial class MainWindow : Window
 
     private readonly record struct Desenho(string Sinal, Brush Cor);
 
+    /// <summary>O glifo do desenho, na fonte de ícones do Windows e na cor dele, para o ícone de um item de menu.</summary>
+    private static UIElement Icone(Desenho desenho) => new TextBlock
+    {
+        Text = desenho.Sinal,
+        Foreground = desenho.Cor,
+        FontFamily = new FontFamily("Segoe MDL2 Assets"),
+        FontSize = 14,
+        HorizontalAlignment = HorizontalAlignment.Center,
+        VerticalAlignment = VerticalAlignment.Center,
+    };
+
     private sealed partial record MontagemDoPedido;
 
     /// <summary>
