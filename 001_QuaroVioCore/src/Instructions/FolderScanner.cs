@@ -320,3 +320,62 @@ public static class FolderScanner
         public List<string> Ilegiveis = [];
     }
 }
+
+/// <summary>Um pedido achado na pasta: a ficha, as partes, os arquivos e a conferência.</summary>
+public sealed class ScannedOrder
+{
+    public string FolderPath { get; set; } = "";
+    public string FolderName => Path.GetFileName(FolderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+    public OrderSheet? Sheet { get; set; }
+    /// <summary>A ficha não atingiu o mínimo: é a mais completa das fracas.</summary>
+    public bool SheetIsWeak { get; set; }
+    public List<ScannedPart> Parts { get; } = new();
+    public List<ScannedFile> Files { get; } = new();
+    /// <summary>Arquivos que a ficha lista e a pasta não tem.</summary>
+    public List<string> Missing { get; } = new();
+    /// <summary>Arquivos da pasta que nenhuma ficha lista.</summary>
+    public List<string> Unlisted { get; } = new();
+    /// <summary>Fichas (.txt) que não valeram como ficha do pedido nem de parte.</summary>
+    public List<string> IgnoredSheets { get; } = new();
+    /// <summary>.txt que não abriram.</summary>
+    public List<string> UnreadSheets { get; } = new();
+    /// <summary>Observações de uma ficha descartada.</summary>
+    public List<string> ExtraNotes { get; } = new();
+
+    /// <summary>A ficha do pedido e as das partes.</summary>
+    public IEnumerable<OrderSheet> AllSheets =>
+        new[] { Sheet }.Concat(Parts.Select(p => p.Sheet)).OfType<OrderSheet>().Distinct();
+}
+
+/// <summary>Uma subpasta do pedido com ficha própria.</summary>
+public sealed class ScannedPart
+{
+    public string FolderPath { get; set; } = "";
+    public string Name { get; set; } = "";
+    public OrderSheet? Sheet { get; set; }
+}
+
+/// <summary>Um arquivo para imprimir achado no pedido.</summary>
+public sealed class ScannedFile
+{
+    public string Path { get; set; } = "";
+    public string Name => System.IO.Path.GetFileName(Path);
+    /// <summary>A parte do arquivo (null = raiz do pedido).</summary>
+    public ScannedPart? Part { get; set; }
+    /// <summary>Subpasta do arquivo dentro da parte (ou do pedido).</summary>
+    public string Subfolder { get; set; } = "";
+}
+
+/// <summary>Nome de arquivo como a ficha escreve: a chave para comparar com o da pasta.</summary>
+public static class NomeDeArquivoDaFicha
+{
+    /// <summary>Sem pasta, sem a extensão de arquivo que imprime, sem acento e sem maiúscula: "Capa Final.PDF" e "capa final" batem.</summary>
+    public static string Chave(string nome)
+    {
+        var semPasta = nome.Replace('\\', '/').Split('/')[^1].Trim();
+        var extensao = Path.GetExtension(semPasta);
+        if (TiposDeArquivo.Todas.Contains(extensao, StringComparer.OrdinalIgnoreCase))
+            semPasta = semPasta[..^extensao.Length];
+        return InstructionParser.Norm(semPasta);
+    }
+}

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using QuaroVio.Core.Idiomas;
 using QuaroVio.Core.Models;
 
@@ -220,5 +222,185 @@ public static class InstructionParser
             if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
                 sb.Append(char.ToLowerInvariant(c));
         return string.Join(' ', sb.ToString().Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    /// <summary>
+    /// Lê a ficha: linhas "Campo: valor", a lista de arquivos (linhas abaixo de "Arquivos:") e as
+    /// observações. O que não se entende vai para <see cref="OrderSheet.Unknown"/>.
+    /// </summary>
+    public static OrderSheet ParseFile(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        string texto;
+        // O Bloco de Notas antigo grava em ANSI: o que não é UTF-8 é lido como Latin-1.
+        try { texto = new UTF8Encoding(false, true).GetString(bytes); }
+        catch (DecoderFallbackException) { texto = Encoding.Latin1.GetString(bytes); }
+        texto = texto.TrimStart('\uFEFF');
+
+        var s = new OrderSheet { SourcePath = path, RawText = texto };
+        string? secao = null;      // "arquivos" ou "obs": as linhas soltas continuam a lista
+        string? ladoDito = null;   // o texto do lado, para saber se ele disse a borda
+        foreach (var bruta in texto.Split('\n'))
+        {
+            var linha = bruta.Trim();
+            // Linha em branco fecha a lista.
+            if (linha.Length == 0) { secao = null; continue; }
+
+            var item = linha.TrimStart('-', '*', '•', '·', ' ', '\t');
+            int dois = linha.IndexOf(':');
+            if (secao != null && (item.Length < linha.Length || dois < 0)) { NaLista(s, secao, item); continue; }
+            if (dois > 0 && Campo(s, Norm(linha[..dois]), linha[(dois + 1)..].Trim(), linha, ref secao, ref ladoDito)) continue;
+            if (secao != null) NaLista(s, secao, item);
+            else s.Unknown.Add(linha);
+        }
+
+        // Frente e verso sem a borda: vale o lado do espiral.
+        if (s.Duplex == Duplex.Vertical && s.BindingEdge is { } espiral && Borda(ladoDito ?? "") == null)
+        {
+            s.Duplex = espiral;
+            s.EdgeFromBinding = true;
+        }
+        return s;
+    }
+
+    /// <summary>O lado da impressão escrito no nome do arquivo ou, se não, no da pasta.</summary>
+    public static Duplex? SideFromName(string? folder, string? file)
+        => Lado(Path.GetFileNameWithoutExtension(file ?? "")) ?? Lado(folder ?? "");
+
+    // Um campo conhecido. Devolve false quando a chave não é de campo nenhum.
+    private static bool Campo(OrderSheet s, string k, string v, string linha, ref string? secao, ref string? ladoDito)
+    {
+        var n = Norm(v);
+        bool entendeu = true;
+        secao = null;
+        if (k.Contains("arquivo"))
+        {
+            secao = "arquivos";
+            if (v.Length > 0) NaLista(s, secao, v);
+        }
+        else if (k.StartsWith("obs"))
+        {
+            secao = "obs";
+            if (v.Length > 0) s.Notes.Add(v);
+        }
+        else if (k.Contains("acabamento") || k.Contains("encaderna") || k.Contains("espiral"))
+        {
+            // Acabamento é com a operação: fica nas observações, como veio.
+            s.Notes.Add(linha);
+            if (k.Contains("encaderna") || k.Contains("espiral")) s.BindingEdge = Borda(n) ?? s.BindingEdge;
+            if (n.Contains("livreto")) s.Booklet = true;
+        }
+        else if (k.Contains("cliente")) s.CustomerName = v;
+        else if (k.Contains("loja")) s.StoreName = v;
+        else if (k.StartsWith("data")) s.DateText = v;
+        else if (k.Contains("servico") || k.Contains("titulo") || k.Contains("produto") || k.Contains("trabalho")) s.Title = v;
+        else if (k.Contains("copia") || k.Contains("quantidade") || k.StartsWith("qtd") || k.Contains("exemplar"))
+            entendeu = Numero(n) is { } c && Dizer(s, s.Copies, c, "Cópias", x => s.Copies = x);
+        else if (k.Contains("capa")) s.CoverPaper = v;
+        else if (k.Contains("gramatura"))
+            entendeu = Numero(n) is { } g && Dizer(s, s.PaperWeight, g, "Gramatura", x => s.PaperWeight = x);
+        else if (k.Contains("formato") || k.Contains("tamanho")) s.PaperSize = v;
+        else if (k.Contains("papel")) Papel(s, v);
+        else if (k is "cor" or "cores" || k.StartsWith("cor "))
+            entendeu = Cor(n) is { } c && Dizer(s, s.Color, c, "Cor", x => s.Color = x);
+        else if (k.Contains("livreto"))
+            entendeu = SimNao(n) is { } b && Dizer(s, s.Booklet, b, "Livreto", x => s.Booklet = x);
+        else if (k.Contains("lado") || k.Contains("frente") || k.Contains("duplex"))
+        {
+            // "Lado: frente e verso" ou "Frente e verso: sim".
+            var lado = Lado(n) ?? SimNao(n) switch { true => Lado(k) ?? Duplex.Vertical, false => Duplex.Simplex, _ => null };
+            entendeu = lado is { } d && Dizer(s, s.Duplex, d, "Lado da impressão", x => s.Duplex = x);
+            if (entendeu) ladoDito = k + " " + n;
+        }
+        else if (k.StartsWith("impressao"))
+        {
+            // "Impressão: colorida, frente e verso" diz a cor e o lado juntos.
+            var cor = Cor(n);
+            var lado = Lado(n);
+            if (cor is { } c) Dizer(s, s.Color, c, "Cor", x => s.Color = x);
+            if (lado is { } d && Dizer(s, s.Duplex, d, "Lado da impressão", x => s.Duplex = x)) ladoDito = n;
+            entendeu = cor != null || lado != null;
+        }
+        // Por último: "Data do pedido" e "Cliente do pedido" já ficaram acima.
+        else if (k.Contains("pedido") || k == "os") s.OrderNumber = v.TrimStart('#', ' ');
+        else return false;
+
+        if (!entendeu) s.Unknown.Add(linha);
+        return true;
+    }
+
+    private static void NaLista(OrderSheet s, string secao, string item)
+    {
+        if (secao == "obs") { s.Notes.Add(item); return; }
+        // "capa.pdf - 2 páginas", "1. miolo.pdf (48 pág.)", "verso.pdf: 1 pag"
+        var pag = Regex.Match(item, @"[\s(\-–,;:]*(\d+)\s*(p[áa]ginas?|p[áa]gs?|pgs?|p)\.?\)?\s*$", RegexOptions.IgnoreCase);
+        var nome = (pag.Success ? item[..pag.Index] : item).Trim();
+        nome = Regex.Replace(nome, @"^\d+[.)]\s+", "");
+        if (nome.Length > 0) s.ExpectedFiles.Add(new ExpectedFile(nome, pag.Success ? int.Parse(pag.Groups[1].Value) : null));
+    }
+
+    // Guarda o valor; um segundo valor diferente para o mesmo campo vira conflito.
+    private static bool Dizer<T>(OrderSheet s, T? atual, T novo, string rotulo, Action<T> gravar) where T : struct
+    {
+        if (atual is { } ja && !ja.Equals(novo))
+        {
+            if (!s.Conflicts.Contains(rotulo)) s.Conflicts.Add(rotulo);
+        }
+        else gravar(novo);
+        return true;
+    }
+
+    // "A4 Couché Brilho 150g": tamanho, gramatura e, o que sobra, o nome do papel.
+    private static void Papel(OrderSheet s, string v)
+    {
+        var resto = v;
+        var peso = Regex.Match(resto, @"(\d{2,3})\s*(g|gr|gramas|g/m2|g/m²|gsm)\b", RegexOptions.IgnoreCase);
+        if (peso.Success)
+        {
+            Dizer(s, s.PaperWeight, int.Parse(peso.Groups[1].Value), "Gramatura", x => s.PaperWeight = x);
+            resto = resto.Remove(peso.Index, peso.Length);
+        }
+        var tamanho = Regex.Match(resto, @"\b(A[0-6]|SRA3|Carta|Letter|Legal|Of[íi]cio|Tabloide)\b", RegexOptions.IgnoreCase);
+        if (tamanho.Success)
+        {
+            s.PaperSize = tamanho.Value;
+            resto = resto.Remove(tamanho.Index, tamanho.Length);
+        }
+        resto = string.Join(' ', resto.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).Trim(' ', '-', ',', '·', '/');
+        if (resto.Length > 0) s.PaperName = resto;
+    }
+
+    private static int? Numero(string n)
+    {
+        var m = Regex.Match(n, @"\d+");
+        return m.Success && int.TryParse(m.Value, out var x) ? x : null;
+    }
+
+    private static bool? SimNao(string n)
+        => Regex.IsMatch(n, @"^(sim|s|x|yes)\b") ? true : Regex.IsMatch(n, @"^(nao|n|no)\b") ? false : null;
+
+    private static ColorMode? Cor(string n)
+    {
+        if (Regex.IsMatch(n, @"\b(preto|p ?& ?b|p/b|pb|cinza|mono\w*)\b")) return ColorMode.Grayscale;
+        if (Regex.IsMatch(n, @"\b(color\w*|cores|cor|4x\d)\b")) return ColorMode.Color;
+        return null;
+    }
+
+    // Frente e verso (lado maior, a não ser que diga o menor) ou só frente, no texto.
+    private static Duplex? Lado(string texto)
+    {
+        var t = Regex.Replace(Norm(texto), @"[\s_\-./]+", " ");
+        if (Regex.IsMatch(t, @"\b(so|somente|apenas) frente\b|\bsimplex\b|\b(1|um) lado\b")) return Duplex.Simplex;
+        if (Regex.IsMatch(t, @"\bfrente e verso\b|\bfrente verso\b|\bf e v\b|\bf v\b|\bfv\b|\bduplex\b|\b(2|dois) lados\b"))
+            return Borda(t) ?? Duplex.Vertical;
+        return null;
+    }
+
+    // A borda dita no texto: lado maior (vira de lado) ou lado menor (vira em cima).
+    private static Duplex? Borda(string n)
+    {
+        if (Regex.IsMatch(n, @"\b(lado|borda) (menor|curta)\b|\bem cima\b|\bsuperior\b|\btopo\b")) return Duplex.Horizontal;
+        if (Regex.IsMatch(n, @"\b(lado|borda) (maior|longa)\b|\blateral\b|\besquerda\b")) return Duplex.Vertical;
+        return null;
     }
 }
