@@ -8,7 +8,7 @@ using QuaroVio.Core.Normalization;
 using QuaroVio.Core.Preview;
 using QuaroVio.Core.Printing;
 using QuaroVio.Core.Security;
-using QuaroVio.Core.Updates;
+using QuaroVio.Core.Updating;
 
 namespace QuaroVio.App;
 

@@ -26,7 +26,7 @@ using QuaroVio.Core.Persistence;
 using QuaroVio.Core.Printing;
 using QuaroVio.Core.Telemetria;
 using QuaroVio.Core.Theme;
-using QuaroVio.Core.Updates;
+using QuaroVio.Core.Updating;
 using QuaroVio.Core.Users;
 using QuaroVio.Native;
 using QuaroVio.Preflight;

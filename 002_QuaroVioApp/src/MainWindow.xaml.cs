@@ -15,7 +15,7 @@ using QuaroVio.Core.Persistence;
 using QuaroVio.Core.Pricing;
 using QuaroVio.Core.Printing;
 using QuaroVio.Core.Processing;
-using QuaroVio.Core.Updates;
+using QuaroVio.Core.Updating;
 using PrintWin = System.Drawing.Printing.PrinterSettings;
 using Idi = QuaroVio.Core.Idiomas.Idioma;
 
