@@ -4,10 +4,7 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using Microsoft.Win32;
 using QuaroVio.Core.Models;
-using QuaroVio.Core.Normalization;
-using QuaroVio.Core.Preview;
 using QuaroVio.Core.Printing;
-using QuaroVio.Core.Security;
 using QuaroVio.Core.Updating;
 
 namespace QuaroVio.App;
