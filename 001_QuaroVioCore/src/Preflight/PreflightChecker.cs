@@ -3,15 +3,6 @@ using QuaroVio.Core.Printing;
 
 namespace QuaroVio.Core.Preflight;
 
-public sealed class PreflightOptions
-{
-    public double ExpectedWidthMm  { get; set; } = 210.0;  // A4
-    public double ExpectedHeightMm { get; set; } = 297.0;
-    public double ToleranceMm      { get; set; } = 3.0;
-    public int LongJobPageThreshold { get; set; } = 200;
-    public bool WarnBookletPadding { get; set; } = true;
-}
-
 /// <summary>
 /// Preflight v1: checks the things that actually cost paper/time, before a job goes to the printer.
 /// A bad preflight is worse than a basic one, so findings are kept minimal and all of them are real:
