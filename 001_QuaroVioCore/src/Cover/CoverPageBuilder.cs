@@ -1,4 +1,8 @@
 using System.Drawing;
+using System.Globalization;
+using QuaroVio.Core.Idiomas;
+using ZXing;
+using ZXing.OneD;
 
 namespace QuaroVio.Core.Cover;
 
@@ -43,6 +47,113 @@ public sealed class CoverPageBuilder
             if (y >= area.Bottom) break;
             g.DrawString(linha, normal, tinta, new RectangleF(area.Left, y, area.Width, area.Bottom - y));
             y += g.MeasureString(linha, normal, largura).Height;
+        }
+    }
+
+    /// <summary>
+    /// A ordem de produção numa página: a faixa e o nome da gráfica, o número do pedido em letra
+    /// grande, cliente, data e operador, a configuração comum, os arquivos com as suas diferenças,
+    /// os materiais, os acabamentos, as observações e, se pedido, o código de barras do número.
+    /// </summary>
+    public void DrawReceipt(Graphics g, RectangleF area, ReceiptData data)
+    {
+        using var faixa = new SolidBrush(Branding.Primary);
+        g.FillRectangle(faixa, area.Left, area.Top, area.Width, area.Height * 0.02f);
+
+        var margem = area.Width * 0.05f;
+        var x = area.Left + margem;
+        var largura = area.Width - 2 * margem;
+        float y = area.Top + area.Height * 0.04f;
+        using var grande = new Font(FontFamily.GenericSansSerif, Math.Max(8f, area.Width * 0.05f), FontStyle.Bold, GraphicsUnit.World);
+        using var titulo = new Font(FontFamily.GenericSansSerif, Math.Max(7f, area.Width * 0.028f), FontStyle.Bold, GraphicsUnit.World);
+        using var normal = new Font(FontFamily.GenericSansSerif, Math.Max(6f, area.Width * 0.02f), FontStyle.Regular, GraphicsUnit.World);
+        using var pequena = new Font(FontFamily.GenericSansSerif, Math.Max(5f, area.Width * 0.016f), FontStyle.Regular, GraphicsUnit.World);
+        using var tinta = new SolidBrush(Color.Black);
+        using var fraca = new SolidBrush(Branding.Accent);
+        using var destaque = new SolidBrush(Branding.Primary);
+
+        void Linha(string texto, Font fonte, Brush pincel, float recuo = 0)
+        {
+            if (string.IsNullOrWhiteSpace(texto) || y >= area.Bottom) return;
+            var caixa = new RectangleF(x + recuo, y, largura - recuo, area.Bottom - y);
+            g.DrawString(texto, fonte, pincel, caixa);
+            y += g.MeasureString(texto, fonte, new SizeF(caixa.Width, caixa.Height)).Height;
+        }
+
+        void Secao(string nome)
+        {
+            y += normal.Size * 0.6f;
+            Linha(Idioma.T(nome).ToUpper(CultureInfo.CurrentCulture), titulo, destaque);
+        }
+
+        if (!string.IsNullOrWhiteSpace(Branding.LogoPath) && File.Exists(Branding.LogoPath))
+        {
+            using var logo = Image.FromFile(Branding.LogoPath);
+            var alto = area.Height * 0.06f;
+            var largo = alto * logo.Width / Math.Max(1, logo.Height);
+            g.DrawImage(logo, area.Right - margem - largo, y, largo, alto);
+        }
+
+        Linha(Branding.CompanyName, normal, fraca);
+        var cabecalho = Idioma.T(data.Previsto ? "ORDEM DE PRODUÇÃO (PREVISTA)" : "ORDEM DE PRODUÇÃO");
+        Linha(string.IsNullOrWhiteSpace(data.Label) ? cabecalho : $"{cabecalho}  ·  {data.Label}", titulo, tinta);
+        if (!string.IsNullOrWhiteSpace(data.OrderNumber))
+            Linha(Idioma.F("Pedido {0}", data.OrderNumber), grande, tinta);
+        Linha(data.CustomerName ?? "", titulo, tinta);
+
+        var quando = new List<string>();
+        if (!OcultarData) quando.Add(data.When.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture));
+        if (!OcultarHora) quando.Add(data.When.ToString("HH:mm", CultureInfo.CurrentCulture));
+        if (!string.IsNullOrWhiteSpace(data.UserName)) quando.Add(data.UserName);
+        if (data.Machines > 1) quando.Add(Idioma.F("{0} máquinas", data.Machines));
+        Linha(string.Join("  ·  ", quando), normal, fraca);
+
+        if (data.Config.Count > 0)
+        {
+            Secao("Configuração");
+            foreach (var campo in data.Config)
+                Linha($"{Idioma.T(campo.Label)}: {campo.Value}", normal, campo.Quiet ? fraca : tinta);
+        }
+
+        Secao(data.Lines.Count == 1 ? "Arquivo" : "Arquivos");
+        foreach (var l in data.Lines)
+        {
+            var folhas = l.Sheets == 1 ? Idioma.T("1 folha") : Idioma.F("{0} folhas", l.Sheets);
+            var copias = l.Copies == 1 ? Idioma.T("1 cópia") : Idioma.F("{0} cópias", l.Copies);
+            Linha($"{l.FileName}  —  {folhas}  ·  {copias}", normal, l.Ok ? tinta : destaque);
+            Linha(l.Ok ? l.Differences : $"{Idioma.T("não saiu")}: {l.Error}  {l.Differences}", pequena, fraca, margem * 0.5f);
+        }
+
+        if (data.Materials.Count > 0)
+        {
+            Secao("Materiais");
+            foreach (var m in data.Materials)
+                Linha($"{m.Name}: {m.Quantity} {m.Unit}" + (string.IsNullOrWhiteSpace(m.Detail) ? "" : $"  ({m.Detail})"), normal, tinta);
+        }
+
+        if (data.Finishing.Count > 0)
+        {
+            Secao("Acabamento");
+            Linha(string.Join("  ·  ", data.Finishing), normal, tinta);
+        }
+
+        if (!string.IsNullOrWhiteSpace(data.Notes))
+        {
+            Secao("Observações");
+            Linha(data.Notes, normal, tinta);
+        }
+
+        // O Code 128 só leva ASCII: um título de pasta com acento no lugar do número fica sem código.
+        if (ExibirCodigoDeBarras && !string.IsNullOrWhiteSpace(data.OrderNumber) && data.OrderNumber.All(char.IsAscii))
+        {
+            // Code 128 do número do pedido, no pé da folha: cada módulo escuro vira uma barra.
+            var barras = new Code128Writer().encode(data.OrderNumber.Trim(), BarcodeFormat.CODE_128, 0, 1);
+            var alto = area.Height * 0.06f;
+            var modulo = Math.Min(largura / barras.Width, area.Width * 0.004f);
+            var topo = area.Bottom - margem - alto;
+            for (var i = 0; i < barras.Width; i++)
+                if (barras[i, 0])
+                    g.FillRectangle(tinta, x + i * modulo, topo, modulo, alto);
         }
     }
 }

@@ -1,6 +1,7 @@
 namespace QuaroVio.Core.Cover;
 
 using QuaroVio.Core.Models;
+using QuaroVio.Core.Production;
 
 public static partial class ReceiptPlanner
 {
