@@ -14,6 +14,8 @@ public sealed record PaperInfo(string Name, int RawKind, int WidthHundredthsInch
 {
     public double WidthMm => WidthHundredthsInch * 25.4 / 100.0;
     public double HeightMm => HeightHundredthsInch * 25.4 / 100.0;
+    /// <summary>O nome, como as caixas de papel mostram.</summary>
+    public override string ToString() => Name;
 }
 
 /// <summary>Um achado do preflight.</summary>
