@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.IO;
 using System.ComponentModel;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Persistence;

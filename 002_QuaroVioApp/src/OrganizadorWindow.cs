@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using QuaroVio.Core.Costing;
 using QuaroVio.Core.Idiomas;

@@ -1,4 +1,5 @@
 using QuaroVio.Core.Idiomas;
+using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using QuaroVio.Core.Models;
