@@ -82,10 +82,10 @@ public sealed class SubscribeWindow : Window
             {
                 if (!falou) { Lic.MostrarErro(erro, "Não consegui falar com o servidor. Confira a internet."); return; }
                 // Payment counts as confirmed only when a billing kind exists and the status is
-                // Active or TestTrial; a status change without a billing kind keeps the window
+                // Active or EmTrial; a status change without a billing kind keeps the window
                 // open.
                 bool pago = Lic.TemCobranca(lm.State?.Subscription)
-                            && lm.Status is LicenseStatus.Active or LicenseStatus.TestTrial;
+                            && lm.Status is LicenseStatus.Active or LicenseStatus.EmTrial;
                 if (pago) { Aviso.Show(this, "Pagamento confirmado. Obrigado!", "QuaroVio", MessageBoxButton.OK, MessageBoxImage.Information); Close(); }
                 else
                 {

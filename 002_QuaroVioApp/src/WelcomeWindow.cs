@@ -416,7 +416,7 @@ public sealed class WelcomeWindow : Window
         if (!_lm.CanPrint) { DialogResult = true; return; }
         // Outside the trial a fixed text is shown. In the trial the end date is shown in short
         // format, and it comes out empty when the payload is null.
-        string saida = _lm.Status != LicenseStatus.Trial ? "Pronto! Esta máquina está liberada."
+        string saida = _lm.Status != LicenseStatus.EmTrial ? "Pronto! Esta máquina está liberada."
             : $"Pronto! O teste grátis vai até {_lm.Payload?.PaidUntilDate:d}. Bom trabalho!";
         Aviso.Show(this, saida, "QuaroVio", MessageBoxButton.OK, MessageBoxImage.Information);
         DialogResult = true;
