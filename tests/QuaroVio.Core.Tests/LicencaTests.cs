@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using QuaroVio.Core.Licensing;
 using QuaroVio.Core.Models;
+using QuaroVio.Core.Persistence;
 using QuaroVio.Core.Reporting;
 using QuaroVio.Core.Users;
 
@@ -113,12 +114,18 @@ public class LicencaTests : IClassFixture<ServidorDeLicencas>
     }
 
     [Fact]
-    public async Task Relatorio_recusado_fica_na_fila()
+    public async Task Relatorio_e_predefinicoes_recusados_ficam_pendentes()
     {
         RelatorioDeImpressoes.Guardar([new RegistroDeImpressao { Arquivo = "a.pdf" }, new RegistroDeImpressao { Arquivo = "b.pdf" }]);
 
         Assert.Equal(0, await RelatorioDeImpressoes.EnviarAsync("ABCD-EFGH", "segredo"));
         Assert.Equal(2, RelatorioDeImpressoes.Pendentes);
+
+        var s = AppSettings.CreateDefault();
+        Assert.False(await PredefinicoesNaConta.EnviarAsync(s, "ABCD-EFGH", "segredo"));
+        Assert.True(s.PredefinicoesPendentes);
+        Assert.True(SettingsStore.Load().PredefinicoesPendentes);
+        Assert.False(s.PredefinicoesNaConta);
     }
 
     [Fact]
