@@ -11,13 +11,14 @@ public static class Aviso
         => Show(null, texto, titulo, botoes, icone);
 
     public static MessageBoxResult Show(Window? dono, string texto, string titulo,
-        MessageBoxButton botoes = MessageBoxButton.OK, MessageBoxImage icone = MessageBoxImage.None)
+        MessageBoxButton botoes = MessageBoxButton.OK, MessageBoxImage icone = MessageBoxImage.None,
+        MessageBoxResult padrao = MessageBoxResult.None)
     {
         // Sem dono, a caixa fica presa à janela ativa, para não sumir atrás dela.
         dono ??= Application.Current?.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive)
                  ?? Application.Current?.MainWindow;
         return dono is { IsLoaded: true }
-            ? MessageBox.Show(dono, Idioma.T(texto), Idioma.T(titulo), botoes, icone)
-            : MessageBox.Show(Idioma.T(texto), Idioma.T(titulo), botoes, icone);
+            ? MessageBox.Show(dono, Idioma.T(texto), Idioma.T(titulo), botoes, icone, padrao)
+            : MessageBox.Show(Idioma.T(texto), Idioma.T(titulo), botoes, icone, padrao);
     }
 }

@@ -13,6 +13,7 @@ using QuaroVio.Core.Costing;
 using QuaroVio.Core.Idiomas;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Printing;
+using QuaroVio.Core.Production;
 using QuaroVio.Core.Reporting;
 
 namespace QuaroVio.App;

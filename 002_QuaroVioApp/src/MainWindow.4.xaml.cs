@@ -343,7 +343,7 @@ public partial class MainWindow : Window
         Faixa_Botoes.Children.Clear();
         bool temTrial = false;
         var payload = _licenca.Payload;
-        var today = LicenseManager.Today;
+        var today = QuaroVio.Core.Licensing.LicenseManager.Today;
         string txt; Brush fg, bg;
         switch (_licenca.Status)
         {

@@ -9,6 +9,7 @@ using System.Windows.Threading;
 using QuaroVio.Core.Cover;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Printing;
+using QuaroVio.Core.Production;
 using Button = System.Windows.Controls.Button;
 using Color = System.Windows.Media.Color;
 

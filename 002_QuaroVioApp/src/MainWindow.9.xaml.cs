@@ -9,6 +9,7 @@ using QuaroVio.Core.Cover;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Persistence;
 using QuaroVio.Core.Printing;
+using QuaroVio.Core.Production;
 
 namespace QuaroVio.App;
 

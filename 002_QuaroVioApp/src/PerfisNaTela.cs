@@ -24,7 +24,7 @@ internal static class PerfisNaTela
         var itens = new List<ComboItem<string>> { ComboItem.Of("Driver da impressora", "") };
 
         var instalados = PerfisDeCor.Instalados();
-        itens.AddRange(instalados.Select(p => ComboItem.Of(p.Nome, p.Caminho)));
+        itens.AddRange(instalados.Select(p => ComboItem.Of(p.Nome, p.Arquivo)));
 
         // Paths are compared ignoring case, as Windows paths are. So a current value that differs
         // only in case from an installed profile is not added twice.
