@@ -241,7 +241,7 @@ public sealed class CoverBodyWindow : Window
     {
         var trechos = perfil.Segments;
         if (trechos is not { Count: 2 or 3 }) return null;
-        if (trechos.Any(t => t.Auto != AutoSegmentRole.None)) return null;
+        if (trechos.Any(t => t.Auto != SegmentAuto.None)) return null;
         string Pags(PrintSegment t) => t.PageRange.Replace(" ", "");
         var ordem = string.Join("|", trechos.Select(t => t.Name));
         var miolo = trechos.FirstOrDefault(t => t.Name == "Miolo");

@@ -33,7 +33,7 @@ public sealed class DocumentItem : INotifyPropertyChanged
 
     private void Avisar(string? nome) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nome));
 
-    public string FilePath { get; }
+    public string FilePath { get; private set; }
     public string FileName => Path.GetFileName(FilePath);
     /// <summary>Senha do PDF, quando ele pede.</summary>
     public string? Password { get; set; }
@@ -227,5 +227,13 @@ public sealed class DocumentItem : INotifyPropertyChanged
         };
         copia.SetDriverSettings(DriverSettings, DriverSettingsPrinter, DriverSummary ?? "");
         return copia;
+    }
+
+    /// <summary>O arquivo foi renomeado no disco: o item passa a apontar para o novo caminho.</summary>
+    public void RenomeadoPara(string caminho)
+    {
+        FilePath = caminho;
+        Avisar(nameof(FilePath));
+        Avisar(nameof(FileName));
     }
 }
