@@ -318,7 +318,7 @@ public partial class MainWindow
         var group = alvos[0].Group;
         var catalogo = CatalogoDeProducao();
         var usuario = _usuarios.CurrentName;
-        var receitas = alvos.Select(i => ReceitaDoArquivo(i)).ToList();
+        var receitas = alvos.Select(i => BuildReceiptItem(i)).ToList();
         // PorArquivo makes one sheet per file; otherwise all files are merged by PorPedido into
         // the order's sheets.
         var folhas = _settings.OrderReceiptMode == OrderReceiptMode.PorArquivo
