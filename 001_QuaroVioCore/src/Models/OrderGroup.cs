@@ -95,6 +95,10 @@ public sealed class OrderGroup : INotifyPropertyChanged
     private bool _ativa;
     /// <summary>A pasta que recebe os arquivos novos.</summary>
     public bool Ativa { get => _ativa; set => Set(ref _ativa, value); }
+
+    private string _totais = "";
+    /// <summary>Os totais do pedido no cabeçalho da lista: arquivos, folhas e custo.</summary>
+    public string Totais { get => _totais; set => Set(ref _totais, value); }
 }
 
 /// <summary>Uma parte de um pedido (ex.: "Parte 2"); <see cref="Nenhuma"/> quando o arquivo não é de parte nenhuma.</summary>
