@@ -93,7 +93,7 @@ public partial class MainWindow
         SelectByValue(Cmb_DocBooklet, s.Imposition == ImpositionMode.SaddleStitchBooklet);
         SelectByValue(Cmb_DocDpi, s.RenderDpi);
         Txt_DocWatermark.Text = s.WatermarkText;
-        Chk_DocCollate.IsChecked = s.InsertSeparatorSheet;
+        Chk_DocCollate.IsChecked = s.Collate;
 
         Misturado("impressora", itens, i => i.Settings.PrinterName, Cmb_DocPrinter);
         Misturado("papel", itens, i => i.Settings.PaperSize, Cmb_DocPaper);
@@ -502,7 +502,7 @@ public partial class MainWindow
         var marcado = Chk_DocCollate.IsChecked == true;
         ApplyToSelected(i =>
         {
-            i.Settings.InsertSeparatorSheet = marcado;
+            i.Settings.Collate = marcado;
             i.Settings.AppliedPreset = "";
         }, false);
     }

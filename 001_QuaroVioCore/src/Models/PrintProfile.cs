@@ -49,6 +49,8 @@ public sealed class PrintProfile
     public IccIntent IccIntent { get; set; } = IccIntent.Colorimetrica;
 
     public bool InsertSeparatorSheet { get; set; }
+    /// <summary>Cópias agrupadas (1, 2, 3 - 1, 2, 3); desligado, cada folha sai todas as vezes seguidas.</summary>
+    public bool Collate { get; set; } = true;
     /// <summary>A folha separadora guardada na predefinição.</summary>
     public SeparatorPlan? Separadora { get; set; }
 

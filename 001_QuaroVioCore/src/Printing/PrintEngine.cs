@@ -183,6 +183,20 @@ public sealed class PrintEngine
             SheetPlanner.Orientacoes(folhas, perfil, doc.Pages, duplex), duplex, copias);
     }
 
+    /// <summary>
+    /// As faces na ordem em que saem: agrupadas, a cópia inteira e depois a próxima; sem agrupar,
+    /// cada folha (com o verso, em frente e verso) repetida todas as vezes antes da seguinte.
+    /// </summary>
+    private static IEnumerable<int> OrdemDasFaces(Envio envio, bool agrupar)
+    {
+        if (agrupar || envio.Copias == 1)
+            return Enumerable.Range(0, envio.Copias).SelectMany(_ => Enumerable.Range(0, envio.Folhas.Count));
+        var porFolha = envio.Duplex ? 2 : 1;
+        return Enumerable.Range(0, (envio.Folhas.Count + porFolha - 1) / porFolha)
+            .SelectMany(f => Enumerable.Repeat(f, envio.Copias))
+            .SelectMany(f => Enumerable.Range(f * porFolha, porFolha).Where(i => i < envio.Folhas.Count));
+    }
+
     /// <summary>O perfil e o driver do trabalho do passo: da linha da divisão, do trecho ou do arquivo.</summary>
     private static (PrintProfile Perfil, byte[]? Driver) Trabalho(DocumentItem item, PrintStep passo)
     {
@@ -234,8 +248,7 @@ public sealed class PrintEngine
         });
         try
         {
-            for (int copia = 0; copia < envio.Copias; copia++)
-                for (int i = 0; i < envio.Folhas.Count; i++)
+            foreach (var i in OrdemDasFaces(envio, perfil.Collate))
                 {
                     if (parar()) throw new OperationCanceledException();
                     var folha = envio.Folhas[i];
