@@ -55,8 +55,8 @@ public sealed class SeparatorWindow : Window
             ? "Uma folha de papel colorido sai junto com " + itens[0].FileName + ", para separar na bancada."
             : $"Uma folha de papel colorido sai junto com cada um dos {itens.Count} arquivos, para separar na bancada."));
 
-        // A escolha das bandejas não passa pelos direitos do usuário: esta janela não os recebe.
-        _caixa = new CaixaDaFolha("Folha de separação", _impressoras.Count > 1, new UserPermissions());
+        // Os direitos do usuário logado limitam as bandejas (sem usuários, tudo vale).
+        _caixa = new CaixaDaFolha("Folha de separação", _impressoras.Count > 1, DocumentItem.Rights ?? new UserPermissions());
         raiz.Children.Add(_caixa.Elemento);
         _caixa.DefinirImpressoras(_impressoras);
         if (carregar && plano is not null) _caixa.Carregar(plano, _impressoras);
