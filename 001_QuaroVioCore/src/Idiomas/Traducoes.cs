@@ -186,6 +186,44 @@ public static class Traducoes
         // WelcomeWindow.cs
         { "Fale com a gente pelo site {0}.\n\nCódigo desta máquina: {1}\n\nAbrir o site agora?", "Contact us through the website {0}.\n\nThis machine's code: {1}\n\nOpen the website now?" },
         { "Código desta máquina: {0}", "This machine's code: {0}" },
+
+        // Cover/CoverPageBuilder.cs
+        { "1 cópia", "1 copy" },
+        { "{0} cópias", "{0} copies" },
+        { "1 folha", "1 sheet" },
+        { "{0} folhas", "{0} sheets" },
+        { "Pedido {0}", "Order {0}" },
+        { "não saiu", "did not print" },
+        { "{0} máquinas", "{0} machines" },
+
+        // Licensing/LicenseManager.cs
+        { "Esta máquina ainda não está ativada.", "This machine is not activated yet." },
+        { "Teste grátis até {0:d}.", "Free trial until {0:d}." },
+        { "O teste grátis terminou em {0:d}.", "The free trial ended on {0:d}." },
+        { "Assinatura paga até {0:d}.", "Subscription paid until {0:d}." },
+        { "A assinatura vence em {0:d}.", "The subscription expires on {0:d}." },
+        { "O pagamento não chegou. A impressão continua até {0:d}.", "The payment has not arrived. Printing continues until {0:d}." },
+        { "A assinatura venceu em {0:d}.", "The subscription expired on {0:d}." },
+        { "A licença está bloqueada. Regularize a assinatura para voltar a imprimir.", "The license is blocked. Settle the subscription to print again." },
+        { "Esta máquina foi desabilitada na conta.", "This machine was disabled in the account." },
+
+        // CostTableWindow.cs
+        { "Os valores em {0}, usados na estimativa de cada arquivo e na confirmação da impressão.", "The values in {0}, used in each file's estimate and in the print confirmation." },
+
+        // MainWindow.13.xaml.cs
+        { "Abra os documentos que serão impressos antes de escolher a cor.", "Open the documents to be printed before choosing the color." },
+        { "O pedido inteiro foi enviado em preto e branco.", "The whole order was sent in black and white." },
+        { "O pedido inteiro foi enviado em cor.", "The whole order was sent in color." },
+
+        // MainWindow.Lista.cs
+        { "Adicionar arquivos", "Add files" },
+        { "Adicionar pasta", "Add folder" },
+        { "Abrir trabalho", "Open job" },
+        { "Salvar trabalho", "Save job" },
+
+        // SettingsWindow.cs
+        { "Em branco, sai o nome da licença: {0}", "Left blank, the license's name is used: {0}" },
+        { "Escolha o logo", "Choose the logo" },
     };
 
     public static readonly IReadOnlyDictionary<string, string> Espanhol = new Dictionary<string, string>
@@ -368,5 +406,43 @@ public static class Traducoes
         // WelcomeWindow.cs
         { "Fale com a gente pelo site {0}.\n\nCódigo desta máquina: {1}\n\nAbrir o site agora?", "Contáctenos a través del sitio {0}.\n\nCódigo de esta máquina: {1}\n\n¿Abrir el sitio ahora?" },
         { "Código desta máquina: {0}", "Código de esta máquina: {0}" },
+
+        // Cover/CoverPageBuilder.cs
+        { "1 cópia", "1 copia" },
+        { "{0} cópias", "{0} copias" },
+        { "1 folha", "1 hoja" },
+        { "{0} folhas", "{0} hojas" },
+        { "Pedido {0}", "Pedido {0}" },
+        { "não saiu", "no salió" },
+        { "{0} máquinas", "{0} máquinas" },
+
+        // Licensing/LicenseManager.cs
+        { "Esta máquina ainda não está ativada.", "Esta máquina aún no está activada." },
+        { "Teste grátis até {0:d}.", "Prueba gratis hasta {0:d}." },
+        { "O teste grátis terminou em {0:d}.", "La prueba gratis terminó el {0:d}." },
+        { "Assinatura paga até {0:d}.", "Suscripción pagada hasta {0:d}." },
+        { "A assinatura vence em {0:d}.", "La suscripción vence el {0:d}." },
+        { "O pagamento não chegou. A impressão continua até {0:d}.", "El pago no llegó. La impresión sigue hasta el {0:d}." },
+        { "A assinatura venceu em {0:d}.", "La suscripción venció el {0:d}." },
+        { "A licença está bloqueada. Regularize a assinatura para voltar a imprimir.", "La licencia está bloqueada. Regularice la suscripción para volver a imprimir." },
+        { "Esta máquina foi desabilitada na conta.", "Esta máquina fue deshabilitada en la cuenta." },
+
+        // CostTableWindow.cs
+        { "Os valores em {0}, usados na estimativa de cada arquivo e na confirmação da impressão.", "Los valores en {0}, usados en la estimación de cada archivo y en la confirmación de la impresión." },
+
+        // MainWindow.13.xaml.cs
+        { "Abra os documentos que serão impressos antes de escolher a cor.", "Abra los documentos que se imprimirán antes de elegir el color." },
+        { "O pedido inteiro foi enviado em preto e branco.", "El pedido entero se envió en blanco y negro." },
+        { "O pedido inteiro foi enviado em cor.", "El pedido entero se envió en color." },
+
+        // MainWindow.Lista.cs
+        { "Adicionar arquivos", "Agregar archivos" },
+        { "Adicionar pasta", "Agregar carpeta" },
+        { "Abrir trabalho", "Abrir trabajo" },
+        { "Salvar trabalho", "Guardar trabajo" },
+
+        // SettingsWindow.cs
+        { "Em branco, sai o nome da licença: {0}", "En blanco, se usa el nombre de la licencia: {0}" },
+        { "Escolha o logo", "Elija el logotipo" },
     };
 }
