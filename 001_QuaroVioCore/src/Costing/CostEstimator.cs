@@ -39,10 +39,8 @@ public static class CostEstimator
     {
         if (item.PageCount == 0) return CostEstimate.Zero;
         bool duplex = PrintEngine.IsDuplexActive(profile);
-        var folhas = MontagemPlanner.Ligada(profile)
-            ? MontagemPlanner.Plan(profile, item.PageCount, duplex)
-            : SheetPlanner.Plan(SheetPlanner.ApplyParity(SheetPlanner.ParsePageRange(profile.PageRange, item.PageCount), profile.Parity),
-                profile, profile.InsertSeparatorSheet, duplex);
+        // Sem página nenhuma na faixa nada sai, nem a folha separadora.
+        var folhas = SheetPlanner.PlanProfile(profile, item.PageCount, duplex) ?? [];
 
         int cor = 0, pb = 0;
         foreach (var f in folhas)

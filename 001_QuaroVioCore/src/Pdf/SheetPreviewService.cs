@@ -48,9 +48,7 @@ public sealed class SheetPreviewService
         if (item.PageCount == 0) return null;
         var profile = item.Settings;
         duplex = PrintEngine.IsDuplexActive(profile);
-        if (MontagemPlanner.Ligada(profile)) return MontagemPlanner.Plan(profile, item.PageCount, duplex);
-        var pages = SheetPlanner.ApplyParity(SheetPlanner.ParsePageRange(profile.PageRange, item.PageCount), profile.Parity);
-        return pages.Count == 0 ? null : SheetPlanner.Plan(pages, profile, profile.InsertSeparatorSheet, duplex);
+        return SheetPlanner.PlanProfile(profile, item.PageCount, duplex);
     }
 
     /// <summary>Total de faces (para o contador e a navegação da janela).</summary>

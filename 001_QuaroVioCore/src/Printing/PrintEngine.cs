@@ -163,15 +163,8 @@ public sealed class PrintEngine
 
         var (perfil, driver) = Trabalho(item, passo);
         var duplex = IsDuplexActive(perfil);
-        List<SheetPlan> folhas;
-        if (MontagemPlanner.Ligada(perfil)) folhas = MontagemPlanner.Plan(perfil, item.PageCount, duplex);
-        else
-        {
-            var paginas = SheetPlanner.ApplyParity(SheetPlanner.ParsePageRange(perfil.PageRange, item.PageCount), perfil.Parity);
-            if (paginas.Count == 0) return null;
-            folhas = SheetPlanner.Plan(paginas, perfil, perfil.InsertSeparatorSheet, duplex);
-        }
-        if (folhas.Count == 0) return null;
+        var folhas = SheetPlanner.PlanProfile(perfil, item.PageCount, duplex);
+        if (folhas is not { Count: > 0 }) return null;
 
         var copias = Math.Max(1, perfil.Copies);
         // Em frente e verso, a cópia seguinte começa numa folha nova, não no verso da última.

@@ -322,6 +322,17 @@ public static class SheetPlanner
         _ => pages
     };
 
+    /// <summary>
+    /// As faces que um perfil imprime, pelo mesmo caminho na prévia, no custo e na impressão: a
+    /// montagem, quando há; senão as páginas da faixa e da paridade (null quando não sobra nenhuma).
+    /// </summary>
+    public static List<SheetPlan>? PlanProfile(PrintProfile profile, int pageCount, bool duplex)
+    {
+        if (MontagemPlanner.Ligada(profile)) return MontagemPlanner.Plan(profile, pageCount, duplex);
+        var pages = ApplyParity(ParsePageRange(profile.PageRange, pageCount), profile.Parity);
+        return pages.Count == 0 ? null : Plan(pages, profile, profile.InsertSeparatorSheet, duplex);
+    }
+
     public static List<SheetPlan> Plan(List<int> pages, PrintProfile profile, bool includeSeparator, bool duplex)
     {
         var sheets = new List<SheetPlan>();
