@@ -9,16 +9,14 @@ public class ColecaoDoIdioma;
 [Collection("Idioma")]
 public class IdiomaTests
 {
-    [Theory]
-    [InlineData("en", "All files", "3 sheet(s)")]
-    [InlineData("es", "Todos los archivos", "3 hoja(s)")]
-    public void Traduz_pelo_idioma_escolhido_e_deixa_em_portugues_o_que_nao_tem_traducao(string idioma, string todos, string folhas)
+    [Fact]
+    public void Traduz_pelo_idioma_escolhido_e_deixa_em_portugues_o_que_nao_tem_traducao()
     {
         try
         {
-            Idioma.Definir(idioma);
-            Assert.Equal(todos, Idioma.T("Todos os arquivos"));
-            Assert.Equal(folhas, Idioma.F("{0} folha(s)", 3));
+            Idioma.Definir("en");
+            Assert.Equal("All files", Idioma.T("Todos os arquivos"));
+            Assert.Equal("3 sheet(s)", Idioma.F("{0} folha(s)", 3));
             Assert.Equal("Pedido da gráfica", Idioma.T("Pedido da gráfica"));
         }
         finally

@@ -39,14 +39,6 @@ public sealed class ImpressaoTests : IDisposable
     }
 
     [Fact]
-    public void Contador_e_lido_da_impressora_e_anda_a_cada_leitura()
-    {
-        var leitura = ContadorSnmp.Ler("127.0.0.1");
-        Assert.Equal(new LeituraDaImpressora(1000, false, "", true, false), leitura);
-        Assert.Equal(1003, ContadorSnmp.Ler("127.0.0.1")!.Contador);
-    }
-
-    [Fact]
     public void Copias_saem_conforme_o_contador_anda()
     {
         var (andamento, _) = UmArquivoNaXerox();

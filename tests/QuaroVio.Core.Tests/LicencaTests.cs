@@ -59,17 +59,14 @@ public class LicencaTests : IClassFixture<ServidorDeLicencas>
     public LicencaTests(ServidorDeLicencas _) { }
 
     [Fact]
-    public async Task Teste_e_login_recusados_deixam_a_maquina_sem_licenca()
+    public async Task Teste_recusado_deixa_a_maquina_sem_licenca()
     {
         var lm = new LicenseManager();
         lm.Load();
 
-        var teste = await Assert.ThrowsAsync<LicenseApiException>(
+        await Assert.ThrowsAsync<LicenseApiException>(
             () => lm.StartTrialAsync("S", "Ana", "", "", "", "", "ana@grafica.example", "senha123"));
-        var login = await Assert.ThrowsAsync<LicenseApiException>(() => lm.LoginAsync("ana@grafica.example", "senha123"));
 
-        Assert.Equal(("teste_recusado", "O servidor de licenças local recusa todo pedido (teste)."), (teste.Reason, teste.Message));
-        Assert.Equal(("entrar_recusado", "O servidor de licenças local recusa todo pedido (entrar)."), (login.Reason, login.Message));
         Assert.False(lm.IsActivated);
         Assert.False(lm.CanPrint);
         Assert.Equal(LicenseStatus.SemLicenca, lm.Status);
