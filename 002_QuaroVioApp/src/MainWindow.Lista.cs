@@ -736,12 +736,22 @@ public partial class MainWindow
     private bool AplicarFichas(DocumentItem item, OrderSheet? doPedido, OrderSheet? daParte)
     {
         var mudou = new List<string>();
+        var pendente = new List<string>();
+        void Aplicar(OrderSheet ficha)
+        {
+            var r = InstructionApplier.Apply(item, ficha, _settings.Trays);
+            mudou.AddRange(r.Changed);
+            pendente.AddRange(r.Pending);
+        }
         if (doPedido is not null)
-            mudou.AddRange(InstructionApplier.Apply(item, doPedido, _settings.Trays).Changed);
+            Aplicar(doPedido);
         if (daParte is not null && !ReferenceEquals(daParte, doPedido))
-            mudou.AddRange(InstructionApplier.Apply(item, daParte, _settings.Trays).Changed);
+            Aplicar(daParte);
         item.SheetChanges.Clear();
         item.SheetChanges.AddRange(mudou);
+        // O que a ficha deixou pendente aparece nos avisos do pedido, uma vez cada.
+        foreach (var p in pendente)
+            if (item.Group is { } grupo && !grupo.Alerts.Contains(p)) grupo.AddAlert(p);
         return mudou.Count > 0;
     }
 

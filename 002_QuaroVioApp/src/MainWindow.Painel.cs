@@ -335,6 +335,8 @@ public partial class MainWindow
             i.ClearDriverSettings();
             i.Settings.AppliedPreset = "";
             if (nome.Length > 0) i.Resolver(Pendencia.Impressora);
+            // A bandeja do papel que a ficha pede, pelo mapa de bandejas da impressora nova.
+            BandejaDaFicha(i);
         });
     }
 

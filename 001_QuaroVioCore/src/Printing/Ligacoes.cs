@@ -246,7 +246,7 @@ public static class Ligacoes
         catch { return null; }
     }
 
-    private static readonly Regex Ipv4 = new(@"\b(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})\b", RegexOptions.Compiled);
+    private static readonly Regex Ipv4 = new(@"(?<!\d)(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})(?!\d)", RegexOptions.Compiled);
 
     /// <summary>
     /// Endereço de uma impressora pura-WSD, lido do WSD Provider que o driver mantém.
