@@ -18,6 +18,8 @@ public sealed class DividirImpressoesWindow : Window
 
     private readonly int _paginas;
     private readonly bool _duplex;
+    private readonly ColorMode _cor;
+    private readonly Duplex _lado;
     private readonly List<string> _impressoras;
     private readonly Func<PrintSegment, bool> _driver;
     private readonly List<Linha> _linhas = new();
@@ -36,11 +38,13 @@ public sealed class DividirImpressoesWindow : Window
         public Faixa? Lida;
     }
 
-    public DividirImpressoesWindow(string nome, int paginas, bool duplex, List<string> impressoras,
+    public DividirImpressoesWindow(string nome, int paginas, bool duplex, ColorMode cor, Duplex lado, List<string> impressoras,
         List<PrintSegment> manuais, Func<PrintSegment, bool> driver)
     {
         _paginas = paginas;
         _duplex = duplex;
+        _cor = cor;
+        _lado = lado;
         _impressoras = impressoras;
         _driver = driver;
         Lic.Janela(this, "Dividir impressões", 760);
@@ -76,7 +80,7 @@ public sealed class DividirImpressoesWindow : Window
     }
 
     private PrintSegment NovoTrecho(int numero, string faixa) =>
-        MainWindow.NovoTrecho("Trecho " + numero, faixa, "", ColorMode.Color, _duplex ? Duplex.Vertical : Duplex.Simplex);
+        MainWindow.NovoTrecho("Trecho " + numero, faixa, "", _cor, _lado);
 
     private void Adicionar(PrintSegment trecho)
     {
@@ -216,6 +220,8 @@ public sealed class DividirImpressoesWindow : Window
         {
             l.Trecho.PrinterName = l.Impressora.SelectedItem as string ?? "";
             l.Trecho.PageRange = l.Faixa.Text.Trim();
+            // A página que a janela avisa que sai duas vezes sai mesmo duas vezes.
+            l.Trecho.PodeRepetir = true;
             return l.Trecho;
         }).ToList();
         DialogResult = true;

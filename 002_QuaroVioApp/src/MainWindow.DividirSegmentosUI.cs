@@ -46,6 +46,7 @@ public partial class MainWindow
 
         var manuais = item.Settings.Segments?.Where(s => s.Auto == SegmentAuto.None).ToList() ?? new List<PrintSegment>();
         var janela = new DividirImpressoesWindow(item.FileName, item.PageCount, PrintEngine.IsDuplexActive(item.Settings),
+                                                 item.Settings.ColorMode, item.Settings.Duplex,
                                                  ImpressorasDaDivisao, manuais,
                                                  seg => AbrirDriverDoSegmento(item, seg, out _))
         {

@@ -67,6 +67,42 @@ public class PlanejamentoTests
     }
 
     [Fact]
+    public void Trechos_que_podem_repetir_imprimem_a_pagina_repetida_nos_dois()
+    {
+        var item = Arquivo(10, new PrintProfile
+        {
+            Segments =
+            [
+                new PrintSegment { PrinterName = "HP", PageRange = "1-6", PodeRepetir = true },
+                new PrintSegment { PrinterName = "Xerox", PageRange = "5-10", PodeRepetir = true },
+            ],
+        });
+
+        Assert.Equal(["1-6", "5-10"], SegmentPlanner.Expand(item).Select(j => j.Profile.PageRange));
+    }
+
+    [Fact]
+    public void Montagem_com_trechos_bloqueia_e_nao_vai_para_cada_impressora()
+    {
+        var item = Arquivo(10, new PrintProfile
+        {
+            PrinterName = "HP",
+            Montagem = OrganizadorDePaginas.Montar("2-fim", "1", "", "Gaveta", 10),
+            Segments =
+            [
+                new PrintSegment { PrinterName = "HP", PageRange = "1-5" },
+                new PrintSegment { PrinterName = "Xerox", PageRange = "6-10" },
+            ],
+        });
+
+        // Cada trabalho leva só as páginas do seu trecho.
+        Assert.Equal([5, 5], SegmentPlanner.Expand(item).Select(j => SheetPlanner.PlanProfile(j.Profile, 10, duplex: false)!.Count));
+        Preflight.PreflightChecker.Check(item, new Preflight.PreflightOptions());
+        Assert.Equal(ItemStatus.Error, item.Status);
+        Assert.Equal(MontagemPlanner.Conferir(item.Settings, 10), item.Message);
+    }
+
+    [Fact]
     public void Folhas_com_duas_paginas_e_livreto()
     {
         var nup = SheetPlanner.Plan([0, 1, 2, 3, 4], new PrintProfile { NUp = NUpLayout.Two }, includeSeparator: false, duplex: false);

@@ -81,6 +81,7 @@ public sealed class PrintProfile
         var copia = Clone();
         copia.CopyTargets = null;
         copia.Segments = null;
+        copia.Montagem = null;
         return copia;
     }
 

@@ -134,6 +134,10 @@ public static class PreflightChecker
                 "As cópias estão divididas, mas nenhuma impressora ficou com cópias. Confira o painel da direita."));
         }
 
+        // Montagem que não pode andar (com divisão, em livreto, passo sem bandeja ou páginas): bloqueia.
+        if (MontagemPlanner.Conferir(profile, item.PageCount) is { } montagem)
+            findings.Add(new PreflightFinding(PreflightSeverity.Blocking, "MONTAGEM", montagem));
+
         // Ajustes de driver salvos numa impressora que não é a do perfil. Não bloqueia, só avisa.
         if (!semPerfil && item.DriverSettings is { Length: > 0 } && !item.HasDriverSettings)
         {

@@ -207,6 +207,8 @@ public sealed class PrintEngine
             return (perfil, trecho.DriverServePara(perfil.PrinterName) ? trecho.DriverSettings : DriverDoArquivo(item, perfil.PrinterName));
         }
         var unico = p.CloneForJob();
+        // O arquivo inteiro numa impressora só: a montagem dele é este trabalho.
+        unico.Montagem = p.Montagem;
         if (passo.Copias > 0) unico.Copies = passo.Copias;
         return (unico, DriverDoArquivo(item, unico.PrinterName));
     }
