@@ -16,7 +16,7 @@ public sealed class DocumentPreparer
 
     public CostTable CostTable { get; set; } = new();
     public PreflightOptions PreflightOptions { get; set; } = new();
-    /// <summary>Procura as páginas coloridas ao ler o arquivo (sem isso, todas contam como cinza).</summary>
+    /// <summary>Procura as páginas coloridas ao ler o arquivo (sem isso, todas ficam BlackWhite: não analisadas).</summary>
     public bool AnalyzeColor { get; set; } = true;
 
     public DocumentPreparer(IPdfRenderer renderer, ColorAnalyzer? cores)
@@ -38,6 +38,8 @@ public sealed class DocumentPreparer
             var paginas = doc.Pages.ToList();
             if (AnalyzeColor) _cores.Analyze(doc, paginas, ct);
             item.Pages = paginas;
+            // Sem páginas, o preflight dá o SEM_PAGINAS; o Reestimate pararia antes dele.
+            if (paginas.Count == 0) PreflightChecker.Check(item, PreflightOptions);
         }
         catch (OperationCanceledException)
         {

@@ -39,6 +39,7 @@ public partial class MainWindow : Window
         var win = new SettingsWindow(_settings, _licenca.Payload?.Company ?? "") { Owner = this };
         if (win.ShowDialog() != true) return;
         SettingsStore.Save(_settings);
+        _preparer.AnalyzeColor = _settings.AnalyzeColorOnImport;
         // The file-type list is applied again before UpdateEmptyState, because the extension list
         // may have changed and the empty-state message depends on it.
         AplicarTiposDeArquivo();          // lista de extensões pode ter mudado em Configurações

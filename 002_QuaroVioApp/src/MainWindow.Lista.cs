@@ -878,7 +878,7 @@ public partial class MainWindow
     /// </summary>
     private void SemCorSemPergunta(DocumentItem item)
     {
-        if (!_settings.AnalyzeColorOnImport || _mexidosNaAnalise.Contains(item) || !item.FaltaCor
+        if (item.Pages.Any(p => p.Color == PageColor.BlackWhite) || _mexidosNaAnalise.Contains(item) || !item.FaltaCor
             || item.PageCount == 0 || item.ColorPageCount > 0)
             return;
         item.Settings.ColorMode = ColorMode.Grayscale;

@@ -713,8 +713,8 @@ public partial class MainWindow
             return "-";
         }
 
-        // Any page marked black and white makes the colour count show "-" instead of a number.
-        return item.Pages.Any(p => p.Color == PageColor.Grayscale) ? "-" : item.ColorPageCount.ToString();
+        // Páginas que a análise de cor não viu (BlackWhite) mostram "-" em vez do número.
+        return item.Pages.Any(p => p.Color == PageColor.BlackWhite) ? "-" : item.ColorPageCount.ToString();
     }
 
     // O que o programa fez pela última vez. Se ele travar sem aviso (GC do Monitor, interop

@@ -53,6 +53,19 @@ public class ArquivosTests : IDisposable
     }
 
     [Fact]
+    public void Pdf_sem_paginas_termina_com_o_aviso_do_preflight()
+    {
+        const string objetos = "1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n2 0 obj\n<< /Type /Pages /Kids [] /Count 0 >>\nendobj\n";
+        var vazio = Path.Combine(_pasta, "vazio.pdf");
+        File.WriteAllText(vazio, $"%PDF-1.4\n{objetos}xref\n0 3\n0000000000 65535 f \n0000000009 00000 n \n0000000058 00000 n \n" +
+            $"trailer\n<< /Size 3 /Root 1 0 R >>\nstartxref\n{9 + objetos.Length}\n%%EOF\n");
+        var item = Ler(vazio);
+
+        Assert.Equal(ItemStatus.Error, item.Status);
+        Assert.Contains(item.Findings, f => f.Code == "SEM_PAGINAS");
+    }
+
+    [Fact]
     public void Custo_sai_da_tabela_pelos_lados_com_cor_folhas_e_copias()
     {
         var tabela = new CostTable { ClickColor = 1m, ClickMono = 0.1m, SheetPaper = 0.05m, FinishingPerDocument = 0.5m, PagesPerMinute = 2 };

@@ -15,7 +15,8 @@ public enum PageParity { All, OddOnly, EvenOnly }
 /// <summary>Intenção de renderização do perfil ICC.</summary>
 public enum IccIntent { Perceptual, Colorimetrica, Saturacao }
 
-public enum PageColor { Grayscale, Color }
+/// <summary>BlackWhite (o padrão) é a página que a análise de cor não viu; a análise dá Grayscale ou Color.</summary>
+public enum PageColor { BlackWhite, Grayscale, Color }
 
 /// <summary>Um trecho que escolhe as páginas sozinho, pela cor de cada uma.</summary>
 public enum SegmentAuto { None, ComCor, SemCor }

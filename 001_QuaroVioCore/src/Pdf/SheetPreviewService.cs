@@ -428,7 +428,9 @@ public sealed class SheetPreviewService
         sb.Append(p.PageRange).Append('|').Append((int)p.Parity).Append('|').Append(p.InsertSeparatorSheet).Append('|').Append(p.WatermarkText).Append('|');
         // The order number and customer name are part of the key because the composer receives the
         // whole item and may draw them on cover sheets.
-        sb.Append(p.NUpGapMm).Append('|').Append(p.NUpDrawBorder).Append('|').Append(item.OrderNumber).Append('|').Append(item.CustomerName);
+        sb.Append(p.NUpGapMm).Append('|').Append(p.NUpDrawBorder).Append('|').Append(item.OrderNumber).Append('|').Append(item.CustomerName).Append('|');
+        // Os passos da montagem (organizador) mudam as folhas, então entram na chave.
+        foreach (var s in p.Montagem ?? []) sb.Append((int)s.Tipo).Append(',').Append(s.Paginas).Append(',').Append(s.Bandeja).Append(',').Append(s.Folhas).Append(';');
         return sb.ToString();
     }
 }
