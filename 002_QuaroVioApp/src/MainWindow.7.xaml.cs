@@ -239,7 +239,7 @@ public partial class MainWindow
             cliente,
             catalogo,
             escolha,
-            ReceiptPlanner.Acabamentos(new[] { FichaComoReceita(group) }, catalogo),
+            ReceiptPlanner.Itens(new[] { FichaComoReceita(group) }, catalogo),
             papeis,
             alvos.Select(i => new ArquivoDoPedido(i.FileName, i.SheetsEstimated)).ToList(),
             copias,

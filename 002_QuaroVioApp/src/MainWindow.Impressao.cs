@@ -502,7 +502,7 @@ public partial class MainWindow
         Notes = item.Group?.Notes ?? [],
     };
 
-    /// <summary>Só o que a ficha do pedido pede (as observações), para o palpite do acabamento.</summary>
+    /// <summary>Só o que a ficha do pedido pede (as observações), para o palpite do material e do acabamento.</summary>
     private static ReceiptItem FichaComoReceita(OrderGroup group) => new()
     {
         OrderNumber = group.Number,

@@ -589,6 +589,10 @@ public partial class MainWindow
         predefinicao.Name = predefinicao.AppliedPreset;
         predefinicao.AppliedPreset = "";
         predefinicao.Separadora = item.Separadora?.Copia();
+        // Os ajustes do driver que o resumo mostra vão junto: os da impressora principal.
+        predefinicao.DriverSettings = item.HasDriverSettings ? item.DriverSettings : null;
+        predefinicao.DriverSettingsPrinter = item.DriverSettingsPrinter;
+        predefinicao.DriverSummary = item.DriverSummary;
         var janela = new PresetSummaryWindow(item, predefinicao, _settings.Profiles.Select(p => p.Name)) { Owner = this };
         if (janela.ShowDialog() != true) return;
 
@@ -635,6 +639,9 @@ public partial class MainWindow
             if (_usuarios.Enabled) _usuarios.Rights.Ajustar(perfil);
             i.Settings = perfil;
             if (predefinicao.Separadora is not null) i.Separadora = predefinicao.Separadora.Copia();
+            // Os ajustes do driver guardados voltam quando o arquivo fica na impressora deles.
+            if (predefinicao.DriverSettings is { Length: > 0 } && string.Equals(predefinicao.DriverSettingsPrinter, perfil.PrinterName, StringComparison.CurrentCultureIgnoreCase))
+                i.SetDriverSettings(predefinicao.DriverSettings, predefinicao.DriverSettingsPrinter, predefinicao.DriverSummary ?? "");
             i.Resolver(Pendencia.Lado | Pendencia.Cor | Pendencia.Copias | Pendencia.ConfigPadrao);
             if (perfil.PrinterName.Length > 0) i.Resolver(Pendencia.Impressora);
         }, true, null);

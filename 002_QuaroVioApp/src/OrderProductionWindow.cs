@@ -22,7 +22,7 @@ public sealed class OrderProductionWindow : Window
     private readonly List<(ProductionItem Item, CheckBox Marca, TextBox? Quantidade)> _linhas = new();
     private readonly TextBox _notas;
 
-    /// <param name="daFicha">Os acabamentos que a ficha do pedido pede: vêm marcados quando a escolha ainda não foi tocada.</param>
+    /// <param name="daFicha">Os materiais e acabamentos que a ficha do pedido pede: vêm marcados quando a escolha ainda não foi tocada.</param>
     /// <param name="doPedido">Quantos arquivos o pedido tem, quando a ordem é só de parte dele; 0 quando é do pedido inteiro.</param>
     public OrderProductionWindow(string titulo, string? cliente, ProductionCatalog catalogo, ProductionChoice escolha,
         List<string> daFicha, List<ProductionLine> papeis, List<ArquivoDoPedido> arquivos, int copias, int folhas, int doPedido)

@@ -27,11 +27,16 @@ public sealed class ConfiguracaoTests : IDisposable
         var s = SettingsStore.Load();
         s.SplitMonoPrinter = "Laser do balcão";
         s.Defaults.Duplex = Duplex.Vertical;
+        s.Profiles.Add(new PrintProfile { Name = "Grampeado", PrinterName = "HP", DriverSettings = [1, 2, 3], DriverSettingsPrinter = "HP" });
         SettingsStore.Save(s);
 
         var lida = SettingsStore.Load();
         Assert.Equal("Laser do balcão", lida.SplitMonoPrinter);
         Assert.Equal(Duplex.Vertical, lida.Defaults.Duplex);
+        // A predefinição guarda os ajustes do driver da impressora dela, e a cópia aplicada os leva.
+        var grampeado = lida.Profiles.Single(p => p.Name == "Grampeado").Clone();
+        Assert.Equal([1, 2, 3], grampeado.DriverSettings!);
+        Assert.Equal("HP", grampeado.DriverSettingsPrinter);
         Assert.Equal(SettingsStore.Serializar(s), SettingsStore.Serializar(lida));
     }
 

@@ -50,6 +50,8 @@ public class OrdemDeProducaoTests
         // O papel soma as folhas; a espiral, achada nas observações, é uma por volume (2 + 2 cópias).
         Assert.Equal([new ProductionLine("A4", 11, "folhas"), new ProductionLine("Espiral", 4, "espirais")], pelaFicha.Materials);
         Assert.Equal(["Plastificação"], pelaFicha.Finishing);
+        // A janela da ordem abre marcada com o mesmo que a folha não tocada mostra.
+        Assert.Equal(["Espiral", "Plastificação"], ReceiptPlanner.Itens(DoisArquivos(), catalogo));
 
         var escolha = new ProductionChoice
         {
@@ -60,6 +62,22 @@ public class OrdemDeProducaoTests
         Assert.Equal([new ProductionLine("A4", 11, "folhas"), new ProductionLine("Capa de acetato", 1, "capa")], tocada.Materials);
         Assert.Empty(tocada.Finishing);
         Assert.Equal("capa dura", tocada.Notes);
+    }
+
+    [Fact]
+    public void Pedido_longo_para_as_linhas_acima_do_codigo_de_barras()
+    {
+        var linhas = Enumerable.Range(1, 45).Select(i => new ReceiptLine($"arquivo {i}.pdf", 1, 1, true, null, "")).ToList();
+        using var folha = new Bitmap(1240, 1754);
+        using (var g = Graphics.FromImage(folha))
+        {
+            g.Clear(Color.White);
+            new CoverPageBuilder { ExibirCodigoDeBarras = true }.DrawReceipt(g, new RectangleF(0, 0, 1240, 1754),
+                new ReceiptData("HP", "512", "Maria", linhas, OrderReceiptMode.PorPedido));
+        }
+        // Na faixa do código (de 1587 a 1692) cada coluna é toda barra ou toda papel: nenhuma letra por baixo.
+        for (var x = 0; x < folha.Width; x++)
+            Assert.Single(Enumerable.Range(1590, 100).Select(y => folha.GetPixel(x, y)).Distinct());
     }
 
     [Fact]

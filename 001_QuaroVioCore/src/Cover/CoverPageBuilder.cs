@@ -64,6 +64,10 @@ public sealed class CoverPageBuilder
         var x = area.Left + margem;
         var largura = area.Width - 2 * margem;
         float y = area.Top + area.Height * 0.04f;
+        // O Code 128 só leva ASCII: um título de pasta com acento no lugar do número fica sem código.
+        var comCodigo = ExibirCodigoDeBarras && !string.IsNullOrWhiteSpace(data.OrderNumber) && data.OrderNumber.All(char.IsAscii);
+        // Com o código, as linhas param acima da faixa dele, no pé da folha.
+        var fundo = comCodigo ? area.Bottom - margem - area.Height * 0.06f : area.Bottom;
         using var grande = new Font(FontFamily.GenericSansSerif, Math.Max(8f, area.Width * 0.05f), FontStyle.Bold, GraphicsUnit.World);
         using var titulo = new Font(FontFamily.GenericSansSerif, Math.Max(7f, area.Width * 0.028f), FontStyle.Bold, GraphicsUnit.World);
         using var normal = new Font(FontFamily.GenericSansSerif, Math.Max(6f, area.Width * 0.02f), FontStyle.Regular, GraphicsUnit.World);
@@ -74,8 +78,8 @@ public sealed class CoverPageBuilder
 
         void Linha(string texto, Font fonte, Brush pincel, float recuo = 0)
         {
-            if (string.IsNullOrWhiteSpace(texto) || y >= area.Bottom) return;
-            var caixa = new RectangleF(x + recuo, y, largura - recuo, area.Bottom - y);
+            if (string.IsNullOrWhiteSpace(texto) || y >= fundo) return;
+            var caixa = new RectangleF(x + recuo, y, largura - recuo, fundo - y);
             g.DrawString(texto, fonte, pincel, caixa);
             y += g.MeasureString(texto, fonte, new SizeF(caixa.Width, caixa.Height)).Height;
         }
@@ -143,11 +147,10 @@ public sealed class CoverPageBuilder
             Linha(data.Notes, normal, tinta);
         }
 
-        // O Code 128 só leva ASCII: um título de pasta com acento no lugar do número fica sem código.
-        if (ExibirCodigoDeBarras && !string.IsNullOrWhiteSpace(data.OrderNumber) && data.OrderNumber.All(char.IsAscii))
+        if (comCodigo)
         {
             // Code 128 do número do pedido, no pé da folha: cada módulo escuro vira uma barra.
-            var barras = new Code128Writer().encode(data.OrderNumber.Trim(), BarcodeFormat.CODE_128, 0, 1);
+            var barras = new Code128Writer().encode(data.OrderNumber!.Trim(), BarcodeFormat.CODE_128, 0, 1);
             var alto = area.Height * 0.06f;
             var modulo = Math.Min(largura / barras.Width, area.Width * 0.004f);
             var topo = area.Bottom - margem - alto;

@@ -274,6 +274,11 @@ public static partial class ReceiptPlanner
     public static List<string> Acabamentos(IReadOnlyList<ReceiptItem> grupo, ProductionCatalog? catalogo) =>
         catalogo is null ? [] : Valem(catalogo, ProductionKind.Acabamento, grupo).Select(i => i.Name).ToList();
 
+    /// <summary>Os materiais e os acabamentos do catálogo que valem para o grupo, os mesmos que a ordem mostra;
+    /// sem catálogo, nenhum.</summary>
+    public static List<string> Itens(IReadOnlyList<ReceiptItem> grupo, ProductionCatalog? catalogo) =>
+        catalogo is null ? [] : [.. Valem(catalogo, ProductionKind.Material, grupo).Select(i => i.Name), .. Acabamentos(grupo, catalogo)];
+
     /// <summary>Quantidade de volumes que saem: uma peça com X cópias são X peças, e o item por volume do
     /// catálogo escala por elas.</summary>
     public static int Volumes(IReadOnlyList<ReceiptItem> grupo) =>

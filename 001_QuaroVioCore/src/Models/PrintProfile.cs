@@ -53,6 +53,11 @@ public sealed class PrintProfile
     public bool Collate { get; set; } = true;
     /// <summary>A folha separadora guardada na predefinição.</summary>
     public SeparatorPlan? Separadora { get; set; }
+    /// <summary>Os ajustes do driver da impressora principal guardados na predefinição, com a impressora
+    /// de que são e o resumo deles.</summary>
+    public byte[]? DriverSettings { get; set; }
+    public string? DriverSettingsPrinter { get; set; }
+    public string? DriverSummary { get; set; }
 
     /// <summary>Divisão das cópias entre impressoras (null = sem divisão).</summary>
     public List<CopyTarget>? CopyTargets { get; set; }
@@ -69,6 +74,7 @@ public sealed class PrintProfile
         copia.Segments = Segments?.Select(s => s.Clone()).ToList();
         copia.Montagem = Montagem?.Select(p => p.Clone()).ToList();
         copia.Separadora = Separadora?.Copia();
+        copia.DriverSettings = DriverSettings?.ToArray();
         return copia;
     }
 
