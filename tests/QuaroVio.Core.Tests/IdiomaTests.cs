@@ -17,6 +17,8 @@ public class IdiomaTests
             Idioma.Definir("en");
             Assert.Equal("All files", Idioma.T("Todos os arquivos"));
             Assert.Equal("3 sheet(s)", Idioma.F("{0} folha(s)", 3));
+            Assert.Equal("Open job...", Idioma.T("Abrir trabalho..."));
+            Assert.Equal("PRODUCTION ORDER", Idioma.T("ORDEM DE PRODUÇÃO"));
             Assert.Equal("Pedido da gráfica", Idioma.T("Pedido da gráfica"));
         }
         finally
