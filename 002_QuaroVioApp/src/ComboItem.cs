@@ -1,3 +1,5 @@
+using QuaroVio.Core.Idiomas;
+
 namespace QuaroVio.App;
 
 /// <summary>Um item de caixa de seleção: o texto que aparece e o valor que ele guarda.</summary>
@@ -5,7 +7,8 @@ public sealed class ComboItem<T>
 {
     public ComboItem(string text, T value)
     {
-        Text = text;
+        // O texto aparece pela própria caixa, que o Tradutor não toca: já sai no idioma escolhido.
+        Text = Idioma.T(text);
         Value = value;
     }
 
