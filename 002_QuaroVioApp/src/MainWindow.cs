@@ -306,6 +306,7 @@ public partial class MainWindow
 
         LoadPanel(SelectedItems().ToList());
         UpdateTotals();
+        RefreshPreview();
     }
 
     private void OrganizadorDaLinha_Click(object sender, RoutedEventArgs e)

@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using QuaroVio.Core.Idiomas;
 using QuaroVio.Core.Licensing;
 
 namespace QuaroVio.App;
@@ -38,7 +39,7 @@ public sealed class OfflineWindow : Window
 
         var arquivo = Lic.Botao("Abrir arquivo...", null, (_, _) =>
         {
-            var dialogo = new OpenFileDialog { Title = "Arquivo de licença", Filter = "Licença (*.dat;*.txt;*.lic)|*.dat;*.txt;*.lic|Todos os arquivos|*.*" };
+            var dialogo = new OpenFileDialog { Title = Idioma.T("Arquivo de licença"), Filter = Idioma.T("Licença") + " (*.dat;*.txt;*.lic)|*.dat;*.txt;*.lic|" + Idioma.T("Todos os arquivos") + "|*.*" };
             if (dialogo.ShowDialog(this) != true) return;
             try { licenca.Text = File.ReadAllText(dialogo.FileName); }
             catch (Exception ex) { Lic.MostrarErro(erro, ex.Message); }

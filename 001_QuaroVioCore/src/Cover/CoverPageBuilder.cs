@@ -116,7 +116,7 @@ public sealed class CoverPageBuilder
         {
             Secao("Configuração");
             foreach (var campo in data.Config)
-                Linha($"{Idioma.T(campo.Label)}: {campo.Value}", normal, campo.Quiet ? fraca : tinta);
+                Linha($"{Idioma.T(campo.Label)}: {Idioma.T(campo.Value)}", normal, campo.Quiet ? fraca : tinta);
         }
 
         Secao(data.Lines.Count == 1 ? "Arquivo" : "Arquivos");
@@ -125,7 +125,7 @@ public sealed class CoverPageBuilder
             var folhas = l.Sheets == 1 ? Idioma.T("1 folha") : Idioma.F("{0} folhas", l.Sheets);
             var copias = l.Copies == 1 ? Idioma.T("1 cópia") : Idioma.F("{0} cópias", l.Copies);
             Linha($"{l.FileName}  —  {folhas}  ·  {copias}", normal, l.Ok ? tinta : destaque);
-            Linha(l.Ok ? l.Differences : $"{Idioma.T("não saiu")}: {l.Error}  {l.Differences}", pequena, fraca, margem * 0.5f);
+            Linha(l.Ok ? Idioma.T(l.Differences) : $"{Idioma.T("não saiu")}: {l.Error}  {Idioma.T(l.Differences)}", pequena, fraca, margem * 0.5f);
         }
 
         if (data.Materials.Count > 0)

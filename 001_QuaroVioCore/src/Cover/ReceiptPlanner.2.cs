@@ -1,5 +1,6 @@
 namespace QuaroVio.Core.Cover;
 
+using QuaroVio.Core.Idiomas;
 using QuaroVio.Core.Models;
 using QuaroVio.Core.Production;
 
@@ -221,7 +222,7 @@ public static partial class ReceiptPlanner
 
         var folha = Unidades.De("folha");
         foreach (var papel in papeis)
-            materiais.Add(new ProductionLine(papel, porPapel[papel], folha.Para(porPapel[papel])));
+            materiais.Add(new ProductionLine(papel, porPapel[papel], Idioma.T(folha.Para(porPapel[papel]))));
 
         if (catalogo is not null)
         {
@@ -265,9 +266,11 @@ public static partial class ReceiptPlanner
     {
         if (!string.IsNullOrWhiteSpace(r.PaperName)) return r.PaperName.Trim();
         var papel = r.Facets.FirstOrDefault(f => f.Key == "papel");
-        if (papel is not null && !string.IsNullOrWhiteSpace(papel.Text)) return Primeira(papel.Text);
+        // Only the quiet facet ("padrão da impressora") is the program's own text and is translated;
+        // a paper's name stays as typed.
+        if (papel is not null && !string.IsNullOrWhiteSpace(papel.Text)) return Primeira(papel.Quiet ? Idioma.T(papel.Text) : papel.Text);
         // The last resort is the literal "Papel" when no paper name is found.
-        return comum.TryGetValue("papel", out var c) ? Primeira(c.Text) : "Papel";
+        return comum.TryGetValue("papel", out var c) ? Primeira(c.Quiet ? Idioma.T(c.Text) : c.Text) : Idioma.T("Papel");
     }
 
     /// <summary>Os acabamentos que valem para o grupo; sem catálogo, nenhum.</summary>

@@ -1087,6 +1087,47 @@ public static class Traducoes
         { "Nenhum passo da montagem imprime página nenhuma deste arquivo.", "No assembly step prints any page of this file." },
         { "Cancelado pelo operador", "Cancelled by the operator" },
         { "Nenhuma página deste arquivo ficou para imprimir.", "No page of this file is left to print." },
+
+        // MultiplasImpressorasWindow.cs, PerfisNaTela.cs, MainWindow.Layout.cs, FlipEdgeWindow.cs, MainWindow.3.xaml.cs
+        { "Selecione o lado", "Select the sides" },
+        { "Selecione a cor", "Select the color" },
+        { "Selecione o papel", "Select the paper" },
+        { "Igual a cada arquivo", "Same as each file" },
+        { "Perceptual (fotos)", "Perceptual (photos)" },
+        { "Colorimétrica relativa (logotipos e cores de marca)", "Relative colorimetric (logos and brand colors)" },
+        { "Saturação (gráficos e apresentações)", "Saturation (charts and presentations)" },
+        { "escolher", "choose" },
+        { "frente", "front" },
+        { "verso", "back" },
+        { "parou no meio", "stopped halfway" },
+        { "cancelado", "cancelled" },
+
+        // OfflineWindow.cs, and the order header's totals (MainWindow.Layout.cs)
+        { "Arquivo de licença", "License file" },
+        { "Licença", "License" },
+        { "{0} arquivos", "{0} files" },
+
+        // Cover/ReceiptPlanner.2.cs (the facet values on the production order, first letter capitalised, and the paper unit)
+        { "Nenhum", "None" },
+        { "Retrato", "Portrait" },
+        { "Paisagem", "Landscape" },
+        { "Folha separadora", "Separator sheet" },
+        { "Ajustes guardados no driver", "Settings saved in the driver" },
+        { "Marca d'água \"{0}\"", "Watermark \"{0}\"" },
+        { "marca d'água \"{0}\"", "watermark \"{0}\"" },
+        { "Girado {0}°", "Rotated {0}°" },
+        { "girado {0}°", "rotated {0}°" },
+        { "{0} por folha", "{0} per sheet" },
+        { "só as ímpares", "odd pages only" },
+        { "só as pares", "even pages only" },
+        { "Todas as páginas", "All pages" },
+        { "Sem a primeira página", "Without the first page" },
+        { "Sem a última página", "Without the last page" },
+        { "Sem a primeira e a última página", "Without the first and last page" },
+        { "Pulando {0} do começo e {1} do fim", "Skipping {0} from the start and {1} from the end" },
+        { "Pulando {0} do começo", "Skipping {0} from the start" },
+        { "Pulando {0} do fim", "Skipping {0} from the end" },
+        { "folhas", "sheets" },
     };
 
     public static readonly IReadOnlyDictionary<string, string> Espanhol = new Dictionary<string, string>
@@ -2170,5 +2211,46 @@ public static class Traducoes
         { "Nenhum passo da montagem imprime página nenhuma deste arquivo.", "Ningún paso del montaje imprime ninguna página de este archivo." },
         { "Cancelado pelo operador", "Cancelado por el operador" },
         { "Nenhuma página deste arquivo ficou para imprimir.", "No quedó ninguna página de este archivo para imprimir." },
+
+        // MultiplasImpressorasWindow.cs, PerfisNaTela.cs, MainWindow.Layout.cs, FlipEdgeWindow.cs, MainWindow.3.xaml.cs
+        { "Selecione o lado", "Seleccione el lado" },
+        { "Selecione a cor", "Seleccione el color" },
+        { "Selecione o papel", "Seleccione el papel" },
+        { "Igual a cada arquivo", "Igual que cada archivo" },
+        { "Perceptual (fotos)", "Perceptual (fotos)" },
+        { "Colorimétrica relativa (logotipos e cores de marca)", "Colorimétrica relativa (logotipos y colores de marca)" },
+        { "Saturação (gráficos e apresentações)", "Saturación (gráficos y presentaciones)" },
+        { "escolher", "elegir" },
+        { "frente", "frente" },
+        { "verso", "dorso" },
+        { "parou no meio", "se detuvo a la mitad" },
+        { "cancelado", "cancelado" },
+
+        // OfflineWindow.cs, and the order header's totals (MainWindow.Layout.cs)
+        { "Arquivo de licença", "Archivo de licencia" },
+        { "Licença", "Licencia" },
+        { "{0} arquivos", "{0} archivos" },
+
+        // Cover/ReceiptPlanner.2.cs (the facet values on the production order, first letter capitalised, and the paper unit)
+        { "Nenhum", "Ninguno" },
+        { "Retrato", "Vertical" },
+        { "Paisagem", "Horizontal" },
+        { "Folha separadora", "Hoja separadora" },
+        { "Ajustes guardados no driver", "Ajustes guardados en el controlador" },
+        { "Marca d'água \"{0}\"", "Marca de agua \"{0}\"" },
+        { "marca d'água \"{0}\"", "marca de agua \"{0}\"" },
+        { "Girado {0}°", "Girado {0}°" },
+        { "girado {0}°", "girado {0}°" },
+        { "{0} por folha", "{0} por hoja" },
+        { "só as ímpares", "solo las impares" },
+        { "só as pares", "solo las pares" },
+        { "Todas as páginas", "Todas las páginas" },
+        { "Sem a primeira página", "Sin la primera página" },
+        { "Sem a última página", "Sin la última página" },
+        { "Sem a primeira e a última página", "Sin la primera ni la última página" },
+        { "Pulando {0} do começo e {1} do fim", "Saltando {0} del principio y {1} del final" },
+        { "Pulando {0} do começo", "Saltando {0} del principio" },
+        { "Pulando {0} do fim", "Saltando {0} del final" },
+        { "folhas", "hojas" },
     };
 }
