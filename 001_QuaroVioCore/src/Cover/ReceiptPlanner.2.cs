@@ -265,12 +265,11 @@ public static partial class ReceiptPlanner
     private static string NomeDoPapel(ReceiptItem r, Dictionary<string, Facet> comum)
     {
         if (!string.IsNullOrWhiteSpace(r.PaperName)) return r.PaperName.Trim();
-        var papel = r.Facets.FirstOrDefault(f => f.Key == "papel");
-        // Only the quiet facet ("padrão da impressora") is the program's own text and is translated;
-        // a paper's name stays as typed.
-        if (papel is not null && !string.IsNullOrWhiteSpace(papel.Text)) return Primeira(papel.Quiet ? Idioma.T(papel.Text) : papel.Text);
-        // The last resort is the literal "Papel" when no paper name is found.
-        return comum.TryGetValue("papel", out var c) ? Primeira(c.Quiet ? Idioma.T(c.Text) : c.Text) : Idioma.T("Papel");
+        var papel = r.Facets.FirstOrDefault(f => f.Key == "papel" && !string.IsNullOrWhiteSpace(f.Text))
+            ?? comum.GetValueOrDefault("papel");
+        // The last resort is the literal "Papel" when no paper name is found. Only the quiet facet
+        // ("padrão da impressora") is the program's own text and is translated; a paper's name stays as typed.
+        return papel is null ? Idioma.T("Papel") : Primeira(papel.Quiet ? Idioma.T(papel.Text) : papel.Text);
     }
 
     /// <summary>Os acabamentos que valem para o grupo; sem catálogo, nenhum.</summary>
