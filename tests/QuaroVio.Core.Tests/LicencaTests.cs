@@ -117,6 +117,10 @@ public class LicencaTests : IClassFixture<ServidorDeLicencas>
 
         Assert.Equal(0, await RelatorioDeImpressoes.EnviarAsync("ABCD-EFGH", "segredo"));
         Assert.Equal(2, RelatorioDeImpressoes.Pendentes);
+        // Com a fila presa por outro, o que chega agora se perde, mas o que já estava nela fica.
+        using (new FileStream(RelatorioDeImpressoes.Arquivo, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            RelatorioDeImpressoes.Guardar([new RegistroDeImpressao { Arquivo = "c.pdf" }]);
+        Assert.Equal(2, RelatorioDeImpressoes.Pendentes);
 
         var s = AppSettings.CreateDefault();
         Assert.False(await PredefinicoesNaConta.EnviarAsync(s, "ABCD-EFGH", "segredo"));

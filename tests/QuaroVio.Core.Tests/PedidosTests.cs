@@ -51,6 +51,8 @@ public sealed class PedidosTests : IDisposable
         Criar("0457 Maria/Parte 2/impressos/miolo.pdf");
         Criar("0458 João/ficha.txt", "Pedido: 0458");
         Criar("0458 João/cartao.pdf");
+        // Uma ficha que não abre, numa subpasta, fica registrada como ilegível.
+        using var presa = new FileStream(Criar("0457 Maria/Parte 2/presa.txt", "Cópias: 9"), FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 
         var pedidos = FolderScanner.Scan(_dia);
 
@@ -63,6 +65,7 @@ public sealed class PedidosTests : IDisposable
         Assert.Equal(1, maria.Parts[1].Sheet!.Copies);   // ficha gravada em ANSI
         Assert.Equal(["anexo.pdf"], maria.Missing);
         Assert.Equal(["sobra.pdf"], maria.Unlisted);
+        Assert.Equal(["presa.txt"], maria.UnreadSheets);
         // Um pedido só com a ficha dele: sem partes, nada faltando.
         Assert.Empty(pedidos[1].Parts);
         Assert.Empty(pedidos[1].Missing);
@@ -114,6 +117,10 @@ public sealed class PedidosTests : IDisposable
         Assert.Contains("Escolha a impressora para achar a bandeja de Couché Brilho", semImpressora.Pending);
         var outra = InstructionApplier.Apply(new DocumentItem("c.pdf", new PrintProfile { PrinterName = "Xerox" }), ficha, bandejas);
         Assert.Contains("Sem bandeja cadastrada para Couché Brilho", outra.Pending);
+        // O livreto que a ficha liga leva o lado pedido, mesmo com o duplex do arquivo já nele.
+        var jaNoLado = new DocumentItem("d.pdf", new PrintProfile { PrinterName = "HP", Duplex = Duplex.Vertical });
+        InstructionApplier.Apply(jaNoLado, ficha, bandejas);
+        Assert.Equal(Duplex.Vertical, jaNoLado.Settings.BookletDuplex);
     }
 
     [Fact]

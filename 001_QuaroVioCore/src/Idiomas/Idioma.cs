@@ -51,7 +51,7 @@ public static class Idioma
         {
         }
         // Cached results belong to the previous language, so they must go after a switch.
-        _cache.Clear();
+        lock (_trava) _cache.Clear();
     }
 
     /// <summary>Transforma o que o usuário escolheu no idioma que vai de fato.</summary>

@@ -60,7 +60,6 @@ public static class FolderScanner
             bool fraca = sheet == null && leitura.Fraca != null;
             if (fraca) sheet = leitura.Fraca;
             order = new ScannedOrder { FolderPath = dir, Sheet = sheet, SheetIsWeak = fraca };
-            order.UnreadSheets.AddRange(leitura.Ilegiveis);
             orders.Add(order);
             // The weak sheet was listed by Ler as ignored because it missed the minimum; taking it
             // out keeps it from being both the order sheet and ignored.
@@ -75,6 +74,7 @@ public static class FolderScanner
         }
 
         order.IgnoredSheets.AddRange(ignoradas);
+        order.UnreadSheets.AddRange(leitura.Ilegiveis);
 
         foreach (var f in printables)
             order.Files.Add(new ScannedFile

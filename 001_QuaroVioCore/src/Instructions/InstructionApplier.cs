@@ -50,7 +50,8 @@ public static class InstructionApplier
 
         // Duplex is applied after booklet so a booklet the sheet just switched on also gets the
         // side in BookletDuplex.
-        if (sheet.Duplex is { } duplex && s.Duplex != duplex)
+        if (sheet.Duplex is { } duplex && (s.Duplex != duplex ||
+            s.Imposition == ImpositionMode.SaddleStitchBooklet && duplex != Duplex.Simplex && s.BookletDuplex != duplex))
         {
             s.Duplex = duplex;
             // No livreto, o lado de impressão pedido pela ficha fica guardado à parte

@@ -55,7 +55,7 @@ public sealed class OrderSheet
     /// <summary>A ficha trouxe alguma configuração.</summary>
     public bool HasAnySetting =>
         Copies.HasValue || Color.HasValue || Duplex.HasValue || Booklet.HasValue
-        || PaperWeight.HasValue || !string.IsNullOrEmpty(PaperSize);
+        || PaperWeight.HasValue || !string.IsNullOrEmpty(PaperSize) || !string.IsNullOrEmpty(PaperName);
 
     /// <summary>Título do painel: número do pedido e cliente, ou o título do serviço.</summary>
     public string HeaderTitle()

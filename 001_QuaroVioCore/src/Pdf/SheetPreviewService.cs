@@ -118,7 +118,8 @@ public sealed class SheetPreviewService
                     // LRU por nº de entradas
                     _cache[key] = preview;
                     // Two threads can both miss and render the same key; the second write replaces
-                    // the value but also appends a duplicate key to the order list.
+                    // the value and moves the key to the end, so it is listed once.
+                    _order.Remove(key);
                     _order.AddLast(key);
                     while (_order.Count > MaxCacheEntries)
                     {
@@ -158,6 +159,8 @@ public sealed class SheetPreviewService
         escalaAplicada = null;
 
         var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        try
+        {
         using (var g = Graphics.FromImage(bmp))
         {
             g.Clear(Color.White);
@@ -168,6 +171,8 @@ public sealed class SheetPreviewService
             var tileArea = new RectangleF(HardwareMargin, HardwareMargin, (float)sheetW - 2 * HardwareMargin, (float)sheetH - 2 * HardwareMargin);
             escalaAplicada = _composer.Draw(g, tileArea, plan, doc, item, previewProfile, true, false);
         }
+        }
+        catch { bmp.Dispose(); throw; }   // sem a face desenhada, o bitmap não sai daqui
         return bmp;
     }
 

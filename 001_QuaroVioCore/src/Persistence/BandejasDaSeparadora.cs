@@ -60,6 +60,7 @@ namespace QuaroVio.Core.Persistence
             }
             catch (Licensing.LicenseApiException) { return false; }
             catch (System.IO.IOException) { return false; }
+            catch (System.UnauthorizedAccessException) { return false; }
         }
 
         /// <summary>

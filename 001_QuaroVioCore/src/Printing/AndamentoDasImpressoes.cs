@@ -284,9 +284,10 @@ public sealed partial class AndamentoDasImpressoes
         var agora = Agora();
         // Where the printer is connected is discovered again every 10 minutes, or after Esquecer
         // clears it. The address typed on screen is passed along with the name.
-        if (imp.Ligacao is null || agora - imp.LigacaoEm > TimeSpan.FromMinutes(10))
-        { imp.Ligacao = Descobrir(imp.Nome, EnderecoInformado(imp.Nome)); imp.LigacaoEm = agora; }
-        return imp.Ligacao;
+        // Read once, so an Esquecer on another thread cannot turn it null between the check and the return.
+        if (imp.Ligacao is not { } ligacao || agora - imp.LigacaoEm > TimeSpan.FromMinutes(10))
+        { imp.Ligacao = ligacao = Descobrir(imp.Nome, EnderecoInformado(imp.Nome)); imp.LigacaoEm = agora; }
+        return ligacao;
     }
 
     /// <summary>Pergunta o número pelo aparelho, só em impressora de rede; sem resposta, espera um tempo antes de perguntar de novo.</summary>

@@ -223,14 +223,17 @@ public sealed class ConferenciaDaFila
                 }
 
                 var status = info.Status;
-                if ((status & (JOB_STATUS_DELETED | JOB_STATUS_DELETING)) != 0)
+                // The spooler also deletes a job it has just printed, so the deleting bits only
+                // mark a deletion when the printed and complete bits are clear.
+                if ((status & (JOB_STATUS_DELETED | JOB_STATUS_DELETING)) != 0 &&
+                    (status & (JOB_STATUS_PRINTED | JOB_STATUS_COMPLETE)) == 0)
                 {
                     // Apagando is set but the job is not marked done here; it only counts once
                     // Feito turns true on a later check, when the job has left the spooler.
                     t.Apagando = true;
                 }
-                // A job being deleted never counts as printed, even when the printed or complete
-                // bits are also set.
+                // A job seen being deleted before it printed never counts as printed, even when the
+                // printed or complete bits turn up later.
                 if ((status & (JOB_STATUS_PRINTED | JOB_STATUS_COMPLETE)) != 0 && !t.Apagando)
                 {
                     t.Feito = true;

@@ -177,8 +177,9 @@ public static class Ligacoes
             primeira.StartsWith("COM",  StringComparison.OrdinalIgnoreCase))
             return new LigacaoDaImpressora(TipoDeLigacao.Usb, null, "public", primeira, false);
 
-        // Fila sem máquina nenhuma do outro lado: fax, arquivo, imagem do driver…
-        if (primeira.Length == 0 || primeira.EndsWith(":") ||
+        // Fila sem máquina nenhuma do outro lado: fax, arquivo, imagem do driver… Sem porta, uma
+        // fila "\\servidor\fila" ainda cai no palpite pelo nome, no fim.
+        if ((primeira.Length == 0 && !impressora.StartsWith("\\\\")) || primeira.EndsWith(":") ||
             primeira.StartsWith("PORTPROMPT", StringComparison.OrdinalIgnoreCase) ||
             primeira.Contains("PDF", StringComparison.OrdinalIgnoreCase) ||
             primeira.Contains("XPS", StringComparison.OrdinalIgnoreCase) ||

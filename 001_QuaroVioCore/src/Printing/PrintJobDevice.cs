@@ -27,6 +27,8 @@ public sealed class PrintJobDevice : IDisposable
     private bool _docStarted;
     private bool _pageStarted;
     private bool _disposed;
+    /// <summary>O DEVMODE da última troca: a seguinte parte dele, para não desfazer a anterior.</summary>
+    private byte[]? _modo;
 
     public string PrinterName { get; }
     /// <summary>Área de impressão que a impressora devolve, em 1/100 de polegada – lida
@@ -145,11 +147,8 @@ public sealed class PrintJobDevice : IDisposable
             return false;   // sem DEVMODE do trabalho, fica o modo atual – como estava
         }
 
-        // dmFields = DM_ORIENTATION: só a orientação muda, o resto do trabalho fica intacto
-        var m = (byte[])jobDevMode.Clone();
-        // Clearing dmFields first and then setting only the orientation bit makes ResetDC change
-        // just this field.
-        DevMode.WriteUInt(m, DevMode.OffFields, 0u);
+        // dmFields ganha DM_ORIENTATION: só a orientação muda, o resto do trabalho fica intacto
+        var m = (byte[])(_modo ?? jobDevMode).Clone();
         DevMode.WriteShort(m, DevMode.OffOrientation, landscape ? DevMode.ORIENT_LANDSCAPE : DevMode.ORIENT_PORTRAIT);
         DevMode.SetField(m, DevMode.DM_ORIENTATION);
 
@@ -166,6 +165,7 @@ public sealed class PrintJobDevice : IDisposable
             // ResetDC may return a different handle; keeping the old one would leave every later
             // call on a stale context.
             _hdc = novo;    // pode trocar o identificador
+            _modo = m;
             MedirPapel();   // o canvas sai da impressora, já na orientação nova
             AplicarPerfil();   // o perfil de saída segue o dispositivo recriado
             return true;
@@ -205,10 +205,8 @@ public sealed class PrintJobDevice : IDisposable
             return false;   // sem DEVMODE do trabalho, fica o modo atual – como estava
         }
 
-        // dmFields = DM_DEFAULTSOURCE: só a bandeja muda, o resto do trabalho fica intacto
-        var m = (byte[])jobDevMode.Clone();
-        // As with orientation, only the default source bit is left set in dmFields.
-        DevMode.WriteUInt(m, DevMode.OffFields, 0u);
+        // dmFields ganha DM_DEFAULTSOURCE: só a bandeja muda, o resto do trabalho fica intacto
+        var m = (byte[])(_modo ?? jobDevMode).Clone();
         DevMode.WriteShort(m, DevMode.OffDefaultSource, bandejaBruta);
         DevMode.SetField(m, DevMode.DM_DEFAULTSOURCE);
 
@@ -223,6 +221,7 @@ public sealed class PrintJobDevice : IDisposable
             }
 
             _hdc = novo;    // pode trocar o identificador
+            _modo = m;
             MedirPapel();   // mede de novo a área útil no contexto novo
             AplicarPerfil();   // o perfil de saída segue o dispositivo recriado
             return true;

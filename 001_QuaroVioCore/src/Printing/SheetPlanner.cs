@@ -191,8 +191,8 @@ public static class SheetPlanner
 
         pularInicio = inicio - 1;
         if (t.EndsWith("penultima")) pularFim = 1;
-        else if (m.Groups[2].Success) pularFim = int.Parse(m.Groups[2].Value);
-        else if (m.Groups[3].Success) pularFim = int.Parse(m.Groups[3].Value);
+        else if (m.Groups[2].Success && !int.TryParse(m.Groups[2].Value, out pularFim)) return false;
+        else if (m.Groups[3].Success && !int.TryParse(m.Groups[3].Value, out pularFim)) return false;
         return true;
     }
 

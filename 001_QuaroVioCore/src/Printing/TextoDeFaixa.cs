@@ -58,9 +58,9 @@ public static class TextoDeFaixa
                 // 0 é o número mais fácil de errar e tem mensagem própria.
                 if (SoNumero.Match(lado).Success)
                 {
-                    // SoNumero only admits digits, so no sign reaches here, but a run of digits
-                    // too long for int makes int.Parse throw.
-                    var n = int.Parse(lado);
+                    // SoNumero only admits digits, so no sign reaches here; BigInteger holds a run
+                    // of digits of any length, so a huge number gets the message below.
+                    var n = System.Numerics.BigInteger.Parse(lado);
                     if (n < 1)
                         return "Não existe página 0.";
                     if (n > totalPaginas)

@@ -218,11 +218,12 @@ public static class RelatorioDeImpressoes
         try
         {
             if (!File.Exists(caminho)) return new List<T>();
-            // A file that is missing, unreadable or holds a JSON null reads as an empty queue, and
-            // the next write then replaces it.
+            // A file that is missing, malformed or holds a JSON null reads as an empty queue, and
+            // the next write then replaces it. One that cannot be read now (locked, no access)
+            // throws, so no caller writes an empty queue over the records it holds.
             return JsonSerializer.Deserialize<List<T>>(File.ReadAllText(caminho), Json) ?? new List<T>();
         }
-        catch { return new List<T>(); }
+        catch (JsonException) { return new List<T>(); }
     }
 
     private static void GravarEm<T>(string caminho, List<T> lista)
