@@ -148,7 +148,7 @@ sealed class CaixaDaFolha
             // The trays from the plan overwrite what is held, so the remembered trays that
             // DefinirImpressoras would add only fill printers missing from the plan.
             _bandejas[maquina] = plano.BandejaDe(maquina);
-            if (!plano.TemFolha(maquina)) _desmarcadas.Add(maquina);
+            if (!plano.TemFolha(maquina)) _desmarcadas.Add(maquina); else _desmarcadas.Remove(maquina);
         }
         // Clearing the list first makes DefinirImpressoras see a change even when the same
         // printers come back, so the rows are rebuilt with the trays just loaded.

@@ -325,7 +325,9 @@ public sealed class FlipEdgeWindow : Window
         catch (OperationCanceledException) { /* outra escolha venceu */ }
         catch (Exception ex)
         {
-            SemPrevia("falha na prévia: " + ex.Message);
+            // A failure is dropped like a result once another request has taken over.
+            if (!cts.Token.IsCancellationRequested && ReferenceEquals(_cts, cts))
+                SemPrevia("falha na prévia: " + ex.Message);
         }
     }
 

@@ -261,9 +261,9 @@ public partial class MainWindow : Window
             if (seg.Auto != SegmentAuto.None) return;
             string texto = paginas.Text.Trim();
             // Both LostFocus and Enter call this, so the unchanged check keeps one edit from being
-            // saved twice.
+            // saved twice. The card's copy takes each saved value, since the card is not rebuilt.
             if (texto == (seg.PageRange ?? "")) return;
-            Mudar(s => s.PageRange = texto, false);
+            Mudar(s => s.PageRange = seg.PageRange = texto, false);
         }
         paginas.LostFocus += (_, _) => GravarPaginas();
         paginas.KeyDown += (_, e) =>

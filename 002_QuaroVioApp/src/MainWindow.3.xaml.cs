@@ -548,8 +548,8 @@ public partial class MainWindow : Window
                 : Faceta("paginas")) + (item.PageCount > 0 ? $" (o arquivo tem {item.PageCount})" : ""));
         Det("Ajuste na folha", Faceta("escala"));
         // The per-sheet layout only goes into the details when there is more than one page per
-        // sheet and an imposition mode is set.
-        if (ajustes.NUp != NUpLayout.One && ajustes.Imposition != ImpositionMode.None)
+        // sheet or an imposition mode is set.
+        if (ajustes.NUp != NUpLayout.One || ajustes.Imposition != ImpositionMode.None)
         {
             Det("Por folha", Faceta("nup"));
         }

@@ -391,9 +391,9 @@ public partial class MainWindow : Window
                     : "Nenhum arquivo está pronto. Confira a coluna Situação.", TituloBase, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        // The number left out is counted against the whole list (_items), not only the visible
-        // items, so items hidden by a filter also count as left out.
-        ConfirmarEImprimir(queue, _items.Count - queue.Count, selecionados: false);
+        // The number left out counts the visible items that are not ready. Items hidden by a
+        // filter or already in the queue are not left out for that reason, so they do not count.
+        ConfirmarEImprimir(queue, VisibleItems().Count(i => !i.CanPrint && !EmImpressao(i)), selecionados: false);
     }
 
     private async void PrintSelected_Click(object sender, RoutedEventArgs e)
@@ -416,8 +416,9 @@ public partial class MainWindow : Window
                 TituloBase, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        // Here the number left out is taken only from the visible selected items.
-        ConfirmarEImprimir(queue, todos.Count - queue.Count, selecionados: true);
+        // Here the number left out is taken only from the visible selected items that are not
+        // ready and not already in the queue.
+        ConfirmarEImprimir(queue, todos.Count(i => !i.CanPrint && !EmImpressao(i)), selecionados: true);
     }
 
     // Folhas que cada impressora vai receber: cópias a mais gastam papel e o operador confirmava sem saber.

@@ -1457,7 +1457,9 @@ public sealed class OrganizadorWindow : WpfWindow
         if (_reguaDaFolha is not null)
         {
             // The slider collapses to a single position and is disabled until a real sheet
-            // arrives.
+            // arrives. The side goes to 0 first, so the value the new maximum coerces to 0 is
+            // already on screen for `ValueChanged` and no redraw starts over the requested side.
+            _ladoNaTela = 0;
             _reguaDaFolha.Maximum = 0;
             _reguaDaFolha.IsEnabled = false;
         }

@@ -42,6 +42,7 @@ public sealed class PartPrintWindow : Window
     private readonly TextBlock? _sobra;
     private int _naTela;
     private TextBox? _focoInicial;
+    private TextBox? _faixaAberta;
     private readonly TextBlock? _nomeDoArquivo;
     private readonly TextBlock? _subDoArquivo;
     private readonly TextBlock? _contador;
@@ -279,8 +280,18 @@ public sealed class PartPrintWindow : Window
             DesenharAFolhaAsync();
         };
         // Focusing a row's range box makes it the current row, so the preview and numbers follow
-        // the row being typed in.
-        faixa.GotKeyboardFocus += (_, _) => MarcarLinha(indice);
+        // the row being typed in. Marking another row rebuilds the table, so the focus moves on to
+        // that row's new box.
+        faixa.GotKeyboardFocus += (_, _) =>
+        {
+            var antes = _faixaAberta;
+            MarcarLinha(indice);
+            if (!ReferenceEquals(_faixaAberta, antes)) _faixaAberta?.Focus();
+        };
+        if (aberta)
+        {
+            _faixaAberta = faixa;
+        }
         Grid.SetColumn(faixa, 0);
         colunas.Children.Add(faixa);
         if (indice == 0)
@@ -818,6 +829,9 @@ public sealed class PartPrintWindow : Window
         }
         if (_reguaDaFolha is not null)
         {
+            // The side goes to 0 first, so the value the new maximum coerces to 0 is already on
+            // screen for ValueChanged and no redraw starts over the requested side.
+            _ladoNaTela = 0;
             _reguaDaFolha.Maximum = 0;
             _reguaDaFolha.IsEnabled = false;
         }

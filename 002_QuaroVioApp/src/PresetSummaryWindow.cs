@@ -211,7 +211,9 @@ public sealed class PresetSummaryWindow : Window
         }
         catch
         {
-            // Um preset antigo que não passar pelo motor segue para a linha de "sem divisão".
+            // Um preset antigo que não passar pelo motor segue para a linha de "sem divisão",
+            // sem as linhas que já tinham entrado.
+            linhas.Clear();
         }
 
         linhas.Add(("", Idioma.T("Sem divisão: o arquivo inteiro sai numa impressora só.")));

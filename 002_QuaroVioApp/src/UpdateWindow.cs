@@ -223,6 +223,12 @@ public sealed class UpdateWindow : Window
         catch (OperationCanceledException)
         {
             _instalando = false;
+            // The dialog returns to its initial state first, so a mandatory update whose exit
+            // prompt is refused can be tried again.
+            _bar.Visibility    = Visibility.Collapsed;
+            _estado.Visibility = Visibility.Collapsed;
+            _agora.IsEnabled   = true;
+            _depois.IsEnabled  = true;
             // This Close() re-enters Closing with _instalando false. For a mandatory update the
             // operator is then asked whether to exit.
             Close();
