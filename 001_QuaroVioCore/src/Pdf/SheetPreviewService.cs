@@ -161,16 +161,16 @@ public sealed class SheetPreviewService
         var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
         try
         {
-        using (var g = Graphics.FromImage(bmp))
-        {
-            g.Clear(Color.White);
-            // After this transform the drawing units are hundredths of an inch, which keeps
-            // HardwareMargin in the same units as the printer path.
-            g.ScaleTransform((float)(w / sheetW), (float)(h / sheetH));
-            // mesma margem rígida do PrintEngine: o preview nunca mostra conteúdo que a impressão não imprime
-            var tileArea = new RectangleF(HardwareMargin, HardwareMargin, (float)sheetW - 2 * HardwareMargin, (float)sheetH - 2 * HardwareMargin);
-            escalaAplicada = _composer.Draw(g, tileArea, plan, doc, item, previewProfile, true, false);
-        }
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.Clear(Color.White);
+                // After this transform the drawing units are hundredths of an inch, which keeps
+                // HardwareMargin in the same units as the printer path.
+                g.ScaleTransform((float)(w / sheetW), (float)(h / sheetH));
+                // mesma margem rígida do PrintEngine: o preview nunca mostra conteúdo que a impressão não imprime
+                var tileArea = new RectangleF(HardwareMargin, HardwareMargin, (float)sheetW - 2 * HardwareMargin, (float)sheetH - 2 * HardwareMargin);
+                escalaAplicada = _composer.Draw(g, tileArea, plan, doc, item, previewProfile, true, false);
+            }
         }
         catch { bmp.Dispose(); throw; }   // sem a face desenhada, o bitmap não sai daqui
         return bmp;
