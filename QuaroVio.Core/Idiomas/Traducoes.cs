@@ -1107,7 +1107,7 @@ public static class Traducoes
         { "Licença", "License" },
         { "{0} arquivos", "{0} files" },
 
-        // Cover/ReceiptPlanner.2.cs (the facet values on the production order, first letter capitalised, and the paper unit)
+        // Cover/ReceiptPlanner.Recibos.cs (the facet values on the production order, first letter capitalised, and the paper unit)
         { "Nenhum", "None" },
         { "Retrato", "Portrait" },
         { "Paisagem", "Landscape" },
@@ -2231,7 +2231,7 @@ public static class Traducoes
         { "Licença", "Licencia" },
         { "{0} arquivos", "{0} archivos" },
 
-        // Cover/ReceiptPlanner.2.cs (the facet values on the production order, first letter capitalised, and the paper unit)
+        // Cover/ReceiptPlanner.Recibos.cs (the facet values on the production order, first letter capitalised, and the paper unit)
         { "Nenhum", "Ninguno" },
         { "Retrato", "Vertical" },
         { "Paisagem", "Horizontal" },
