@@ -8,12 +8,12 @@ public static class PaperDevMode
     {
         // Paper size is set by its raw kind; custom length and width are zeroed and their field
         // bits cleared so the driver uses the kind.
-        DevMode.WriteShort(dm, 78, (short)paper.RawKind);
+        DevMode.WriteShort(dm, DevMode.OffPaperSize, (short)paper.RawKind);
 
-        DevMode.SetField(dm, 0x00000002u);
-        DevMode.WriteShort(dm, 80, 0);
-        DevMode.WriteShort(dm, 82, 0);
-        DevMode.ClearField(dm, 0x0000000Cu);
-        DevMode.ClearField(dm, 0x00010000u);
+        DevMode.SetField(dm, DevMode.DM_PAPERSIZE);
+        DevMode.WriteShort(dm, DevMode.OffPaperLength, 0);
+        DevMode.WriteShort(dm, DevMode.OffPaperWidth, 0);
+        DevMode.ClearField(dm, DevMode.DM_PAPERLENGTH | DevMode.DM_PAPERWIDTH);
+        DevMode.ClearField(dm, DevMode.DM_FORMNAME);
     }
 }

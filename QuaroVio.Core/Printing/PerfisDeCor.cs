@@ -116,7 +116,7 @@ public static class PerfisDeCor
         if (!DevMode.LooksValid(dm)) return dm;
         // The ICM method and intent fields sit at offsets 188 and 192, so a DEVMODE whose size
         // field at 68 is under 196 bytes cannot hold them and is returned unchanged.
-        if ((ushort)DevMode.ReadShort(dm, 68) < 196) return dm;
+        if ((ushort)DevMode.ReadShort(dm, DevMode.OffSize) < 196) return dm;
 
         // The caller's buffer is never modified; a changed copy is returned only when the marking
         // applies.
