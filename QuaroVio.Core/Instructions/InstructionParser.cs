@@ -247,9 +247,9 @@ public static class InstructionParser
             if (linha.Length == 0) { secao = null; continue; }
 
             var item = linha.TrimStart('-', '*', '•', '·', ' ', '\t');
-            int dois = linha.IndexOf(':');
-            if (secao != null && (item.Length < linha.Length || dois < 0)) { NaLista(s, secao, item); continue; }
-            if (dois > 0 && Campo(s, Norm(linha[..dois]), linha[(dois + 1)..].Trim(), linha, ref secao, ref ladoDito)) continue;
+            int doisPontos = linha.IndexOf(':');
+            if (secao != null && (item.Length < linha.Length || doisPontos < 0)) { NaLista(s, secao, item); continue; }
+            if (doisPontos > 0 && Campo(s, Norm(linha[..doisPontos]), linha[(doisPontos + 1)..].Trim(), linha, ref secao, ref ladoDito)) continue;
             if (secao != null) NaLista(s, secao, item);
             else s.Unknown.Add(linha);
         }

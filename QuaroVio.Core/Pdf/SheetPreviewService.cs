@@ -98,11 +98,11 @@ public sealed class SheetPreviewService
                 // backs.
                 int currentSheet = duplex ? sideIndex / 2 + 1 : sideIndex + 1;
                 bool isBack = duplex && sideIndex % 2 == 1;
-                var perfil = profile.Imposition == ImpositionMode.SaddleStitchBooklet ? profile.BookletDuplex : profile.Duplex;
+                var lado = profile.Imposition == ImpositionMode.SaddleStitchBooklet ? profile.BookletDuplex : profile.Duplex;
                 // Long-edge flip binds on the long side of the rendered face: in portrait that is
                 // the left edge, in landscape the top. Any other duplex value gives the opposite
                 // edge.
-                bool bindTop = landscape ? perfil == System.Drawing.Printing.Duplex.Vertical : perfil != System.Drawing.Printing.Duplex.Vertical;
+                bool bindTop = landscape ? lado == System.Drawing.Printing.Duplex.Vertical : lado != System.Drawing.Printing.Duplex.Vertical;
                 // With top binding the back face comes out upside down relative to the front, so
                 // it is turned 180° to show it the way the paper will be held.
                 if (duplex && isBack && bindTop) front.RotateFlip(RotateFlipType.Rotate180FlipNone);
@@ -354,8 +354,8 @@ public sealed class SheetPreviewService
         }
         if (duplex)
         {
-            var perfil = profile.Imposition == ImpositionMode.SaddleStitchBooklet ? profile.BookletDuplex : profile.Duplex;
-            parts.Add(perfil == System.Drawing.Printing.Duplex.Horizontal ? "vira pelo lado menor" : "vira pelo lado maior");
+            var lado = profile.Imposition == ImpositionMode.SaddleStitchBooklet ? profile.BookletDuplex : profile.Duplex;
+            parts.Add(lado == System.Drawing.Printing.Duplex.Horizontal ? "vira pelo lado menor" : "vira pelo lado maior");
             parts.Add("a espiral marca a borda que vira");
         }
         if (plan.Kind == SheetKind.Content && !string.IsNullOrWhiteSpace(plan.Bandeja)) parts.Add("papel da " + plan.Bandeja);
@@ -369,21 +369,21 @@ public sealed class SheetPreviewService
     /// Dimensões da folha em **centésimos de polegada**, vindas do catálogo da impressora escolhida.
     /// Sem impressora ou papel escolhido = A4.
     /// </summary>
-    private static (double wPoints, double hPoints) SheetSizeHundredths(PrintProfile profile, bool landscape)
+    private static (double largura, double altura) SheetSizeHundredths(PrintProfile profile, bool landscape)
     {
-        double wPts = A4WidthHundredths, hPts = A4HeightHundredths;
+        double largura = A4WidthHundredths, altura = A4HeightHundredths;
         if (!string.IsNullOrWhiteSpace(profile.PrinterName) && !string.IsNullOrWhiteSpace(profile.PaperSize))
         {
             var paper = PaperMatch.Achar(PrinterCatalog.Describe(profile.PrinterName)?.PaperSizes, profile.PaperSize);
             if (paper is { WidthHundredthsInch: > 0, HeightHundredthsInch: > 0 })
             {
-                wPts = paper.WidthHundredthsInch;
-                hPts = paper.HeightHundredthsInch;
+                largura = paper.WidthHundredthsInch;
+                altura = paper.HeightHundredthsInch;
             }
         }
         // The sizes are reordered by length, so the paper's own orientation in the catalogue does
         // not matter.
-        return landscape ? (Math.Max(wPts, hPts), Math.Min(wPts, hPts)) : (Math.Min(wPts, hPts), Math.Max(wPts, hPts));
+        return landscape ? (Math.Max(largura, altura), Math.Min(largura, altura)) : (Math.Min(largura, altura), Math.Max(largura, altura));
     }
 
     /// <summary>Invalida renderizações de um ficheiro.</summary>

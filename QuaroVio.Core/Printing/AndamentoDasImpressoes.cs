@@ -80,7 +80,7 @@ public sealed partial class AndamentoDasImpressoes
     {
         if (string.IsNullOrWhiteSpace(job.Printer)) return;
 
-        var alargar = false;
+        var lerABase = false;
         Impressora imp;
         lock (_trava)
         {
@@ -91,7 +91,7 @@ public sealed partial class AndamentoDasImpressoes
             if (!_arquivos.Any(a => a.Ativo && Mesma(a.Impressora, job.Printer)) && imp.Base is null)
             {
                 NovaRodada(imp);
-                alargar = true;
+                lerABase = true;
             }
 
             // The owner is matched by reference, and the file must also be in the current batch.
@@ -124,7 +124,7 @@ public sealed partial class AndamentoDasImpressoes
                 arquivo.Trabalhos.Add(new Trabalho { Id = job.JobId, Documento = job.DocumentName });
             imp.UltimoMovimento = Agora();
         }
-        if (alargar)
+        if (lerABase)
             Task.Run(() => { try { LerBase(imp); } catch { } });
     }
 
@@ -165,7 +165,7 @@ public sealed partial class AndamentoDasImpressoes
         }
 
         // O que o Windows sabe de cada trabalho, perguntado fora do trava.
-        var por = new Dictionary<Impressora, (LeituraDaImpressora? L, string Problema)>();
+        var leituras = new Dictionary<Impressora, (LeituraDaImpressora? L, string Problema)>();
         // Each printer is asked once per refresh, however many active files it has.
         foreach (var (imp, trabalhos) in reler)
         {
@@ -190,13 +190,13 @@ public sealed partial class AndamentoDasImpressoes
             try { lido = LerAgora(imp); } catch { }
             var problemaNaFila = "";
             try { problemaNaFila = ProblemaNaFila(imp.Nome); } catch { }
-            por[imp] = (lido, problemaNaFila);
+            leituras[imp] = (lido, problemaNaFila);
         }
 
         lock (_trava)
         {
             var agora = Agora();
-            foreach (var (imp, (lido, problemaNaFila)) in por)
+            foreach (var (imp, (lido, problemaNaFila)) in leituras)
             {
                 if (lido?.Contador is { } n)
                 {
@@ -241,11 +241,11 @@ public sealed partial class AndamentoDasImpressoes
             {
                 var total = a.Total(imp.EmFolhas);
                 // Uma cópia só conta como feita quando o contador passou por ela inteira.
-                var sai = Math.Max(1L, total / Math.Max(1, a.Copias));
+                var porCopia = Math.Max(1L, total / Math.Max(1, a.Copias));
                 // A copy counts as done only when the whole of it has passed the counter. With
                 // total 20 and 4 copies, each copy is 5 units, so Feito 12 gives 2 copies done.
                 // The result is capped at Copias.
-                var feitas = (int)Math.Min(a.Copias, a.Feito / sai);
+                var feitas = (int)Math.Min(a.Copias, a.Feito / porCopia);
                 // Remaining amounts are shown only while the count can be trusted, or while the
                 // file is still just queued. Otherwise they are null.
                 var vivo = a.Ativo && (daRodada || a.Estado == EstadoDoArquivo.NaFila);

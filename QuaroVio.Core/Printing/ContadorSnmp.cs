@@ -113,8 +113,8 @@ public static class ContadorSnmp
         {
             // Masking with 0x7fffffff keeps the request id non-negative, so it never equals the -1
             // that LerResposta reports when a reply cannot be read.
-            int semente = System.Threading.Interlocked.Increment(ref _pedido) & 0x7fffffff;
-            var data = MontarGet(versao, comunidade, semente, oids);
+            int idPedido = System.Threading.Interlocked.Increment(ref _pedido) & 0x7fffffff;
+            var data = MontarGet(versao, comunidade, idPedido, oids);
 
             using var udp = new UdpClient(AddressFamily.InterNetwork);
             // The socket timeout and the deadline below use the same value, so one slow reply ends
@@ -136,7 +136,7 @@ public static class ContadorSnmp
                 var leitura = LerResposta(volta, out var idResposta);
                 // Replies with another id are skipped, for example late answers to an earlier
                 // request, and the loop keeps waiting until the deadline.
-                if (leitura != null && idResposta == semente) return leitura;
+                if (leitura != null && idResposta == idPedido) return leitura;
             }
         }
         catch { }

@@ -9,7 +9,7 @@ namespace QuaroVio.Core.Printing;
 public static class FilaDoWindows
 {
     /// <summary>Devolve o estado do trabalho na fila e se ele foi apagado.</summary>
-    public static (EstadoNaFila Estado, bool Limpou) Olhar(string impressora, int id, string documento)
+    public static (EstadoNaFila Estado, bool Apagando) Olhar(string impressora, int id, string documento)
     {
         // Spooler job numbers start at 1, so zero or a negative id is never asked about and reads
         // as unknown rather than gone.

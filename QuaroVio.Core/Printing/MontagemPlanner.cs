@@ -54,13 +54,13 @@ public static class MontagemPlanner
             {
                 // The range is resolved for pull steps too. When Paginas is set but nothing
                 // survives parity, neither branch runs and the step adds no sheets.
-                var pares = SheetPlanner.ApplyParity(
+                var paginas = SheetPlanner.ApplyParity(
                     SheetPlanner.ParsePageRange(passo.Paginas, totalPaginas), profile.Parity);
 
                 // Um passo com páginas planeja as folhas dessas páginas, e cada uma vem da pilha do passo.
-                if (!string.IsNullOrWhiteSpace(passo.Paginas) && pares.Count > 0)
+                if (!string.IsNullOrWhiteSpace(passo.Paginas) && paginas.Count > 0)
                 {
-                    foreach (var folha in SheetPlanner.Plan(pares, profile, includeSeparator: false, duplex: duplex))
+                    foreach (var folha in SheetPlanner.Plan(paginas, profile, includeSeparator: false, duplex: duplex))
                         folhas.Add(ComoPuxada(folha, passo.Bandeja));
                 }
                 else if (string.IsNullOrWhiteSpace(passo.Paginas))

@@ -386,7 +386,7 @@ public sealed class PrintJobDevice : IDisposable
                 _espacoDeCor = CreateColorSpace(ref lcs);
             }
 
-            var nome = SetICMProfile(_hdc, _perfil!);
+            var aceito = SetICMProfile(_hdc, _perfil!);
             if (_espacoDeCor != IntPtr.Zero)
             {
                 SetColorSpace(_hdc, _espacoDeCor);
@@ -394,7 +394,7 @@ public sealed class PrintJobDevice : IDisposable
 
             // A non-short-circuit & so SetICMMode runs even when SetICMProfile fails; success
             // needs both.
-            return nome & SetICMMode(_hdc, ICM_ON) != 0;
+            return aceito & SetICMMode(_hdc, ICM_ON) != 0;
         }
         catch
         {

@@ -35,7 +35,7 @@ public static class SegmentPlanner
         var usadas = new HashSet<int>();
 
         // O separador de operador entra so no primeiro segmento com paginas.
-        bool ainda = true;
+        bool separadorPendente = true;
 
         foreach (var seg in p.Segments)
         {
@@ -90,8 +90,8 @@ public static class SegmentPlanner
                 sj.IccProfile = "";      // mesmo principio: ICC do documento nao atravessa pra outra maquina
             // O separador de operador entra no primeiro segmento que REALMENTE imprime paginas e morre
             // nos demais; um segmento sem pagina nenhuma nao leva separador.
-            if (!ainda || pedidas.Count == 0) sj.InsertSeparatorSheet = false;
-            if (pedidas.Count > 0) ainda = false;
+            if (!separadorPendente || pedidas.Count == 0) sj.InsertSeparatorSheet = false;
+            if (pedidas.Count > 0) separadorPendente = false;
             // A job is added even when pedidas is empty, so the list always has one entry per
             // segment, in segment order.
             jobs.Add(new SegmentJob(seg, sj, pedidas));

@@ -109,8 +109,8 @@ public static class SheetPlanner
             }
 
             // Ends are clamped to the document, so "2-99" on 10 pages gives pages 2..10.
-            for (int p2 = Math.Max(1, inicio); p2 <= Math.Min(pageCount, fim); p2++)
-                result.Add(p2 - 1);
+            for (int pagina = Math.Max(1, inicio); pagina <= Math.Min(pageCount, fim); pagina++)
+                result.Add(pagina - 1);
         }
 
         pages = result.Distinct().ToList();
@@ -142,8 +142,8 @@ public static class SheetPlanner
             return true;
         }
 
-        var coluna = Regex.Match(token, @"^(\d+)last$");
-        if (coluna.Success && int.TryParse(coluna.Groups[1].Value, out var recuoNumerico))
+        var antesDoFim = Regex.Match(token, @"^(\d+)last$");
+        if (antesDoFim.Success && int.TryParse(antesDoFim.Groups[1].Value, out var recuoNumerico))
         {
             pagina = pageCount - recuoNumerico;
             return true;
