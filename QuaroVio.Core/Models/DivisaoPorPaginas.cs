@@ -220,8 +220,7 @@ public static class DivisaoPorPaginas
         {
             foreach (var (_, faixa) in linhas)
             {
-                var f = faixa;
-                var fim = f.Fim(total);
+                var fim = faixa.Fim(total);
                 // A range that reaches the last page may end on an odd page, because nothing comes
                 // after it.
                 if (fim < total && fim % 2 != 0)
