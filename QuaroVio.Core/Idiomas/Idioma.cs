@@ -102,8 +102,8 @@ public static class Idioma
     /// </summary>
     private static string? Procurar(string texto)
     {
-        var periodo = Atual == Espanhol ? Traducoes.Espanhol : Traducoes.Ingles;
-        if (periodo.TryGetValue(texto, out var pura))
+        var tabela = Atual == Espanhol ? Traducoes.Espanhol : Traducoes.Ingles;
+        if (tabela.TryGetValue(texto, out var pura))
         {
             return pura;
         }
@@ -122,7 +122,7 @@ public static class Idioma
         var curta = Normalizar(texto);
         // Normalizar returns the same instance when there is nothing to collapse, so the reference
         // check skips a lookup that already failed above.
-        if (!ReferenceEquals(curta, texto) && periodo.TryGetValue(curta, out var iguala))
+        if (!ReferenceEquals(curta, texto) && tabela.TryGetValue(curta, out var iguala))
         {
             return iguala;
         }
@@ -143,7 +143,7 @@ public static class Idioma
                 string trecho = m.Groups["p" + i].Value;
                 // A placeholder that is absent from the pattern, such as {1} when only {0} and {2}
                 // appear, has no group and comes out as an empty value.
-                valores[i] = periodo.TryGetValue(trecho, out var igual) ? igual : trecho;
+                valores[i] = tabela.TryGetValue(trecho, out var igual) ? igual : trecho;
             }
             var lado = Atual == Espanhol ? molde.Es : molde.En;
             try
