@@ -78,8 +78,8 @@ public static class PreflightChecker
                 $"{item.ColorPageCount} de {item.PageCount} página(s) sairão coloridas."));
         }
 
-        var range = SheetPlanner.TryParsePageRange(profile.PageRange, item.PageCount, out var selected);
-        if (!range)
+        var rangeValid = SheetPlanner.TryParsePageRange(profile.PageRange, item.PageCount, out var selected);
+        if (!rangeValid)
         {
             findings.Add(new PreflightFinding(PreflightSeverity.Blocking, "INTERVALO_INVALIDO",
                 $"\"{SheetPlanner.DescribeRange(profile.PageRange)}\" não deixa nenhuma página " +
@@ -88,7 +88,7 @@ public static class PreflightChecker
 
         // Padding is only worked out when the range parsed, because selected comes from that
         // parse.
-        if (range && options.WarnBookletPadding && profile.Imposition == ImpositionMode.SaddleStitchBooklet)
+        if (rangeValid && options.WarnBookletPadding && profile.Imposition == ImpositionMode.SaddleStitchBooklet)
         {
             var count = selected.Count;
             // This rounds up to the next multiple of 4: 10 pages give 2 blanks, and 12 give 0.
@@ -165,8 +165,8 @@ public static class PreflightChecker
     {
         if (!string.IsNullOrWhiteSpace(profile.PrinterName) && !string.IsNullOrWhiteSpace(profile.PaperSize))
         {
-            var pelo = Printing.PrinterCatalog.Describe(profile.PrinterName);
-            var tam = Printing.PaperMatch.Achar(pelo?.PaperSizes, profile.PaperSize);
+            var detalhes = Printing.PrinterCatalog.Describe(profile.PrinterName);
+            var tam = Printing.PaperMatch.Achar(detalhes?.PaperSizes, profile.PaperSize);
             // A size of 1 mm or less counts as unknown, and the default size from the options is
             // used instead.
             if (tam is not null && tam.WidthMm > 1 && tam.HeightMm > 1)
