@@ -4,7 +4,7 @@ using QuaroVio.Core.Printing;
 namespace QuaroVio.Core.Preflight;
 
 /// <summary>
-/// Preflight v1: checks the things that actually cost paper/time, before a job goes to the printer.
+/// Preflight: checks the things that actually cost paper/time, before a job goes to the printer.
 /// A bad preflight is worse than a basic one, so findings are kept minimal and all of them are real:
 /// unparseable ranges, mislabelled fichas, mixed orientation that will be rotated, colored pages on a
 /// grayscale profile, wrong page size, and non multiple-of-4 booklets.
