@@ -130,7 +130,7 @@ public static partial class ReceiptPlanner
         {
             var r = grupo[i];
             linhas.Add(new ReceiptLine(
-                r.FileName, r.Sheets, Math.Max(1, r.Copies), r.Ok, r.Error, Fuga(porArquivo[i], comum)));
+                r.FileName, r.Sheets, Math.Max(1, r.Copies), r.Ok, r.Error, Diferencas(porArquivo[i], comum)));
         }
 
         // Total sheets of the group, used by the catalog to measure materials.
@@ -157,7 +157,7 @@ public static partial class ReceiptPlanner
         Dictionary<string, Facet> comum, IReadOnlyCollection<string>? ocultos = null)
     {
         var campos = new List<ReceiptField>();
-        foreach (var (chave, rotulo, negativo) in Campos)
+        foreach (var (chave, rotulo, quieto) in Campos)
         {
             if (ocultos?.Contains(chave) == true) continue;
             if (!comum.TryGetValue(chave, out var f)) continue;
@@ -165,26 +165,26 @@ public static partial class ReceiptPlanner
             // flag only travels to the field.
             if (f.Quiet && !Sempre.Contains(chave)) continue;
 
-            campos.Add(new ReceiptField(rotulo, Primeira(f.Text), negativo));
+            campos.Add(new ReceiptField(rotulo, Primeira(f.Text), quieto));
         }
         return campos;
     }
 
     /// <summary>O que o arquivo traz diferente do comum do grupo, na ordem dos campos; passando de cinco, o resto
     /// vira uma contagem.</summary>
-    private static string Fuga(List<Facet> doArquivo, Dictionary<string, Facet> comum)
+    private static string Diferencas(List<Facet> doArquivo, Dictionary<string, Facet> comum)
     {
         // Only keys also in the common set count, so a facet that some files lack never shows as a
         // difference. Example: seven differences show the first five then "+2".
-        var fuga = doArquivo
+        var diferencas = doArquivo
             .Where(f => comum.TryGetValue(f.Key, out var c) && c.Text != f.Text)
             .OrderBy(f => Ordem(f.Key))
             .Select(f => Primeira(f.Text))
             .ToList();
 
-        return fuga.Count <= 5
-            ? string.Join("  ·  ", fuga)
-            : string.Join("  ·  ", fuga.Take(5)) + $"  ·  +{fuga.Count - 5}";
+        return diferencas.Count <= 5
+            ? string.Join("  ·  ", diferencas)
+            : string.Join("  ·  ", diferencas.Take(5)) + $"  ·  +{diferencas.Count - 5}";
     }
 
     /// <summary>A posição do campo na lista da configuração. Chave fora dela vai para o fim, pela ordem em que
