@@ -36,17 +36,17 @@ public sealed class CoverPageBuilder
         using var grande = new Font(FontFamily.GenericSansSerif, Math.Max(8f, area.Width * 0.045f), FontStyle.Bold, GraphicsUnit.World);
         using var normal = new Font(FontFamily.GenericSansSerif, Math.Max(6f, area.Width * 0.025f), FontStyle.Regular, GraphicsUnit.World);
         using var tinta = new SolidBrush(Color.Black);
-        var largura = new SizeF(area.Width, area.Height);
+        var limite = new SizeF(area.Width, area.Height);
         if (!string.IsNullOrWhiteSpace(titulo))
         {
             g.DrawString(titulo, grande, tinta, new RectangleF(area.Left, y, area.Width, area.Height - (y - area.Top)));
-            y += g.MeasureString(titulo, grande, largura).Height + area.Height * 0.02f;
+            y += g.MeasureString(titulo, grande, limite).Height + area.Height * 0.02f;
         }
         foreach (var linha in linhas.Where(l => !string.IsNullOrWhiteSpace(l)))
         {
             if (y >= area.Bottom) break;
             g.DrawString(linha, normal, tinta, new RectangleF(area.Left, y, area.Width, area.Bottom - y));
-            y += g.MeasureString(linha, normal, largura).Height;
+            y += g.MeasureString(linha, normal, limite).Height;
         }
     }
 

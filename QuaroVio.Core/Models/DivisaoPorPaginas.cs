@@ -143,13 +143,13 @@ public static class DivisaoPorPaginas
         for (var i = editada + 1; i < atual.Count; i++)
         {
             // Moving stops at the first empty row, and the rows after it are left as they are.
-            if (atual[i - 1] is not { } parada || atual[i] is not { } presa) break;
+            if (atual[i - 1] is not { } anterior || atual[i] is not { } linha) break;
             // The start is capped at the page count, so rows after one that reaches the end start
             // on the last page.
-            var inicio = Math.Min(total, parada.Fim(total) + 1);
+            var inicio = Math.Min(total, anterior.Fim(total) + 1);
             // A fixed end that now falls before the new start is raised to the start, so the range
             // always covers at least one page.
-            atual[i] = new Faixa(inicio, presa.Ate is { } ate ? Math.Max(ate, inicio) : null);
+            atual[i] = new Faixa(inicio, linha.Ate is { } ate ? Math.Max(ate, inicio) : null);
         }
         return atual;
     }

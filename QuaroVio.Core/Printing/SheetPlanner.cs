@@ -199,16 +199,16 @@ public static class SheetPlanner
     public static string DescribeRange(string range)
     {
         if (string.IsNullOrWhiteSpace(range)) return "todas as páginas";
-        if (!TryReadSkipRange(range, out var inicio, out var fim))
+        if (!TryReadSkipRange(range, out var pularInicio, out var pularFim))
             return "páginas " + range.Trim();
 
-        if (inicio == 1 && fim == 0) return "sem a primeira página";
-        if (inicio == 0 && fim == 1) return "sem a última página";
-        if (inicio == 1 && fim == 1) return "sem a primeira e a última página";
+        if (pularInicio == 1 && pularFim == 0) return "sem a primeira página";
+        if (pularInicio == 0 && pularFim == 1) return "sem a última página";
+        if (pularInicio == 1 && pularFim == 1) return "sem a primeira e a última página";
 
         var partes = new List<string>();
-        if (inicio > 0) partes.Add($"{inicio} do começo");
-        if (fim > 0) partes.Add($"{fim} do fim");
+        if (pularInicio > 0) partes.Add($"{pularInicio} do começo");
+        if (pularFim > 0) partes.Add($"{pularFim} do fim");
         return "pulando " + string.Join(" e ", partes);
     }
 
