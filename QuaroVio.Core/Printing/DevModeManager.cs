@@ -91,7 +91,7 @@ public static class DevModeManager
         if (devMode is null || !DevMode.LooksValid(devMode)) return new DevModeSettings("", "", null, null);
         var catalogo = PrinterCatalog.Describe(impressora);
 
-        Duplex? lado = DevMode.HasField(devMode, DevMode.DM_DUPLEX) && DevMode.ReadShort(devMode, DevMode.OffDuplex) is >= 1 and <= 3 and var d
+        Duplex? lado = DevMode.HasField(devMode, DevMode.DM_DUPLEX) && DevMode.ReadShort(devMode, DevMode.OffDuplex) is >= DevMode.DUPLEX_SIMPLEX and <= DevMode.DUPLEX_HORIZONTAL and var d
             ? (Duplex)d : null;
         bool? cor = DevMode.HasField(devMode, DevMode.DM_COLOR) && DevMode.ReadShort(devMode, DevMode.OffColor) is (DevMode.COLOR_MONOCHROME or DevMode.COLOR_COLOR) and var c
             ? c == DevMode.COLOR_COLOR : null;
