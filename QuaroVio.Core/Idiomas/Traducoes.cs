@@ -32,7 +32,7 @@ public static class Traducoes
         { "arquivos do Office", "Office files" },
         { "e", "and" },
 
-        // Printing/ContadorSnmp.cs, Printing/Ligacoes.cs (the problem shown by MainWindow.xaml.cs)
+        // Printing/ContadorSnmp.cs, Printing/Ligacoes.cs (the problem shown by MainWindow.Andamento.cs)
         { "Enroscou papel", "Paper jam" },
         { "Porta aberta", "Door open" },
         { "Sem papel", "Out of paper" },
@@ -101,25 +101,25 @@ public static class Traducoes
         { "{0} arquivo(s) ficam de fora: são curtos demais para separar capa e miolo.", "{0} file(s) left out: they are too short to split cover and body." },
         { "bandeja automática", "automatic tray" },
 
-        // MainWindow.2.xaml.cs (segment name)
+        // MainWindow.Trechos.cs (segment name)
         { "Trecho {0}", "Section {0}" },
 
-        // MainWindow.3.xaml.cs
+        // MainWindow.Relatorio.cs
         { "Automático (idioma do Windows)", "Automatic (Windows language)" },
         { "Há uma impressão em andamento. Troque o idioma quando ela terminar.", "A print is in progress. Change the language when it is done." },
         { "Não consegui guardar a lista antes de trocar o idioma:", "Could not save the list before changing the language:" },
         { "Trocar mesmo assim? A lista atual vai ser perdida.", "Change anyway? The current list will be lost." },
         { "O idioma foi trocado, mas não consegui abrir o programa de novo. Abra o QuaroVio pelo atalho.", "The language was changed, but the program could not be opened again. Open QuaroVio from its shortcut." },
 
-        // MainWindow.4.xaml.cs
+        // MainWindow.Licenca.cs
         { "{0} coloridas", "{0} in color" },
         { "Restam {0} dias de acesso gratuito.", "{0} days of free access left." },
 
-        // MainWindow.5.xaml.cs
+        // MainWindow.Usuarios.cs
         { "Trocar de usuário", "Switch user" },
         { "Deslogar", "Log out" },
 
-        // MainWindow.6.xaml.cs
+        // MainWindow.Abertura.cs
         { "O livreto sai sempre em frente e verso. Escolha Frente e Verso e depois por qual lado a folha vira.", "A booklet always prints double-sided. Choose Double-sided and then the edge the sheet flips on." },
 
         // MainWindow.PdfOps.cs
@@ -134,7 +134,7 @@ public static class Traducoes
         { "Páginas {0} impressas em: {1}", "Pages {0} printed on: {1}" },
         { "{0} impresso em: {1}", "{0} printed on: {1}" },
 
-        // MainWindow.xaml.cs
+        // MainWindow.Andamento.cs
         { "Impressora parada: {0} ·", "Printer stopped: {0} ·" },
         { "Imprimindo ·", "Printing ·" },
         { "Imprimindo · falta ~{0} cópia ·", "Printing · ~{0} copy left ·" },
@@ -210,7 +210,7 @@ public static class Traducoes
         // CostTableWindow.cs
         { "Os valores em {0}, usados na estimativa de cada arquivo e na confirmação da impressão.", "The values in {0}, used in each file's estimate and in the print confirmation." },
 
-        // MainWindow.13.xaml.cs
+        // MainWindow.EdicaoDosTrechos.cs
         { "Abra os documentos que serão impressos antes de escolher a cor.", "Open the documents to be printed before choosing the color." },
         { "O pedido inteiro foi enviado em preto e branco.", "The whole order was sent in black and white." },
         { "O pedido inteiro foi enviado em cor.", "The whole order was sent in color." },
@@ -387,7 +387,7 @@ public static class Traducoes
         { "Renomear...", "Rename..." },
         { "Muda o nome do arquivo no computador", "Changes the file's name on the computer" },
 
-        // MainWindow.7.xaml.cs (the order's context menu)
+        // MainWindow.OrdemDeProducao.cs (the order's context menu)
         { "ARQUIVOS", "FILES" },
         { "Adicionar arquivos nesta pasta", "Add files to this folder" },
         { "Escolhe arquivos no computador e põe nesta pasta", "Picks files on the computer and puts them in this folder" },
@@ -416,7 +416,7 @@ public static class Traducoes
         { "Papel da impressora", "Printer's paper" },
         { "A ordem de produção está desligada em Opções > Configurações: ela não vai sair junto com a impressão.", "The production order is turned off in Options > Settings: it will not print along with the job." },
 
-        // MainWindow.2.xaml.cs, MainWindow.3.xaml.cs, MainWindow.13.xaml.cs (sections of a split file)
+        // MainWindow.Trechos.cs, MainWindow.Relatorio.cs, MainWindow.EdicaoDosTrechos.cs (sections of a split file)
         { "Tirar este trecho", "Remove this section" },
         { "automático (pela cor)", "automatic (by color)" },
         { "Ex.: 1   ·   2-fim   ·   1, fim   ·   2-penúltima", "E.g.: 1   ·   2-end   ·   1, end   ·   2-end-1" },
@@ -432,7 +432,7 @@ public static class Traducoes
         { "Vai sair assim:", "It will print like this:" },
         { "Os ajustes do driver deste trecho foram descartados: eles eram da máquina anterior.", "This section's driver settings were discarded: they belonged to the previous printer." },
 
-        // MainWindow.4.xaml.cs (the license strip)
+        // MainWindow.Licenca.cs (the license strip)
         { "Preto e branco", "Black and white" },
         { "Colorido", "Color" },
         { "Cor original", "Original color" },
@@ -455,7 +455,7 @@ public static class Traducoes
         { "Não consegui falar com o servidor. Confira a internet.", "Could not reach the server. Check the internet connection." },
         { "Tudo certo com a assinatura.", "Everything is fine with the subscription." },
 
-        // MainWindow.5.xaml.cs
+        // MainWindow.Usuarios.cs
         { "Não consegui abrir o trabalho:", "Could not open the job:" },
         { "Há uma impressão em andamento, então a lista atual não pode ser trocada.\n\nJuntar o trabalho salvo com a lista atual?", "A print is in progress, so the current list cannot be replaced.\n\nAdd the saved job to the current list?" },
         { "A lista já tem arquivos.\n\nSim: trocar a lista atual pelo trabalho salvo.\nNão: juntar o trabalho salvo com a lista atual.", "The list already has files.\n\nYes: replace the current list with the saved job.\nNo: add the saved job to the current list." },
@@ -475,13 +475,13 @@ public static class Traducoes
         { "Precisa da senha de um administrador para abrir", "Needs an administrator's password to open" },
         { "Este usuário não pode imprimir em frente e verso.", "This user cannot print double-sided." },
 
-        // MainWindow.6.xaml.cs
+        // MainWindow.Abertura.cs
         { "Este arquivo está em só frente, então não há lado de virada.\n\nMude a coluna LADO para Frente e Verso: a tela da virada abre em seguida.", "This file is single-sided, so there is no flip edge.\n\nChange the SIDES column to Double-sided: the flip screen opens right after." },
         { "Estes arquivos estão em só frente, então não há lado de virada.\n\nMude a coluna LADO para Frente e Verso: a tela da virada abre em seguida.", "These files are single-sided, so there is no flip edge.\n\nChange the SIDES column to Double-sided: the flip screen opens right after." },
         { "Lado da virada: misturado", "Flip edge: mixed" },
         { "Há uma impressão em andamento. Fechar mesmo assim?", "A print is in progress. Close anyway?" },
 
-        // MainWindow.8.xaml.cs
+        // MainWindow.Opcoes.cs
         { "Instalar atualização", "Install update" },
         { "Opções > Configurações", "Options > Settings" },
         { "A ordem de produção vai sair a cada arquivo que terminar.", "The production order will print after each file that finishes." },
@@ -518,7 +518,7 @@ public static class Traducoes
         { "Tempo estimado", "Estimated time" },
         { "(sem impressora)", "(no printer)" },
 
-        // MainWindow.9.xaml.cs
+        // MainWindow.Auxiliares.cs
         { "A tabela de custos", "The cost table" },
         { "Cancelar impressão", "Cancel printing" },
         { "Escolher quais pedidos param de sair, e apagar da fila do Windows o que já foi enviado", "Choose which orders stop printing, and delete from the Windows queue what was already sent" },
@@ -568,7 +568,7 @@ public static class Traducoes
         { "1 arquivo leva folha já impressa.", "1 file takes an already printed sheet." },
         { "Confira se o papel certo está carregado nessas gavetas: o que sair fora de ordem imprime em cima de material que já estava pronto.", "Check that the right paper is loaded in those drawers: anything out of order prints over material that was already done." },
 
-        // MainWindow.Lista.cs, MainWindow.MostrarPedidos.cs, MainWindow.PdfOps.cs, MainWindow.xaml.cs
+        // MainWindow.Lista.cs, MainWindow.MostrarPedidos.cs, MainWindow.PdfOps.cs, MainWindow.Andamento.cs
         { "Nome da pasta:", "Folder name:" },
         { "É preciso ter pelo menos duas pastas com arquivos para mudar a ordem.", "You need at least two folders with files to change the order." },
         { "Fixar no topo", "Pin to the top" },
@@ -1088,7 +1088,7 @@ public static class Traducoes
         { "Cancelado pelo operador", "Cancelled by the operator" },
         { "Nenhuma página deste arquivo ficou para imprimir.", "No page of this file is left to print." },
 
-        // MultiplasImpressorasWindow.cs, PerfisNaTela.cs, MainWindow.Layout.cs, FlipEdgeWindow.cs, MainWindow.3.xaml.cs
+        // MultiplasImpressorasWindow.cs, PerfisNaTela.cs, MainWindow.Layout.cs, FlipEdgeWindow.cs, MainWindow.Relatorio.cs
         { "Selecione o lado", "Select the sides" },
         { "Selecione a cor", "Select the color" },
         { "Selecione o papel", "Select the paper" },
@@ -1156,7 +1156,7 @@ public static class Traducoes
         { "arquivos do Office", "archivos de Office" },
         { "e", "y" },
 
-        // Printing/ContadorSnmp.cs, Printing/Ligacoes.cs (the problem shown by MainWindow.xaml.cs)
+        // Printing/ContadorSnmp.cs, Printing/Ligacoes.cs (the problem shown by MainWindow.Andamento.cs)
         { "Enroscou papel", "Atasco de papel" },
         { "Porta aberta", "Puerta abierta" },
         { "Sem papel", "Sin papel" },
@@ -1225,25 +1225,25 @@ public static class Traducoes
         { "{0} arquivo(s) ficam de fora: são curtos demais para separar capa e miolo.", "{0} archivo(s) quedan fuera: son demasiado cortos para separar portada e interior." },
         { "bandeja automática", "bandeja automática" },
 
-        // MainWindow.2.xaml.cs (segment name)
+        // MainWindow.Trechos.cs (segment name)
         { "Trecho {0}", "Sección {0}" },
 
-        // MainWindow.3.xaml.cs
+        // MainWindow.Relatorio.cs
         { "Automático (idioma do Windows)", "Automático (idioma de Windows)" },
         { "Há uma impressão em andamento. Troque o idioma quando ela terminar.", "Hay una impresión en curso. Cambie el idioma cuando termine." },
         { "Não consegui guardar a lista antes de trocar o idioma:", "No se pudo guardar la lista antes de cambiar el idioma:" },
         { "Trocar mesmo assim? A lista atual vai ser perdida.", "¿Cambiar de todos modos? La lista actual se perderá." },
         { "O idioma foi trocado, mas não consegui abrir o programa de novo. Abra o QuaroVio pelo atalho.", "El idioma se cambió, pero no se pudo abrir el programa de nuevo. Abra QuaroVio desde el acceso directo." },
 
-        // MainWindow.4.xaml.cs
+        // MainWindow.Licenca.cs
         { "{0} coloridas", "{0} en color" },
         { "Restam {0} dias de acesso gratuito.", "Quedan {0} días de acceso gratuito." },
 
-        // MainWindow.5.xaml.cs
+        // MainWindow.Usuarios.cs
         { "Trocar de usuário", "Cambiar de usuario" },
         { "Deslogar", "Cerrar sesión" },
 
-        // MainWindow.6.xaml.cs
+        // MainWindow.Abertura.cs
         { "O livreto sai sempre em frente e verso. Escolha Frente e Verso e depois por qual lado a folha vira.", "El folleto siempre sale a doble cara. Elija Doble cara y luego el borde por el que gira la hoja." },
 
         // MainWindow.PdfOps.cs
@@ -1258,7 +1258,7 @@ public static class Traducoes
         { "Páginas {0} impressas em: {1}", "Páginas {0} impresas en: {1}" },
         { "{0} impresso em: {1}", "{0} impreso en: {1}" },
 
-        // MainWindow.xaml.cs
+        // MainWindow.Andamento.cs
         { "Impressora parada: {0} ·", "Impresora detenida: {0} ·" },
         { "Imprimindo ·", "Imprimiendo ·" },
         { "Imprimindo · falta ~{0} cópia ·", "Imprimiendo · falta ~{0} copia ·" },
@@ -1334,7 +1334,7 @@ public static class Traducoes
         // CostTableWindow.cs
         { "Os valores em {0}, usados na estimativa de cada arquivo e na confirmação da impressão.", "Los valores en {0}, usados en la estimación de cada archivo y en la confirmación de la impresión." },
 
-        // MainWindow.13.xaml.cs
+        // MainWindow.EdicaoDosTrechos.cs
         { "Abra os documentos que serão impressos antes de escolher a cor.", "Abra los documentos que se imprimirán antes de elegir el color." },
         { "O pedido inteiro foi enviado em preto e branco.", "El pedido entero se envió en blanco y negro." },
         { "O pedido inteiro foi enviado em cor.", "El pedido entero se envió en color." },
@@ -1511,7 +1511,7 @@ public static class Traducoes
         { "Renomear...", "Cambiar nombre..." },
         { "Muda o nome do arquivo no computador", "Cambia el nombre del archivo en la computadora" },
 
-        // MainWindow.7.xaml.cs (the order's context menu)
+        // MainWindow.OrdemDeProducao.cs (the order's context menu)
         { "ARQUIVOS", "ARCHIVOS" },
         { "Adicionar arquivos nesta pasta", "Agregar archivos a esta carpeta" },
         { "Escolhe arquivos no computador e põe nesta pasta", "Elige archivos en la computadora y los pone en esta carpeta" },
@@ -1540,7 +1540,7 @@ public static class Traducoes
         { "Papel da impressora", "Papel de la impresora" },
         { "A ordem de produção está desligada em Opções > Configurações: ela não vai sair junto com a impressão.", "La orden de producción está desactivada en Opciones > Configuración: no saldrá junto con la impresión." },
 
-        // MainWindow.2.xaml.cs, MainWindow.3.xaml.cs, MainWindow.13.xaml.cs (sections of a split file)
+        // MainWindow.Trechos.cs, MainWindow.Relatorio.cs, MainWindow.EdicaoDosTrechos.cs (sections of a split file)
         { "Tirar este trecho", "Quitar esta sección" },
         { "automático (pela cor)", "automático (por color)" },
         { "Ex.: 1   ·   2-fim   ·   1, fim   ·   2-penúltima", "Ej.: 1   ·   2-ultima   ·   1, ultima   ·   2-penúltima" },
@@ -1556,7 +1556,7 @@ public static class Traducoes
         { "Vai sair assim:", "Saldrá así:" },
         { "Os ajustes do driver deste trecho foram descartados: eles eram da máquina anterior.", "Los ajustes del controlador de esta sección se descartaron: eran de la impresora anterior." },
 
-        // MainWindow.4.xaml.cs (the license strip)
+        // MainWindow.Licenca.cs (the license strip)
         { "Preto e branco", "Blanco y negro" },
         { "Colorido", "Color" },
         { "Cor original", "Color original" },
@@ -1579,7 +1579,7 @@ public static class Traducoes
         { "Não consegui falar com o servidor. Confira a internet.", "No se pudo conectar con el servidor. Revise la conexión a internet." },
         { "Tudo certo com a assinatura.", "Todo en orden con la suscripción." },
 
-        // MainWindow.5.xaml.cs
+        // MainWindow.Usuarios.cs
         { "Não consegui abrir o trabalho:", "No se pudo abrir el trabajo:" },
         { "Há uma impressão em andamento, então a lista atual não pode ser trocada.\n\nJuntar o trabalho salvo com a lista atual?", "Hay una impresión en curso, así que la lista actual no se puede reemplazar.\n\n¿Unir el trabajo guardado a la lista actual?" },
         { "A lista já tem arquivos.\n\nSim: trocar a lista atual pelo trabalho salvo.\nNão: juntar o trabalho salvo com a lista atual.", "La lista ya tiene archivos.\n\nSí: reemplazar la lista actual por el trabajo guardado.\nNo: unir el trabajo guardado a la lista actual." },
@@ -1599,13 +1599,13 @@ public static class Traducoes
         { "Precisa da senha de um administrador para abrir", "Necesita la contraseña de un administrador para abrir" },
         { "Este usuário não pode imprimir em frente e verso.", "Este usuario no puede imprimir a doble cara." },
 
-        // MainWindow.6.xaml.cs
+        // MainWindow.Abertura.cs
         { "Este arquivo está em só frente, então não há lado de virada.\n\nMude a coluna LADO para Frente e Verso: a tela da virada abre em seguida.", "Este archivo está a una sola cara, así que no hay borde de giro.\n\nCambie la columna CARAS a Doble cara: la pantalla del giro se abre enseguida." },
         { "Estes arquivos estão em só frente, então não há lado de virada.\n\nMude a coluna LADO para Frente e Verso: a tela da virada abre em seguida.", "Estos archivos están a una sola cara, así que no hay borde de giro.\n\nCambie la columna CARAS a Doble cara: la pantalla del giro se abre enseguida." },
         { "Lado da virada: misturado", "Borde de giro: mixto" },
         { "Há uma impressão em andamento. Fechar mesmo assim?", "Hay una impresión en curso. ¿Cerrar de todos modos?" },
 
-        // MainWindow.8.xaml.cs
+        // MainWindow.Opcoes.cs
         { "Instalar atualização", "Instalar actualización" },
         { "Opções > Configurações", "Opciones > Configuración" },
         { "A ordem de produção vai sair a cada arquivo que terminar.", "La orden de producción saldrá con cada archivo que termine." },
@@ -1642,7 +1642,7 @@ public static class Traducoes
         { "Tempo estimado", "Tiempo estimado" },
         { "(sem impressora)", "(sin impresora)" },
 
-        // MainWindow.9.xaml.cs
+        // MainWindow.Auxiliares.cs
         { "A tabela de custos", "La tabla de costos" },
         { "Cancelar impressão", "Cancelar impresión" },
         { "Escolher quais pedidos param de sair, e apagar da fila do Windows o que já foi enviado", "Elegir qué pedidos dejan de salir, y borrar de la cola de Windows lo que ya se envió" },
@@ -1692,7 +1692,7 @@ public static class Traducoes
         { "1 arquivo leva folha já impressa.", "1 archivo lleva una hoja ya impresa." },
         { "Confira se o papel certo está carregado nessas gavetas: o que sair fora de ordem imprime em cima de material que já estava pronto.", "Revise que el papel correcto esté cargado en esas bandejas: lo que salga fuera de orden se imprime encima de material que ya estaba listo." },
 
-        // MainWindow.Lista.cs, MainWindow.MostrarPedidos.cs, MainWindow.PdfOps.cs, MainWindow.xaml.cs
+        // MainWindow.Lista.cs, MainWindow.MostrarPedidos.cs, MainWindow.PdfOps.cs, MainWindow.Andamento.cs
         { "Nome da pasta:", "Nombre de la carpeta:" },
         { "É preciso ter pelo menos duas pastas com arquivos para mudar a ordem.", "Se necesitan al menos dos carpetas con archivos para cambiar el orden." },
         { "Fixar no topo", "Fijar arriba" },
@@ -2212,7 +2212,7 @@ public static class Traducoes
         { "Cancelado pelo operador", "Cancelado por el operador" },
         { "Nenhuma página deste arquivo ficou para imprimir.", "No quedó ninguna página de este archivo para imprimir." },
 
-        // MultiplasImpressorasWindow.cs, PerfisNaTela.cs, MainWindow.Layout.cs, FlipEdgeWindow.cs, MainWindow.3.xaml.cs
+        // MultiplasImpressorasWindow.cs, PerfisNaTela.cs, MainWindow.Layout.cs, FlipEdgeWindow.cs, MainWindow.Relatorio.cs
         { "Selecione o lado", "Seleccione el lado" },
         { "Selecione a cor", "Seleccione el color" },
         { "Selecione o papel", "Seleccione el papel" },
