@@ -201,12 +201,11 @@ public partial class MainWindow : Window
     private void Idioma_Click(object sender, MouseButtonEventArgs e)
     {
         var escolhas = new ContextMenu { PlacementTarget = Box_Idioma, Placement = PlacementMode.Bottom, VerticalOffset = 4 };
-        var opcao = this;
         var selecionado = EscolhaDeIdioma();
         void AddOpcao(string valor, string rotulo)
         {
             var mi = new MenuItem { Header = rotulo, IsCheckable = true, IsChecked = valor == selecionado };
-            mi.Click += (_, _) => opcao.TrocarIdioma(valor);
+            mi.Click += (_, _) => TrocarIdioma(valor);
             escolhas.Items.Add(mi);
         }
         AddOpcao("auto", Idioma.T("Automático (idioma do Windows)"));
@@ -570,7 +569,7 @@ public partial class MainWindow : Window
         Det("O que a ficha pedia", item.Group?.SettingsLine);
         Det("Acabamento", item.Group?.NotesLine);
 
-        var registro = new RegistroDeImpressao
+        return new RegistroDeImpressao
         {
             Quando      = quando.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
             Computador  = Environment.MachineName,
@@ -601,6 +600,5 @@ public partial class MainWindow : Window
             Motivo      = cancelado ? (String.IsNullOrWhiteSpace(_usuarios.CurrentName) ? "cancelado pelo operador" : $"cancelado por {_usuarios.CurrentName}") : (erro ?? ""),
             Detalhes    = detalhes,
         };
-        return registro;
     }
 }
