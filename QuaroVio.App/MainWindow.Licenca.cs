@@ -54,23 +54,23 @@ public partial class MainWindow : Window
 
             // When the job is split by copies, the total across all printers counts as the copies.
             // Either way it is at least 1.
-            int copiasAls = CopyPlanner.IsSplit(prof) ? Math.Max(1, CopyPlanner.TotalCopies(prof)) : Math.Max(1, prof.Copies);
+            int copiasTotais = CopyPlanner.IsSplit(prof) ? Math.Max(1, CopyPlanner.TotalCopies(prof)) : Math.Max(1, prof.Copies);
             // An empty document returns before the range is parsed, keeping the copy count worked
             // out above.
-            if (item.PageCount == 0) return (0, 0, copiasAls, new List<SegmentJob>());
+            if (item.PageCount == 0) return (0, 0, copiasTotais, new List<SegmentJob>());
             var range = SheetPlanner.ParsePageRange(prof.PageRange, item.PageCount);
             var paginas = SheetPlanner.ApplyParity(range, prof.Parity).ToList();
             // A black-and-white profile counts no colour pages, even when the document has
             // coloured ones.
             int coloridas = prof.ColorMode == ColorMode.Grayscale ? 0 : paginas.Count(comCor.Contains);
-            return (paginas.Count, coloridas, copiasAls, new List<SegmentJob>());
+            return (paginas.Count, coloridas, copiasTotais, new List<SegmentJob>());
         }
         catch
         {
             // Any failure in the planners falls back to the whole document's counts. Range, parity
             // and segments are ignored here.
-            var copias = prof.ColorMode == ColorMode.Grayscale ? 0 : item.ColorPageCount;
-            return (item.PageCount, copias, Math.Max(1, prof.Copies), new List<SegmentJob>());
+            var coloridas = prof.ColorMode == ColorMode.Grayscale ? 0 : item.ColorPageCount;
+            return (item.PageCount, coloridas, Math.Max(1, prof.Copies), new List<SegmentJob>());
         }
     }
 
@@ -156,16 +156,16 @@ public partial class MainWindow : Window
     {
         var nossa = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         if (nossa == IntPtr.Zero) return;
-        var tantos = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
+        var relogio = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
         int tentativa = 0;
-        tantos.Tick += (_, _) =>
+        relogio.Tick += (_, _) =>
         {
             // 66 ticks of 120 ms is about 7.9 s before giving up.
-            if (++tentativa > 66) { tantos.Stop(); return; }   // ~8 s
+            if (++tentativa > 66) { relogio.Stop(); return; }   // ~8 s
             var dono = GetWindow(nossa, GwEnabledPopup);
             // The timer keeps running until an enabled popup owned by our window is visible.
             if (dono == IntPtr.Zero || !IsWindowVisible(dono)) return;   // ainda não apareceu: tenta no próximo tique
-            tantos.Stop();
+            relogio.Stop();
             try
             {
                 // With MONITOR_DEFAULTTONULL, MonitorFromRect returns zero only when the rectangle
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
             }
             catch { }
         };
-        tantos.Start();
+        relogio.Start();
     }
 
     /// <summary>Carrega a licença, mostra a barra e, em segundo plano, confere a licença
@@ -494,12 +494,12 @@ public partial class MainWindow : Window
     private void MultiplasDaLinha_Click(object sender, RoutedEventArgs e)
     {
         if (((sender as FrameworkContentElement)?.DataContext ?? (sender as FrameworkElement)?.DataContext)
-            is not DocumentItem c) return;
+            is not DocumentItem alvo) return;
         // Se a linha faz parte da seleção, leva a seleção inteira; senão, só ela.
         var selecao = SelectedItems();
         // A row that is part of the selection carries the whole selection. Otherwise only that row
         // is used.
-        AbrirMultiplas(selecao.Contains(c) ? selecao.ToList() : [c], c);
+        AbrirMultiplas(selecao.Contains(alvo) ? selecao.ToList() : [alvo], alvo);
     }
     private void AbrirMultiplasDoPainel_Click(object sender, RoutedEventArgs e)
         => AbrirMultiplas(EditaveisDaSelecao(), AncoraDaDivisao());
