@@ -67,7 +67,7 @@ public partial class MainWindow : Window
         _preparer.CostTable = win.Result;
         SettingsStore.Save(_settings);
         // só os que ainda podem mudar
-        foreach (var d in _items.Where(i => !EmImpressao(i))) _preparer.Reestimate(d);
+        foreach (var item in _items.Where(i => !EmImpressao(i))) _preparer.Reestimate(item);
         RefreshPanelFacts();
         UpdateTotals();
     }
@@ -126,11 +126,11 @@ public partial class MainWindow : Window
         if (outras <= 0) return;                     // ainda não medida nesta passada
         // The column never gets narrower than 220, and 22 is held back beyond the other columns.
         // With an area of 900 and other columns of 500, the name gets 378.
-        double hoje = Math.Max(220, area - outras - 22);
+        double largura = Math.Max(220, area - outras - 22);
         // Changes under one pixel are ignored, so that resizing the column does not keep
         // re-triggering the fit.
-        if (Math.Abs(Col_Arquivo.ActualWidth - hoje) < 1) return;
-        Col_Arquivo.Width = new DataGridLength(hoje);
+        if (Math.Abs(Col_Arquivo.ActualWidth - largura) < 1) return;
+        Col_Arquivo.Width = new DataGridLength(largura);
     }
 
     private void UpdateTotals()
@@ -138,12 +138,12 @@ public partial class MainWindow : Window
         if (_loading || _bulkAdd) return;                    // um custo por arquivo que chega é trabalho perdido
         try
         {
-            List<DocumentItem> p = ProntosParaFila(_items);
+            List<DocumentItem> prontos = ProntosParaFila(_items);
 
             // Items that are neither ready nor printing are counted as barred. With 10 items, 5
             // ready and 2 printing, that gives 3. One of those lacking a printer or configuration
             // leaves 2 barred.
-            int barrados = _items.Count - p.Count - _items.Count(EmImpressao);
+            int barrados = _items.Count - prontos.Count - _items.Count(EmImpressao);
             int semImpressora = _items.Count(i => i.FaltaConfigurar && !EmImpressao(i)
                                                   && i.Status is not (ItemStatus.Processing or ItemStatus.Awaiting));
             // Those lacking a printer get their own message, so they are taken out of the barred
@@ -184,11 +184,11 @@ public partial class MainWindow : Window
             // While waiting for the analysis, the print button keeps whatever label it already
             // has.
             if (!_esperandoAnalise)
-                Btn_Print.Content = p.Count switch
+                Btn_Print.Content = prontos.Count switch
                 {
                     0 => rotuloPrincipal,
                     1 => $"{rotuloPrincipal} 1 arquivo",
-                    _ => $"{rotuloPrincipal} {p.Count} arquivos"
+                    _ => $"{rotuloPrincipal} {prontos.Count} arquivos"
                 };
 
             UpdateGroupTotals();
