@@ -61,13 +61,13 @@ public partial class MainWindow : Window
             }
             else
             {
-                var r = Aviso.Show(
+                var resposta = Aviso.Show(
                     "A lista já tem arquivos.\n\nSim: trocar a lista atual pelo trabalho salvo.\n" +
                     "Não: juntar o trabalho salvo com a lista atual.",
                     "Abrir trabalho", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-                if (r == MessageBoxResult.Cancel)
+                if (resposta == MessageBoxResult.Cancel)
                     return;
-                if (r == MessageBoxResult.Yes)
+                if (resposta == MessageBoxResult.Yes)
                     LimparListaParaSessao();
             }
         }
@@ -351,11 +351,11 @@ public partial class MainWindow : Window
             if (monitor != 0 && GetMonitorInfo(monitor, ref info))
             {
                 // Converte os pixels do dispositivo para as unidades do WPF.
-                var fora = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice
+                var doDispositivo = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice
                            ?? Matrix.Identity;
 
-                var topoEsquerda = fora.Transform(new System.Windows.Point(info.rcWork.Left, info.rcWork.Top));
-                var baixoDireita = fora.Transform(new System.Windows.Point(info.rcWork.Right, info.rcWork.Bottom));
+                var topoEsquerda = doDispositivo.Transform(new System.Windows.Point(info.rcWork.Left, info.rcWork.Top));
+                var baixoDireita = doDispositivo.Transform(new System.Windows.Point(info.rcWork.Right, info.rcWork.Bottom));
                 return new Rect(topoEsquerda, baixoDireita);
             }
         }
