@@ -76,25 +76,25 @@ public partial class MainWindow : Window
     /// <summary>
     /// Auto defaults to the zero value of SegmentAuto when the caller passes nothing.
     /// </summary>
-    internal static PrintSegment NovoTrecho(string nome, string pags, string imp, ColorMode cor,
-        System.Drawing.Printing.Duplex d, SegmentAuto auto = default)
+    internal static PrintSegment NovoTrecho(string nome, string pags, string impressora, ColorMode cor,
+        System.Drawing.Printing.Duplex lado, SegmentAuto auto = default)
     {
         return new PrintSegment
         {
             Name = nome,
             PageRange = pags,
-            PrinterName = imp,
+            PrinterName = impressora,
             ColorMode = cor,
-            Duplex = d,
+            Duplex = lado,
             Auto = auto
         };
     }
 
-    private static string Faceta(string k, Dictionary<string, string> facetas)
+    private static string Faceta(string chave, Dictionary<string, string> facetas)
     {
         // A missing key gives an empty string, not an exception, so callers can show a blank cell
         // for an absent facet.
-        if (!facetas.TryGetValue(k, out var valor))
+        if (!facetas.TryGetValue(chave, out var valor))
             return "";
         return Maiuscula(valor);
     }
