@@ -43,13 +43,13 @@ public partial class MainWindow : Window
                     return (jobs.Sum(j => j.Pages.Count),
                             jobs.Sum(j => j.Profile.ColorMode == ColorMode.Grayscale ? 0 : j.Pages.Count(comCor.Contains)), copias[0], jobs);
                 // Trechos com cópias diferentes: as contas já saem multiplicadas e a cópia fica em 1.
-                var copiasFisicas = jobs.Sum(j => j.Pages.Count * j.Profile.Copies);
+                var paginasFisicas = jobs.Sum(j => j.Pages.Count * j.Profile.Copies);
                 // Segments with different copy counts are multiplied here and copies is returned
                 // as 1, so callers that multiply pages by copies (PaginasQueSaem) don't count them
                 // twice. Example: 4 pages × 2 copies plus 3 pages × 5 copies gives 23 pages and 1
                 // copy.
-                var copiasColoridas = jobs.Sum(j => (j.Profile.ColorMode == ColorMode.Grayscale ? 0 : j.Pages.Count(comCor.Contains)) * j.Profile.Copies);
-                return (copiasFisicas, copiasColoridas, 1, jobs);
+                var paginasColoridas = jobs.Sum(j => (j.Profile.ColorMode == ColorMode.Grayscale ? 0 : j.Pages.Count(comCor.Contains)) * j.Profile.Copies);
+                return (paginasFisicas, paginasColoridas, 1, jobs);
             }
 
             // When the job is split by copies, the total across all printers counts as the copies.
