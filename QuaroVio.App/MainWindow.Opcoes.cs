@@ -430,8 +430,8 @@ public partial class MainWindow : Window
         {
             // A printer seen for the first time starts at (0, 0). Each call adds one document and
             // its sheets. Names that differ only in case go to the same entry.
-            var kv = mapa.TryGetValue(impressora, out var v) ? v : (0, 0);
-            mapa[impressora] = (kv.Item1 + 1, kv.Item2 + folhas);
+            var atual = mapa.TryGetValue(impressora, out var v) ? v : (0, 0);
+            mapa[impressora] = (atual.Item1 + 1, atual.Item2 + folhas);
         }
 
         foreach (var item in queue)
