@@ -352,7 +352,7 @@ public partial class MainWindow : Window
             {
                 // Converte os pixels do dispositivo para as unidades do WPF.
                 var doDispositivo = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformFromDevice
-                           ?? Matrix.Identity;
+                                    ?? Matrix.Identity;
 
                 var topoEsquerda = doDispositivo.Transform(new System.Windows.Point(info.rcWork.Left, info.rcWork.Top));
                 var baixoDireita = doDispositivo.Transform(new System.Windows.Point(info.rcWork.Right, info.rcWork.Bottom));
