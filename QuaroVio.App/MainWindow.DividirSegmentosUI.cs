@@ -91,27 +91,27 @@ public partial class MainWindow
         var semCor = Existe(_settings.SplitMonoPrinter) ? _settings.SplitMonoPrinter : padrao;
         // Default duplex becomes Vertical, so the body of a split defaults to double-sided; covers
         // are always Simplex.
-        var frente = anchor.Settings.Duplex == System.Drawing.Printing.Duplex.Default
+        var lado = anchor.Settings.Duplex == System.Drawing.Printing.Duplex.Default
                         ? System.Drawing.Printing.Duplex.Vertical : anchor.Settings.Duplex;
 
         return qual switch
         {
             "capa2"   => new() { NovoTrecho("Capa e contracapa", "1, fim", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                 NovoTrecho("Miolo", "2-penúltima", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
+                                 NovoTrecho("Miolo", "2-penúltima", semCor, ColorMode.Grayscale, lado, SegmentAuto.None) },
             "socapa"  => new() { NovoTrecho("Somente a capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None) },
 
             // O programa separa sozinho as páginas que precisam de cor.
-            "cor"     => new() { NovoTrecho("Páginas com cor", "", comCor, ColorMode.Color, frente, SegmentAuto.ComCor),
-                                 NovoTrecho("Páginas sem cor", "", semCor, ColorMode.Grayscale, frente, SegmentAuto.SemCor) },
+            "cor"     => new() { NovoTrecho("Páginas com cor", "", comCor, ColorMode.Color, lado, SegmentAuto.ComCor),
+                                 NovoTrecho("Páginas sem cor", "", semCor, ColorMode.Grayscale, lado, SegmentAuto.SemCor) },
 
             // Se o arquivo já vinha dividido, os trechos são mantidos.
             "livre"   => SegmentPlanner.IsSplit(anchor.Settings)
                              ? anchor.Settings.Segments.Select(s => s.Clone()).ToList()
                              : new() { NovoTrecho("Trecho 1", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                       NovoTrecho("Trecho 2", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
+                                       NovoTrecho("Trecho 2", "2-fim", semCor, ColorMode.Grayscale, lado, SegmentAuto.None) },
 
             _ =>        new() { NovoTrecho("Capa", "1", comCor, ColorMode.Color, System.Drawing.Printing.Duplex.Simplex, SegmentAuto.None),
-                                NovoTrecho("Miolo", "2-fim", semCor, ColorMode.Grayscale, frente, SegmentAuto.None) },
+                                NovoTrecho("Miolo", "2-fim", semCor, ColorMode.Grayscale, lado, SegmentAuto.None) },
         };
     }
 
