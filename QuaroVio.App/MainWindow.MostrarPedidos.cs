@@ -104,7 +104,7 @@ public partial class MainWindow
         foreach (var a in alvos) _rastro.Esquecer(a);
 
         // 5) Quem estava esperando a vez de emendar com o que acabou de morrer também não sai.
-        var combinadas = _partesEsperando.RemoveAll(p => alvos.Contains(p.Item));
+        var partesEsperando = _partesEsperando.RemoveAll(p => alvos.Contains(p.Item));
 
         RefreshPanelFacts();
         UpdateTotals();
@@ -112,7 +112,7 @@ public partial class MainWindow
         // alvos.Count - paraVoltar.Count gives the files that stop being sent; with 5 targets and
         // 2 taken from the queue, 3 are reported as stopped.
         Lbl_Progress.Text = Recado(pedidos.Count, paraVoltar.Count, alvos.Count - paraVoltar.Count,
-                                   limpos, limparSpooler, combinadas);
+                                   limpos, limparSpooler, partesEsperando);
 
         if (naoRemovidos.Count > 0)
         {
@@ -126,19 +126,19 @@ public partial class MainWindow
     }
 
     private static string Recado(int pedidos, int tirados, int parados, int apagados,
-                                 bool limparSpooler, int combinadas)
+                                 bool limparSpooler, int partesEsperando)
     {
-        var p = new List<string> { pedidos == 1 ? "1 pedido cancelado" : $"{pedidos} pedidos cancelados" };
-        if (parados > 0) p.Add(parados == 1 ? "1 arquivo para de ser enviado" : $"{parados} arquivos param de ser enviados");
-        if (tirados > 0) p.Add(tirados == 1 ? "1 arquivo saiu da fila" : $"{tirados} arquivos saíram da fila");
+        var frases = new List<string> { pedidos == 1 ? "1 pedido cancelado" : $"{pedidos} pedidos cancelados" };
+        if (parados > 0) frases.Add(parados == 1 ? "1 arquivo para de ser enviado" : $"{parados} arquivos param de ser enviados");
+        if (tirados > 0) frases.Add(tirados == 1 ? "1 arquivo saiu da fila" : $"{tirados} arquivos saíram da fila");
         if (limparSpooler)
-            p.Add(apagados switch
+            frases.Add(apagados switch
             {
                 0 => "nada havia chegado à fila do Windows",
                 1 => "1 trabalho apagado da fila do Windows",
                 _ => $"{apagados} trabalhos apagados da fila do Windows",
             });
-        if (combinadas > 0) p.Add(combinadas == 1 ? "1 parte que esperava a vez também não sai" : $"{combinadas} partes que esperavam a vez também não saem");
-        return string.Join(". ", p) + ".";
+        if (partesEsperando > 0) frases.Add(partesEsperando == 1 ? "1 parte que esperava a vez também não sai" : $"{partesEsperando} partes que esperavam a vez também não saem");
+        return string.Join(". ", frases) + ".";
     }
 }
