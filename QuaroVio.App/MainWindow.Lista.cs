@@ -582,15 +582,15 @@ public partial class MainWindow
         _bulkAdd = true;
         try
         {
-            foreach (var o in pedidos)
+            foreach (var pedido in pedidos)
             {
                 // A mesma pasta de pedido adicionada de novo não duplica o pedido.
-                if (_items.Any(i => i.Group is { Manual: false } g && string.Equals(g.FolderPath, o.FolderPath, StringComparison.OrdinalIgnoreCase)))
+                if (_items.Any(i => i.Group is { Manual: false } g && string.Equals(g.FolderPath, pedido.FolderPath, StringComparison.OrdinalIgnoreCase)))
                 {
-                    repetidos += o.Files.Count;
+                    repetidos += pedido.Files.Count;
                     continue;
                 }
-                novos.AddRange(AdicionarPedido(o));
+                novos.AddRange(AdicionarPedido(pedido));
             }
             foreach (var caminho in soltos)
             {
@@ -645,48 +645,48 @@ public partial class MainWindow
     }
 
     /// <summary>Um pedido achado na pasta: a pasta na lista com a ficha, a conferência e os avisos, e os arquivos dela.</summary>
-    private List<DocumentItem> AdicionarPedido(ScannedOrder o)
+    private List<DocumentItem> AdicionarPedido(ScannedOrder pedido)
     {
-        var ficha = o.Sheet;
-        var grupo = new OrderGroup(ficha?.HeaderTitle() is { Length: > 0 } titulo ? titulo : o.FolderName, o.FolderPath, ficha)
+        var ficha = pedido.Sheet;
+        var grupo = new OrderGroup(ficha?.HeaderTitle() is { Length: > 0 } titulo ? titulo : pedido.FolderName, pedido.FolderPath, ficha)
         {
             Subtitle = ficha?.HeaderSubtitle() ?? "",
             SettingsLine = ficha?.DescribeSettings() ?? "",
         };
 
-        if (o.Missing.Count > 0 || o.Unlisted.Count > 0)
+        if (pedido.Missing.Count > 0 || pedido.Unlisted.Count > 0)
         {
             grupo.ConferenceWarning = true;
-            grupo.ConferenceBadge = o.Missing.Count switch
+            grupo.ConferenceBadge = pedido.Missing.Count switch
             {
-                0 => o.Unlisted.Count == 1 ? "1 arquivo fora da ficha" : $"{o.Unlisted.Count} arquivos fora da ficha",
+                0 => pedido.Unlisted.Count == 1 ? "1 arquivo fora da ficha" : $"{pedido.Unlisted.Count} arquivos fora da ficha",
                 1 => "Falta 1 arquivo",
-                _ => $"Faltam {o.Missing.Count} arquivos",
+                _ => $"Faltam {pedido.Missing.Count} arquivos",
             };
             var detalhe = new List<string>();
-            if (o.Missing.Count > 0) detalhe.Add("A ficha pede e a pasta não tem: " + string.Join(", ", o.Missing));
-            if (o.Unlisted.Count > 0) detalhe.Add("Na pasta e fora da ficha: " + string.Join(", ", o.Unlisted));
+            if (pedido.Missing.Count > 0) detalhe.Add("A ficha pede e a pasta não tem: " + string.Join(", ", pedido.Missing));
+            if (pedido.Unlisted.Count > 0) detalhe.Add("Na pasta e fora da ficha: " + string.Join(", ", pedido.Unlisted));
             grupo.ConferenceDetail = string.Join("\n", detalhe);
         }
-        else if (o.AllSheets.Any(s => s.ExpectedFiles.Count > 0))
+        else if (pedido.AllSheets.Any(s => s.ExpectedFiles.Count > 0))
         {
             grupo.ConferenceBadge = "Conferido";
             grupo.ConferenceDetail = "Todos os arquivos da ficha estão na pasta.";
         }
 
         if (ficha is not null) grupo.AddNotes(ficha.Notes);
-        grupo.AddNotes(o.ExtraNotes);
-        if (o.IgnoredSheets.Count > 0) grupo.AddAlert("Ficha(s) que não valeram: " + string.Join(", ", o.IgnoredSheets));
-        if (o.UnreadSheets.Count > 0) grupo.AddAlert("Não consegui ler: " + string.Join(", ", o.UnreadSheets));
-        if (o.SheetIsWeak && ficha is not null) grupo.AddAlert($"A ficha {ficha.FileName} diz pouco sobre o pedido: confira a configuração.");
+        grupo.AddNotes(pedido.ExtraNotes);
+        if (pedido.IgnoredSheets.Count > 0) grupo.AddAlert("Ficha(s) que não valeram: " + string.Join(", ", pedido.IgnoredSheets));
+        if (pedido.UnreadSheets.Count > 0) grupo.AddAlert("Não consegui ler: " + string.Join(", ", pedido.UnreadSheets));
+        if (pedido.SheetIsWeak && ficha is not null) grupo.AddAlert($"A ficha {ficha.FileName} diz pouco sobre o pedido: confira a configuração.");
         if (ficha is { Unknown.Count: > 0 }) grupo.AddAlert("Linhas da ficha que o programa não entendeu: " + string.Join(" · ", ficha.Unknown));
 
         var partes = new Dictionary<ScannedPart, OrderPart>();
-        for (int i = 0; i < o.Parts.Count; i++)
-            partes[o.Parts[i]] = new OrderPart(i + 1, o.Parts[i].Name, o.Parts[i].FolderPath, o.Parts[i].Sheet);
+        for (int i = 0; i < pedido.Parts.Count; i++)
+            partes[pedido.Parts[i]] = new OrderPart(i + 1, pedido.Parts[i].Name, pedido.Parts[i].FolderPath, pedido.Parts[i].Sheet);
 
         var novos = new List<DocumentItem>();
-        foreach (var f in o.Files)
+        foreach (var f in pedido.Files)
         {
             var item = NovoItem(f.Path, grupo, f.Part is null ? OrderPart.Nenhuma : partes[f.Part], f.Subfolder);
             _items.Add(item);
