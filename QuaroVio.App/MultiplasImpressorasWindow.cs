@@ -441,16 +441,16 @@ public sealed class MultiplasImpressorasWindow : Window
         raiz.Children.Add(faixaCaixa);
 
         // O total à esquerda e "Dividir igualmente" à direita.
-        Grid rodape = new() { Margin = new Thickness(0, 6, 0, 0) };
-        rodape.Children.Add(_total);
+        Grid linhaDoTotal = new() { Margin = new Thickness(0, 6, 0, 0) };
+        linhaDoTotal.Children.Add(_total);
 
         Button dividir = LinkBotao("Dividir igualmente", Paint.Blue);
         dividir.HorizontalAlignment = HorizontalAlignment.Right;
         dividir.ToolTip = "Reparte o total igualmente entre as impressoras escolhidas";
         dividir.Click += (_, _) => DividirIgual();
-        rodape.Children.Add(dividir);
+        linhaDoTotal.Children.Add(dividir);
 
-        raiz.Children.Add(rodape);
+        raiz.Children.Add(linhaDoTotal);
 
         if (_itens.Count > 1)
         {
@@ -700,9 +700,9 @@ public sealed class MultiplasImpressorasWindow : Window
         // ao mexer no dropdown.
         if (impressoras.SelectedItem == null)
         {
-            List<string> com = [.. _impressoras, linha.PrinterName];
+            List<string> comADaLinha = [.. _impressoras, linha.PrinterName];
 
-            impressoras.ItemsSource = com;
+            impressoras.ItemsSource = comADaLinha;
             impressoras.SelectedItem = linha.PrinterName;
         }
 
