@@ -908,12 +908,12 @@ public sealed class OrganizadorWindow : WpfWindow
                 continue;
             var reparticao = ReparticaoDe(item);
             var prefixo = i == _naTela ? "" : item.FileName + ": ";
-            var doGasto = OrganizadorDePaginas.Conferir(reparticao.Impressas, item.PageCount);
-            if (doGasto is not null)
-                return prefixo + doGasto;
-            var doSobejo = OrganizadorDePaginas.Conferir(reparticao.Puxadas, item.PageCount);
-            if (doSobejo is not null)
-                return prefixo + doSobejo;
+            var erroDasImpressas = OrganizadorDePaginas.Conferir(reparticao.Impressas, item.PageCount);
+            if (erroDasImpressas is not null)
+                return prefixo + erroDasImpressas;
+            var erroDasPuxadas = OrganizadorDePaginas.Conferir(reparticao.Puxadas, item.PageCount);
+            if (erroDasPuxadas is not null)
+                return prefixo + erroDasPuxadas;
             // A tray for the already-printed sheets is required only when that field has pages.
             if (!string.IsNullOrWhiteSpace(reparticao.Puxadas)
                 && string.IsNullOrWhiteSpace(reparticao.BandejaPuxada))
@@ -1020,8 +1020,8 @@ public sealed class OrganizadorWindow : WpfWindow
 
         // Cada cópia sai com isto; folhas e custo já levam as cópias. Quando o pedido inteiro
         // é de um arquivo só e uma cópia só, o total repetiria o de cima e não entra na linha.
-        var conta1 = MontagemPlanner.Contar(PerfilDe(itemDaVez, copias), itemDaVez.PageCount, duplex);
-        var linha = $"Cada cópia sai com {conta1.Total} folha(s).";
+        var contaDaVez = MontagemPlanner.Contar(PerfilDe(itemDaVez, copias), itemDaVez.PageCount, duplex);
+        var linha = $"Cada cópia sai com {contaDaVez.Total} folha(s).";
         // For a single file and a single copy, the total would repeat the sentence before it, so
         // it is left out.
         if (_itens.Count > 1 || copias > 1)
@@ -1369,12 +1369,12 @@ public sealed class OrganizadorWindow : WpfWindow
             var (folha, lados) = await System.Threading.Tasks.Task.Run(
                 () =>
                 {
-                    var mandam = servico.CountSides(copia);
+                    var quantosLados = servico.CountSides(copia);
                     // A count of zero or less means the service has nothing to draw. It comes back
                     // as `(null, 0)` and is shown as "no preview" instead of being rendered.
-                    return mandam <= 0
+                    return quantosLados <= 0
                         ? (null, 0)
-                        : (servico.Render(copia, Math.Clamp(ladoPedido, 0, mandam - 1), 520, meu.Token), mandam);
+                        : (servico.Render(copia, Math.Clamp(ladoPedido, 0, quantosLados - 1), 520, meu.Token), quantosLados);
                 },
                 meu.Token);
             // The reference check matters as much as the token. An older call that finished just
