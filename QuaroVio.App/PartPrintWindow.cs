@@ -453,11 +453,11 @@ public sealed class PartPrintWindow : Window
     private void AcrescentarImpressora()
     {
         var linhas = LinhasDaVez();
-        var valem = ItemDaVez;
+        var item = ItemDaVez;
         var juntas = linhas.Select(l => l.Faixa).ToList();
         // The new row starts with the pages that no row covers yet. With 20 pages and one row at
         // "1-15", it starts with the remainder, so the file is fully covered with one click.
-        var sobra = TextoDeFaixa.Sobra(juntas, valem.PageCount);
+        var sobra = TextoDeFaixa.Sobra(juntas, item.PageCount);
         linhas.Add(new LinhaDaDivisao
         {
             Faixa = sobra,
@@ -518,22 +518,22 @@ public sealed class PartPrintWindow : Window
         var sobra = TextoDeFaixa.Sobra(juntas, item.PageCount);
         // Overlaps are checked only when there are at least two rows.
         var repetidas = juntas.Count > 1 ? TextoDeFaixa.Repetidas(juntas, item.PageCount) : "";
-        var numa = new List<string>();
+        var avisos = new List<string>();
         if (sobra.Length > 0)
         {
-            numa.Add($"Não saem: {sobra}");
+            avisos.Add($"Não saem: {sobra}");
         }
         if (repetidas.Length > 0)
         {
-            numa.Add($"Em duas linhas: {repetidas} (sai só na de cima)");
+            avisos.Add($"Em duas linhas: {repetidas} (sai só na de cima)");
         }
-        if (numa.Count == 0)
+        if (avisos.Count == 0)
         {
             _sobra.Text = $"As {item.PageCount} páginas têm impressora.";
             _sobra.Foreground = Lic.Verde;
             return;
         }
-        _sobra.Text = string.Join("  ·  ", numa);
+        _sobra.Text = string.Join("  ·  ", avisos);
         // Amber marks pages that fall in two rows. Pages left out only get the muted colour.
         _sobra.Foreground = repetidas.Length > 0 ? Lic.Ambar : Paint.Muted;
     }
@@ -852,13 +852,13 @@ public sealed class PartPrintWindow : Window
         // With several rows, the preview shows the pages of the selected row. An empty range
         // counts as the whole file.
         var pedidas = porLinha ? PaginasDaLinha(item, LinhaDaVez()) : PaginasDaParte(item);
-        var custoDo = 0m;
+        var custoDeste = 0m;
         if (pedidas > 0)
         {
             try
             {
                 var parcial = CostEstimator.EstimateWith(item, PerfilDaImpressao(item, copias), _tabela);
-                custoDo = parcial.Total;
+                custoDeste = parcial.Total;
                 // Only the total is used here. Sheet counts come from Recalcular.
                 _ = parcial.PhysicalSheets;
             }
@@ -897,9 +897,9 @@ public sealed class PartPrintWindow : Window
         var porEssa = porLinha ? "DESTA LINHA" : "DESTE";
         Numero("PÁGINAS " + porEssa, (pedidas * copias).ToString(), false);
         Numero("CÓPIAS", copias.ToString(), false);
-        if (_mostrarCusto && custoDo > decimal.Zero)
+        if (_mostrarCusto && custoDeste > decimal.Zero)
         {
-            Numero("CUSTO " + porEssa, Moeda.Formatar(custoDo), true);
+            Numero("CUSTO " + porEssa, Moeda.Formatar(custoDeste), true);
         }
         // The totals footer appears only when there is more than one file or printer. Otherwise it
         // would repeat the numbers above it.
