@@ -250,14 +250,13 @@ public sealed class PartPrintWindow : Window
             Grid.SetColumn(o, c);
             tabela.Children.Add(o);
         }
-        var borda = new Border
+        return new Border
         {
             Background = Paint.Soft,
             BorderBrush = Paint.Line,
             BorderThickness = new Thickness(0, 0, 0, 1),
             Child = tabela,
         };
-        return borda;
     }
 
     private UIElement LinhaDaTabela(LinhaDaDivisao linha, int indice, int quantas)
@@ -638,7 +637,7 @@ public sealed class PartPrintWindow : Window
         pilha.Children.Add(_obsDaFolha!);
         pilha.Children.Add(_numerosDaPrevia!);
 
-        var coluna = new Border
+        return new Border
         {
             Width = LarguraDaPrevia,
             Background = System.Windows.Media.Brushes.White,
@@ -646,7 +645,6 @@ public sealed class PartPrintWindow : Window
             BorderThickness = new Thickness(1, 0, 0, 0),
             Child = pilha,
         };
-        return coluna;
     }
 
     private Button SetaDaFolha(string glifo, int passo)
@@ -1609,13 +1607,12 @@ public sealed class PartPrintWindow : Window
             // A prévia nasce aberta: o botão de abrir só aparece depois de ocultá-la.
             _verPrevia.Visibility = Visibility.Collapsed;
 
-            var janela = pilha;
             var corpo = new Grid();
             corpo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             corpo.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            Grid.SetColumn(janela, 0);
+            Grid.SetColumn(pilha, 0);
             Grid.SetColumn(_colunaDaPrevia, 1);
-            corpo.Children.Add(janela);
+            corpo.Children.Add(pilha);
             corpo.Children.Add(_colunaDaPrevia);
             Content = corpo;
 
