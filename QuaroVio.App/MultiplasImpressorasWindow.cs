@@ -1889,7 +1889,7 @@ public sealed class MultiplasImpressorasWindow : Window
         _sepTitulo.Text = "▤  Folha de separação configurada";
         _sepTitulo.Foreground = Roxo;
 
-        // Any value other than PerCopy is shown as "Após o trabalho".
+        // Any value other than BetweenCopies is shown as "Após o trabalho".
         string quando = _separadora.Quando == SeparatorWhen.BetweenCopies
             ? "Em cada cópia"
             : "Após o trabalho";

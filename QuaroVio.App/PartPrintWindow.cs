@@ -2062,7 +2062,7 @@ public sealed class PartPrintWindow : Window
             return 0;
         }
         var marcadas = _caixaDaFolha.Marcadas().ToHashSet(StringComparer.CurrentCultureIgnoreCase);
-        // Once per printer per file, or once per copy with EachCopy. Two marked printers in one
+        // Once per printer per file, or once per copy with BetweenCopies. Two marked printers in one
         // file with 3 copies gives 2 × 3 = 6 sheets for that file.
         var porVez = _caixaDaFolha.Quando == SeparatorWhen.BetweenCopies ? copias : 1;
         var total = 0;
