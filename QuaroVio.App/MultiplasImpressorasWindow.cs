@@ -441,16 +441,16 @@ public sealed class MultiplasImpressorasWindow : Window
         raiz.Children.Add(faixaCaixa);
 
         // O total à esquerda e "Dividir igualmente" à direita.
-        Grid rodape = new() { Margin = new Thickness(0, 6, 0, 0) };
-        rodape.Children.Add(_total);
+        Grid linhaDoTotal = new() { Margin = new Thickness(0, 6, 0, 0) };
+        linhaDoTotal.Children.Add(_total);
 
         Button dividir = LinkBotao("Dividir igualmente", Paint.Blue);
         dividir.HorizontalAlignment = HorizontalAlignment.Right;
         dividir.ToolTip = "Reparte o total igualmente entre as impressoras escolhidas";
         dividir.Click += (_, _) => DividirIgual();
-        rodape.Children.Add(dividir);
+        linhaDoTotal.Children.Add(dividir);
 
-        raiz.Children.Add(rodape);
+        raiz.Children.Add(linhaDoTotal);
 
         if (_itens.Count > 1)
         {
@@ -700,9 +700,9 @@ public sealed class MultiplasImpressorasWindow : Window
         // ao mexer no dropdown.
         if (impressoras.SelectedItem == null)
         {
-            List<string> com = [.. _impressoras, linha.PrinterName];
+            List<string> comADaLinha = [.. _impressoras, linha.PrinterName];
 
-            impressoras.ItemsSource = com;
+            impressoras.ItemsSource = comADaLinha;
             impressoras.SelectedItem = linha.PrinterName;
         }
 
@@ -1889,7 +1889,7 @@ public sealed class MultiplasImpressorasWindow : Window
         _sepTitulo.Text = "▤  Folha de separação configurada";
         _sepTitulo.Foreground = Roxo;
 
-        // Any value other than PerCopy is shown as "Após o trabalho".
+        // Any value other than BetweenCopies is shown as "Após o trabalho".
         string quando = _separadora.Quando == SeparatorWhen.BetweenCopies
             ? "Em cada cópia"
             : "Após o trabalho";

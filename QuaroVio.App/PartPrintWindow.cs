@@ -250,14 +250,13 @@ public sealed class PartPrintWindow : Window
             Grid.SetColumn(o, c);
             tabela.Children.Add(o);
         }
-        var borda = new Border
+        return new Border
         {
             Background = Paint.Soft,
             BorderBrush = Paint.Line,
             BorderThickness = new Thickness(0, 0, 0, 1),
             Child = tabela,
         };
-        return borda;
     }
 
     private UIElement LinhaDaTabela(LinhaDaDivisao linha, int indice, int quantas)
@@ -453,11 +452,11 @@ public sealed class PartPrintWindow : Window
     private void AcrescentarImpressora()
     {
         var linhas = LinhasDaVez();
-        var valem = ItemDaVez;
+        var item = ItemDaVez;
         var juntas = linhas.Select(l => l.Faixa).ToList();
         // The new row starts with the pages that no row covers yet. With 20 pages and one row at
         // "1-15", it starts with the remainder, so the file is fully covered with one click.
-        var sobra = TextoDeFaixa.Sobra(juntas, valem.PageCount);
+        var sobra = TextoDeFaixa.Sobra(juntas, item.PageCount);
         linhas.Add(new LinhaDaDivisao
         {
             Faixa = sobra,
@@ -518,22 +517,22 @@ public sealed class PartPrintWindow : Window
         var sobra = TextoDeFaixa.Sobra(juntas, item.PageCount);
         // Overlaps are checked only when there are at least two rows.
         var repetidas = juntas.Count > 1 ? TextoDeFaixa.Repetidas(juntas, item.PageCount) : "";
-        var numa = new List<string>();
+        var avisos = new List<string>();
         if (sobra.Length > 0)
         {
-            numa.Add($"Não saem: {sobra}");
+            avisos.Add($"Não saem: {sobra}");
         }
         if (repetidas.Length > 0)
         {
-            numa.Add($"Em duas linhas: {repetidas} (sai só na de cima)");
+            avisos.Add($"Em duas linhas: {repetidas} (sai só na de cima)");
         }
-        if (numa.Count == 0)
+        if (avisos.Count == 0)
         {
             _sobra.Text = $"As {item.PageCount} páginas têm impressora.";
             _sobra.Foreground = Lic.Verde;
             return;
         }
-        _sobra.Text = string.Join("  ·  ", numa);
+        _sobra.Text = string.Join("  ·  ", avisos);
         // Amber marks pages that fall in two rows. Pages left out only get the muted colour.
         _sobra.Foreground = repetidas.Length > 0 ? Lic.Ambar : Paint.Muted;
     }
@@ -638,7 +637,7 @@ public sealed class PartPrintWindow : Window
         pilha.Children.Add(_obsDaFolha!);
         pilha.Children.Add(_numerosDaPrevia!);
 
-        var coluna = new Border
+        return new Border
         {
             Width = LarguraDaPrevia,
             Background = System.Windows.Media.Brushes.White,
@@ -646,7 +645,6 @@ public sealed class PartPrintWindow : Window
             BorderThickness = new Thickness(1, 0, 0, 0),
             Child = pilha,
         };
-        return coluna;
     }
 
     private Button SetaDaFolha(string glifo, int passo)
@@ -852,13 +850,13 @@ public sealed class PartPrintWindow : Window
         // With several rows, the preview shows the pages of the selected row. An empty range
         // counts as the whole file.
         var pedidas = porLinha ? PaginasDaLinha(item, LinhaDaVez()) : PaginasDaParte(item);
-        var custoDo = 0m;
+        var custoDeste = 0m;
         if (pedidas > 0)
         {
             try
             {
                 var parcial = CostEstimator.EstimateWith(item, PerfilDaImpressao(item, copias), _tabela);
-                custoDo = parcial.Total;
+                custoDeste = parcial.Total;
                 // Only the total is used here. Sheet counts come from Recalcular.
                 _ = parcial.PhysicalSheets;
             }
@@ -897,9 +895,9 @@ public sealed class PartPrintWindow : Window
         var porEssa = porLinha ? "DESTA LINHA" : "DESTE";
         Numero("PÁGINAS " + porEssa, (pedidas * copias).ToString(), false);
         Numero("CÓPIAS", copias.ToString(), false);
-        if (_mostrarCusto && custoDo > decimal.Zero)
+        if (_mostrarCusto && custoDeste > decimal.Zero)
         {
-            Numero("CUSTO " + porEssa, Moeda.Formatar(custoDo), true);
+            Numero("CUSTO " + porEssa, Moeda.Formatar(custoDeste), true);
         }
         // The totals footer appears only when there is more than one file or printer. Otherwise it
         // would repeat the numbers above it.
@@ -1609,13 +1607,12 @@ public sealed class PartPrintWindow : Window
             // A prévia nasce aberta: o botão de abrir só aparece depois de ocultá-la.
             _verPrevia.Visibility = Visibility.Collapsed;
 
-            var janela = pilha;
             var corpo = new Grid();
             corpo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             corpo.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            Grid.SetColumn(janela, 0);
+            Grid.SetColumn(pilha, 0);
             Grid.SetColumn(_colunaDaPrevia, 1);
-            corpo.Children.Add(janela);
+            corpo.Children.Add(pilha);
             corpo.Children.Add(_colunaDaPrevia);
             Content = corpo;
 
@@ -2065,7 +2062,7 @@ public sealed class PartPrintWindow : Window
             return 0;
         }
         var marcadas = _caixaDaFolha.Marcadas().ToHashSet(StringComparer.CurrentCultureIgnoreCase);
-        // Once per printer per file, or once per copy with EachCopy. Two marked printers in one
+        // Once per printer per file, or once per copy with BetweenCopies. Two marked printers in one
         // file with 3 copies gives 2 × 3 = 6 sheets for that file.
         var porVez = _caixaDaFolha.Quando == SeparatorWhen.BetweenCopies ? copias : 1;
         var total = 0;
