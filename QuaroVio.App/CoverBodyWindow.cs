@@ -448,9 +448,9 @@ public sealed class CoverBodyWindow : Window
             {
                 try
                 {
-                    var b = CostEstimator.EstimateWith(item, PerfilDoTrecho(item, t, copias), _tabela);
-                    folhas += b.PhysicalSheets;
-                    total += b.Total;
+                    var estimativa = CostEstimator.EstimateWith(item, PerfilDoTrecho(item, t, copias), _tabela);
+                    folhas += estimativa.PhysicalSheets;
+                    total += estimativa.Total;
                 }
                 catch { /* o trecho que não se pode orçar fica fora da soma */ }
             }
@@ -710,10 +710,10 @@ public sealed class CoverBodyWindow : Window
             _driverImpressora = maquina;
 
             // Os três escolhedores passam a falar o que o driver decidiu para este pedaço.
-            var s = DevModeManager.ReadSettings(maquina, resultado.DevMode);
-            if (s.DuplexMode is { } dx) Selecionar(_lado, dx);
-            if (s.Color is { } eh) Selecionar(_cor, eh ? ColorMode.Color : ColorMode.Grayscale);
-            if (!string.IsNullOrWhiteSpace(s.PaperSource)) EncherBandejas(s.PaperSource);
+            var lidas = DevModeManager.ReadSettings(maquina, resultado.DevMode);
+            if (lidas.DuplexMode is { } duplex) Selecionar(_lado, duplex);
+            if (lidas.Color is { } colorido) Selecionar(_cor, colorido ? ColorMode.Color : ColorMode.Grayscale);
+            if (!string.IsNullOrWhiteSpace(lidas.PaperSource)) EncherBandejas(lidas.PaperSource);
 
             Redesenhar();
             _dono.Recalcular();
