@@ -99,21 +99,21 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
         _nome.GotKeyboardFocus += (_, _) => Escolher(null);     // digitar o nome é escolher "pasta nova"
         _nome.TextChanged += (_, _) => Escolher(null);
 
-        var auxiliar = new StackPanel();
+        var blocoDoNome = new StackPanel();
         if (semPastas)
-            auxiliar.Children.Add(new TextBlock
+            blocoDoNome.Children.Add(new TextBlock
             {
                 Text = "Nome da pasta", FontSize = 12.5, Foreground = Paint.Muted,
                 Margin = new Thickness(2, 0, 0, 6),
             });
-        auxiliar.Children.Add(_nome);
-        auxiliar.Children.Add(new TextBlock
+        blocoDoNome.Children.Add(_nome);
+        blocoDoNome.Children.Add(new TextBlock
         {
             Text = "Sugeri pelo nome do arquivo. Pode trocar.",
             FontSize = 11.5, Foreground = Paint.Muted, Margin = new Thickness(2, 6, 0, 0),
         });
 
-        _caixaDoNome = new Border { Child = auxiliar, Margin = semPastas ? new Thickness(0, 0, 0, 2) : new Thickness(27, 7, 0, 0) };
+        _caixaDoNome = new Border { Child = blocoDoNome, Margin = semPastas ? new Thickness(0, 0, 0, 2) : new Thickness(27, 7, 0, 0) };
         conteudo.Children.Add(_caixaDoNome);
 
         var raiz = new Grid();

@@ -116,21 +116,21 @@ public sealed class PresetSummaryWindow : Window
         var p = item.Settings;
         // ToDictionary throws if SettingsFacets.Of yields the same Key twice, so facet keys must
         // be unique.
-        var por = SettingsFacets.Of(item).ToDictionary(x => x.Key, x => x.Text);
+        var facetas = SettingsFacets.Of(item).ToDictionary(x => x.Key, x => x.Text);
         // A facet key that is absent gives an empty value, and its row is still listed with a
         // blank right side.
-        string F(string k) => por.TryGetValue(k, out var t) ? Maiuscula(Idioma.T(t)) : "";
+        string Faceta(string k) => facetas.TryGetValue(k, out var t) ? Maiuscula(Idioma.T(t)) : "";
 
         var linhas = new List<(string, string)>
         {
             ("Impressora", string.IsNullOrWhiteSpace(p.PrinterName) ? Idioma.T("Fica a do arquivo") : p.PrinterName),
-            ("Papel", F("papel")),
-            ("Bandeja", F("bandeja")),
-            ("Lado", F("verso")),
-            ("Cor", F("cor")),
+            ("Papel", Faceta("papel")),
+            ("Bandeja", Faceta("bandeja")),
+            ("Lado", Faceta("verso")),
+            ("Cor", Faceta("cor")),
             ("Cópias", p.Copies.ToString()),
-            ("Páginas", F("paginas")),
-            ("Ajuste na folha", F("escala"))
+            ("Páginas", Faceta("paginas")),
+            ("Ajuste na folha", Faceta("escala"))
         };
 
         // O que rearranja a folha sai só quando tem algo.
@@ -140,13 +140,13 @@ public sealed class PresetSummaryWindow : Window
         }
         else if (p.NUp != NUpLayout.One)
         {
-            linhas.Add(("Por folha", F("nup")));
+            linhas.Add(("Por folha", Faceta("nup")));
         }
 
         // This must match every condition the "extras" facet describes. Otherwise the row is
         // hidden, or shown empty.
         if (!string.IsNullOrWhiteSpace(p.WatermarkText) || p.RotateDegrees != 0 || p.ForcePortrait != null || p.InsertSeparatorSheet)
-            linhas.Add(("Extras", F("extras")));
+            linhas.Add(("Extras", Faceta("extras")));
         if (!string.IsNullOrWhiteSpace(p.WatermarkText))
             linhas.Add(("Marca d'água", p.WatermarkText));
 

@@ -137,16 +137,16 @@ public sealed class TutorialsWindow : Window
         areaBusca.Children.Add(_busca);
         areaBusca.Children.Add(dica);
 
-        var topoDeBaixo = new DockPanel { Margin = new Thickness(18, 14, 18, 14) };
+        var ladoDireito = new DockPanel { Margin = new Thickness(18, 14, 18, 14) };
         DockPanel.SetDock(areaBusca, Dock.Top);
-        topoDeBaixo.Children.Add(areaBusca);
+        ladoDireito.Children.Add(areaBusca);
 
         var listaRolavel = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _lista };
-        topoDeBaixo.Children.Add(listaRolavel);
+        ladoDireito.Children.Add(listaRolavel);
 
         // This is the last child of the DockPanel, so it fills the space left by the header, the
         // footer and the left column.
-        casca.Children.Add(topoDeBaixo);
+        casca.Children.Add(ladoDireito);
 
         Content = casca;
         Loaded += async (_, _) => await CarregarAsync(false);

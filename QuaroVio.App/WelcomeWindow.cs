@@ -451,10 +451,10 @@ public sealed class WelcomeWindow : Window
         {
             Oculta = new PasswordBox { BorderThickness = new Thickness(0), Background = Brushes.Transparent, FontSize = 13.5, Padding = new Thickness(0), VerticalContentAlignment = VerticalAlignment.Center };
             _visivel = new TextBox { BorderThickness = new Thickness(0), Background = Brushes.Transparent, FontSize = 13.5, Padding = new Thickness(0), VerticalContentAlignment = VerticalAlignment.Center, Foreground = Texto, Visibility = Visibility.Collapsed };
-            var d = DicaDoCampo(dica);
+            var textoDaDica = DicaDoCampo(dica);
             // The hint shows only while the password is empty. Both controls call this, so the
             // hint stays correct whichever one is being typed in.
-            void atualizar() => d.Visibility = Valor.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+            void atualizar() => textoDaDica.Visibility = Valor.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             Oculta.PasswordChanged += (_, _) => atualizar();
             _visivel.TextChanged += (_, _) => atualizar();
 
@@ -494,7 +494,7 @@ public sealed class WelcomeWindow : Window
             };
 
             var campo = new Grid();
-            campo.Children.Add(d);
+            campo.Children.Add(textoDaDica);
             campo.Children.Add(Oculta);
             campo.Children.Add(_visivel);
             Caixa = Moldura(IcCadeado, campo, olho);
@@ -546,9 +546,9 @@ public sealed class WelcomeWindow : Window
         grade.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         grade.ColumnDefinitions.Add(new ColumnDefinition());
         grade.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var tamIcone = Icone(glifo, 16, Apagado);
-        tamIcone.Margin = new Thickness(0, 0, 12, 0);
-        grade.Children.Add(tamIcone);
+        var icone = Icone(glifo, 16, Apagado);
+        icone.Margin = new Thickness(0, 0, 12, 0);
+        grade.Children.Add(icone);
         Grid.SetColumn(meio, 1);
         grade.Children.Add(meio);
         if (direita != null) { Grid.SetColumn(direita, 2); grade.Children.Add(direita); }
@@ -584,14 +584,14 @@ public sealed class WelcomeWindow : Window
             FontSize = 13.5, Padding = new Thickness(0), VerticalContentAlignment = VerticalAlignment.Center,
             Foreground = Texto
         };
-        var d = DicaDoCampo(dica);
-        void atualizar() => d.Visibility = caixa.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        var textoDaDica = DicaDoCampo(dica);
+        void atualizar() => textoDaDica.Visibility = caixa.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         caixa.TextChanged += (_, _) => atualizar();
         // This is called once at creation, so that a field pre-filled with a value starts with the
         // hint hidden.
         atualizar();
         var campo = new Grid();
-        campo.Children.Add(d);
+        campo.Children.Add(textoDaDica);
         campo.Children.Add(caixa);
         return (Moldura(glifo, campo), caixa);
     }
