@@ -109,8 +109,7 @@ public sealed class CancelPrintWindow : Window
         box.Children.Add(acoes);
 
         // O conteúdo rola dentro da janela, para a tela pequena não cortar os botões do fim.
-        var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = box };
-        Content = scroll;
+        Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = box };
         Atualizar();
         // After the first layout the window stops sizing to its content, so the user's resizing is
         // kept and later text changes do not make it jump.

@@ -151,8 +151,7 @@ public sealed class CoverBodyWindow : Window
         acoes.Children.Add(_ok);
         raiz.Children.Add(acoes);
 
-        var quadro = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = raiz };
-        Content = quadro;
+        Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = raiz };
         // A altura fica limitada à área de trabalho; o que passar dela rola.
         MaxHeight = Math.Max(400, Math.Min(900, SystemParameters.WorkArea.Height - 60));
         _pronto = true;

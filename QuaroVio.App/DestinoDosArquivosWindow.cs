@@ -283,13 +283,12 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
         botoes.Children.Add(cancelar);
         botoes.Children.Add(adicionar);
 
-        var caixa = new Border
+        return new Border
         {
             Background = Paint.Soft,
             BorderBrush = Paint.Line, BorderThickness = new Thickness(0, 1, 0, 0),
             Margin = new Thickness(0, 18, 0, 0),
             Child = botoes,
         };
-        return caixa;
     }
 }
