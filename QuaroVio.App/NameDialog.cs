@@ -20,7 +20,7 @@ public sealed class NameDialog : Window
         SizeToContent = SizeToContent.Height;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         ResizeMode = ResizeMode.NoResize;
-        Background = new SolidColorBrush(Color.FromRgb(244, 246, 249));
+        Background = Paint.Page;
 
         var panel = new StackPanel { Margin = new Thickness(18) };
         panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(0, 0, 0, 6), FontSize = 13 });
