@@ -230,7 +230,7 @@ public sealed class PresetSummaryWindow : Window
             return linhas;
         }
 
-        // Anything other than PorCopia is shown as after-the-job.
+        // Anything other than BetweenCopies is shown as after-the-job.
         linhas.Add(("Quando", Idioma.T(p.Quando == SeparatorWhen.BetweenCopies ? "Em cada cópia" : "Após o trabalho")));
         foreach (var (impressora, bandeja) in p.Bandejas)
             linhas.Add((impressora, Idioma.F("folha pela {0}", string.IsNullOrWhiteSpace(bandeja) ? Idioma.T("bandeja automática") : bandeja)));
