@@ -152,7 +152,7 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
     /// </summary>
     private static string Resumo(IReadOnlyList<string> chegando)
     {
-        static string So(string caminho)
+        static string NomeDoArquivo(string caminho)
         {
             // Accepts both separators, so forward-slash paths are shortened too; a path with no
             // separator is shown whole.
@@ -163,9 +163,9 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
         return chegando.Count switch
         {
             0 => "",
-            1 => So(chegando[0]),
-            2 => $"{So(chegando[0])} e {So(chegando[1])}",
-            _ => $"{chegando.Count} arquivos, a começar por {So(chegando[0])}",
+            1 => NomeDoArquivo(chegando[0]),
+            2 => $"{NomeDoArquivo(chegando[0])} e {NomeDoArquivo(chegando[1])}",
+            _ => $"{chegando.Count} arquivos, a começar por {NomeDoArquivo(chegando[0])}",
         };
     }
 
