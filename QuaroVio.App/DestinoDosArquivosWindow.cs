@@ -99,21 +99,21 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
         _nome.GotKeyboardFocus += (_, _) => Escolher(null);     // digitar o nome é escolher "pasta nova"
         _nome.TextChanged += (_, _) => Escolher(null);
 
-        var auxiliar = new StackPanel();
+        var blocoDoNome = new StackPanel();
         if (semPastas)
-            auxiliar.Children.Add(new TextBlock
+            blocoDoNome.Children.Add(new TextBlock
             {
                 Text = "Nome da pasta", FontSize = 12.5, Foreground = Paint.Muted,
                 Margin = new Thickness(2, 0, 0, 6),
             });
-        auxiliar.Children.Add(_nome);
-        auxiliar.Children.Add(new TextBlock
+        blocoDoNome.Children.Add(_nome);
+        blocoDoNome.Children.Add(new TextBlock
         {
             Text = "Sugeri pelo nome do arquivo. Pode trocar.",
             FontSize = 11.5, Foreground = Paint.Muted, Margin = new Thickness(2, 6, 0, 0),
         });
 
-        _caixaDoNome = new Border { Child = auxiliar, Margin = semPastas ? new Thickness(0, 0, 0, 2) : new Thickness(27, 7, 0, 0) };
+        _caixaDoNome = new Border { Child = blocoDoNome, Margin = semPastas ? new Thickness(0, 0, 0, 2) : new Thickness(27, 7, 0, 0) };
         conteudo.Children.Add(_caixaDoNome);
 
         var raiz = new Grid();
@@ -152,7 +152,7 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
     /// </summary>
     private static string Resumo(IReadOnlyList<string> chegando)
     {
-        static string So(string caminho)
+        static string NomeDoArquivo(string caminho)
         {
             // Accepts both separators, so forward-slash paths are shortened too; a path with no
             // separator is shown whole.
@@ -163,9 +163,9 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
         return chegando.Count switch
         {
             0 => "",
-            1 => So(chegando[0]),
-            2 => $"{So(chegando[0])} e {So(chegando[1])}",
-            _ => $"{chegando.Count} arquivos, a começar por {So(chegando[0])}",
+            1 => NomeDoArquivo(chegando[0]),
+            2 => $"{NomeDoArquivo(chegando[0])} e {NomeDoArquivo(chegando[1])}",
+            _ => $"{chegando.Count} arquivos, a começar por {NomeDoArquivo(chegando[0])}",
         };
     }
 
@@ -283,13 +283,12 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
         botoes.Children.Add(cancelar);
         botoes.Children.Add(adicionar);
 
-        var caixa = new Border
+        return new Border
         {
             Background = Paint.Soft,
             BorderBrush = Paint.Line, BorderThickness = new Thickness(0, 1, 0, 0),
             Margin = new Thickness(0, 18, 0, 0),
             Child = botoes,
         };
-        return caixa;
     }
 }
