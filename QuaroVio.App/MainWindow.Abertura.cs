@@ -193,7 +193,7 @@ public partial class MainWindow : Window
     private DateTime _ultimoArrasto = DateTime.MinValue;
     private bool _veuServe = true;
     private int _veuPastas = -1;
-    private int _veuPdfs = -1;
+    private int _veuArquivos = -1;
     private Task _analise = Task.CompletedTask;
     private readonly ConcurrentDictionary<DocumentItem, byte> _fora = new();
     private readonly HashSet<DocumentItem> _mexidosNaAnalise = new();

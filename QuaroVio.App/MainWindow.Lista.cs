@@ -510,11 +510,11 @@ public partial class MainWindow
         {
             var caminhos = e.Data.GetData(DataFormats.FileDrop) as string[] ?? [];
             _veuPastas = caminhos.Count(Directory.Exists);
-            _veuPdfs = caminhos.Count(TiposDeArquivo.Aceita);
-            _veuServe = _veuPastas + _veuPdfs > 0;
+            _veuArquivos = caminhos.Count(TiposDeArquivo.Aceita);
+            _veuServe = _veuPastas + _veuArquivos > 0;
             var partes = new List<string>();
             if (_veuPastas > 0) partes.Add(_veuPastas == 1 ? "1 pasta" : $"{_veuPastas} pastas");
-            if (_veuPdfs > 0) partes.Add(_veuPdfs == 1 ? "1 arquivo" : $"{_veuPdfs} arquivos");
+            if (_veuArquivos > 0) partes.Add(_veuArquivos == 1 ? "1 arquivo" : $"{_veuArquivos} arquivos");
             DropTitle.Text = _veuServe ? "Solte para adicionar" : "Este tipo de arquivo não entra";
             DropSubtitle.Text = _veuServe ? string.Join(" e ", partes) : "O programa lê " + TiposDeArquivo.Resumo() + ".";
         }
@@ -540,7 +540,7 @@ public partial class MainWindow
     {
         _relogioDoVeu?.Stop();
         _veuAceso = false;
-        _veuPastas = _veuPdfs = -1;
+        _veuPastas = _veuArquivos = -1;
         DropOverlay.Visibility = Visibility.Collapsed;
     }
 
