@@ -231,7 +231,7 @@ public partial class MainWindow
     /// Depois da confirmação, cada arquivo vira o pedido da parte. O arquivo que já está na fila não
     /// troca de configuração no meio: a parte dele espera a fila terminar.
     /// </summary>
-    private void Despachar(List<DocumentItem> escolhidos, int alvos, int semLeitura, string oQue,
+    private void Despachar(List<DocumentItem> escolhidos, int totalDeAlvos, int semLeitura, string oQue,
         Func<DocumentItem, PedidoDeParte> pedidoDe, Func<List<DocumentItem>, bool> confirmar)
     {
         if (!confirmar(escolhidos)) return;
@@ -243,7 +243,7 @@ public partial class MainWindow
 
         var recado = new List<string>();
         if (esperam.Count > 0) recado.Add($"{esperam.Count} arquivo(s) já estavam na fila: {oQue} deles sai quando a fila terminar");
-        if (alvos > escolhidos.Count) recado.Add($"{alvos - escolhidos.Count} arquivo(s) ficaram de fora: não têm essa parte");
+        if (totalDeAlvos > escolhidos.Count) recado.Add($"{totalDeAlvos - escolhidos.Count} arquivo(s) ficaram de fora: não têm essa parte");
         if (semLeitura > 0) recado.Add($"{semLeitura} arquivo(s) ainda sem leitura ficaram de fora");
         if (recado.Count > 0) Lbl_Progress.Text = string.Join(". ", recado) + ".";
         UpdateTotals();
