@@ -1631,7 +1631,7 @@ public sealed class PartPrintWindow : Window
         // DesenharDriver return early while _pronto is false, so handlers that fire during
         // construction are harmless.
         _pronto = true;
-        // Draws the driver box only once the flag is set. The call at 971 during construction
+        // Draws the driver box only once the flag is set. The call during construction
         // would have returned early.
         DesenharDriver();
         if (ehEscolhida)
