@@ -239,7 +239,7 @@ public sealed class PartPrintWindow : Window
             {
                 continue;
             }
-            var o = new TextBlock
+            var titulo = new TextBlock
             {
                 Text = titulos[c],
                 FontSize = 10,
@@ -247,8 +247,8 @@ public sealed class PartPrintWindow : Window
                 Foreground = Paint.Faint,
                 Margin = new Thickness(c == 0 ? 0 : 8, 0, 0, 0),
             };
-            Grid.SetColumn(o, c);
-            tabela.Children.Add(o);
+            Grid.SetColumn(titulo, c);
+            tabela.Children.Add(titulo);
         }
         return new Border
         {
