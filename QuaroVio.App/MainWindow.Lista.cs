@@ -717,14 +717,14 @@ public partial class MainWindow
         if (rota is not null)
         {
             ApplyRoute(item, rota, grupo);
-            AplicarPerfil(item, rota, onlyIfItMovesColor: false);
+            AplicarPerfil(item, rota, soACor: false);
         }
         AplicarFichas(item, grupo.Sheet, parte.Sheet);
         AplicarLadoDoNome(item, PastaDoPedido(item)!, grupo.Sheet!, parte.Sheet!);
         item.Pendente = PendenciasDaEntrada(item, rota, grupo.Sheet, parte.Sheet, PastaDoPedido(item));
         // A cor que o perfil impõe vale por cima da ficha.
         if (rota?.Setup is not null)
-            AplicarPerfil(item, rota, onlyIfItMovesColor: true);
+            AplicarPerfil(item, rota, soACor: true);
         return item;
     }
 
@@ -808,10 +808,10 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// A configuração do perfil: cor, lado e ajustes do driver. Com <paramref name="onlyIfItMovesColor"/>,
+    /// A configuração do perfil: cor, lado e ajustes do driver. Com <paramref name="soACor"/>,
     /// só a cor, que é da impressora (uma máquina só preto não imprime cor, diga a ficha o que disser).
     /// </summary>
-    private static void AplicarPerfil(DocumentItem item, KeywordRule rule, bool onlyIfItMovesColor)
+    private static void AplicarPerfil(DocumentItem item, KeywordRule rule, bool soACor)
     {
         if (rule.Setup is not { } setup) return;
         if (setup.ColorMode is { } cor)
@@ -819,7 +819,7 @@ public partial class MainWindow
             item.Settings.ColorMode = cor;
             item.Resolver(Pendencia.Cor);
         }
-        if (!onlyIfItMovesColor)
+        if (!soACor)
         {
             if (setup.Duplex is { } lado) GravarLado(item, lado);
             if (setup.HasDriver) item.SetDriverSettings(setup.DriverSettings, rule.Printer, setup.DriverSummary ?? "");

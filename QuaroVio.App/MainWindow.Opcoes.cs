@@ -148,7 +148,7 @@ public partial class MainWindow : Window
             // The profile is applied again only when it points to the same printer the item
             // already has. The defaults do not move the item to another printer.
             if (rota?.Setup != null && string.Equals(rota.Printer, impressora, StringComparison.CurrentCultureIgnoreCase))
-                AplicarPerfil(item, rota, onlyIfItMovesColor: true);
+                AplicarPerfil(item, rota, soACor: true);
 
             item.RaiseSettingsChanged();
             _preparer.Reestimate(item);
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
                 AplicarFichas(item, item.Group?.Sheet, item.Part.Sheet);
 
                 if (match.Setup != null)
-                    AplicarPerfil(item, match, onlyIfItMovesColor: true);
+                    AplicarPerfil(item, match, soACor: true);
 
                 item.RaiseSettingsChanged();
             }
