@@ -44,7 +44,7 @@ public partial class MainWindow
             i.Settings.Segments = null;
             i.Settings.CopyTargets = null;
             i.Settings.AppliedPreset = "";
-        }, recalc: false);
+        }, remontarPainel: false);
         if (eraCopias)
             Lbl_Progress.Text = $"As {copias} cópias voltaram para uma impressora só.";
     }
@@ -79,7 +79,7 @@ public partial class MainWindow
             var eraCopias = CopyPlanner.IsSplit(anchor.Settings);
             // Copy targets and segments never coexist on a file, so targets are cleared before
             // segments are applied.
-            ApplyToSelected(i => i.Settings.CopyTargets = null, recalc: false);
+            ApplyToSelected(i => i.Settings.CopyTargets = null, remontarPainel: false);
             // An existing segment split is kept; only a file with none gets the default cover
             // layout.
             if (!SegmentPlanner.IsSplit(anchor.Settings))

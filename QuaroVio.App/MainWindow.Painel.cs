@@ -245,33 +245,33 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Muda os arquivos selecionados que não estão imprimindo. <paramref name="recalc"/> remonta o
+    /// Muda os arquivos selecionados que não estão imprimindo. <paramref name="remontarPainel"/> remonta o
     /// painel; quem já acertou a própria parte do painel passa false.
     /// </summary>
-    private void ApplyToSelected(Action<DocumentItem> mudar, bool recalc = true)
+    private void ApplyToSelected(Action<DocumentItem> mudar, bool remontarPainel = true)
     {
         var alvos = EditaveisDaSelecao();
         if (alvos.Count == 0) return;
         var ancora = AncoraDaDivisao();
-        AplicarNosAlvos(alvos, ancora is not null && alvos.Contains(ancora) ? ancora : alvos[0], mudar, recalc, null);
+        AplicarNosAlvos(alvos, ancora is not null && alvos.Contains(ancora) ? ancora : alvos[0], mudar, remontarPainel, null);
     }
 
     /// <summary>
     /// Uma célula da lista mudou: vale para a seleção se a linha faz parte dela, senão só para a linha.
     /// </summary>
-    private void ApplyFromCell(DocumentItem origem, Action<DocumentItem> mudar, bool recalc, int? lado)
+    private void ApplyFromCell(DocumentItem origem, Action<DocumentItem> mudar, bool remontarPainel, int? lado)
     {
         var selecao = _cellTargets is { } capturados && capturados.Contains(origem) ? capturados : SelectedItems();
         var alvos = (selecao.Contains(origem) ? selecao : [origem]).Where(i => !EmImpressao(i)).ToList();
         if (alvos.Count == 0) return;
-        AplicarNosAlvos(alvos, origem, mudar, recalc, lado);
+        AplicarNosAlvos(alvos, origem, mudar, remontarPainel, lado);
     }
 
     /// <summary>
     /// Aplica a mudança, refaz a estimativa e os totais e atualiza a prévia: com <paramref name="lado"/>,
     /// a prévia passa a mostrar essa face de <paramref name="origem"/>.
     /// </summary>
-    private void AplicarNosAlvos(IReadOnlyList<DocumentItem> alvos, DocumentItem origem, Action<DocumentItem> mudar, bool recalc, int? lado)
+    private void AplicarNosAlvos(IReadOnlyList<DocumentItem> alvos, DocumentItem origem, Action<DocumentItem> mudar, bool remontarPainel, int? lado)
     {
         foreach (var item in alvos)
         {
@@ -280,7 +280,7 @@ public partial class MainWindow
         }
         MarcarMexidos(alvos);
 
-        if (recalc)
+        if (remontarPainel)
         {
             LoadPanel(SelectedItems());
         }
