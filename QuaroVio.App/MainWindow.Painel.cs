@@ -149,10 +149,10 @@ public partial class MainWindow
     private void MostrarPaginas(DocumentItem item)
     {
         var faixa = item.Settings.PageRange ?? "";
-        var pulos = SheetPlanner.TryReadSkipRange(faixa, out _pularInicio, out _pularFim);
+        var lidaComoPulos = SheetPlanner.TryReadSkipRange(faixa, out _pularInicio, out _pularFim);
         Lbl_SkipStart.Text = _pularInicio.ToString();
         Lbl_SkipEnd.Text = _pularFim.ToString();
-        var atalho = !pulos ? -1 : Array.IndexOf(AtalhosDePaginas, (_pularInicio, _pularFim));
+        var atalho = !lidaComoPulos ? -1 : Array.IndexOf(AtalhosDePaginas, (_pularInicio, _pularFim));
         var ligado = (Style)FindResource("PageChipOn");
         var desligado = (Style)FindResource("PageChip");
         for (int i = 0; i < Btn_PageChips.Length; i++)
@@ -160,7 +160,7 @@ public partial class MainWindow
         Lbl_RangeSentence.Text = Maiuscula(SheetPlanner.DescribeRange(faixa));
         Lbl_RangeFiles.Text = TextoDeFaixa.Resumo(faixa, item.PageCount);
         Txt_DocRange.Text = faixa;
-        if (!pulos) Exp_RangeAdvanced.IsExpanded = true;
+        if (!lidaComoPulos) Exp_RangeAdvanced.IsExpanded = true;
     }
 
     // Os quatro atalhos de páginas, na ordem dos botões: todas, sem a primeira, sem a última,
