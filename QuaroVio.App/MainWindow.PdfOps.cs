@@ -103,7 +103,7 @@ public partial class MainWindow
         }
         catch (Exception erro)
         {
-            Aviso.Show(this, "Não deu para salvar a pasta.\n\n" + erro.Message, "QuaroVio",
+            Aviso.Show(this, "Não deu para salvar a pasta.\n\n" + erro.Message, TituloBase,
                 MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
