@@ -183,7 +183,7 @@ public partial class MainWindow : Window
     private readonly UserManager _usuarios = new();
     private readonly Dictionary<MenuItem, string> _dicaOriginal = new();
     private readonly ObservableCollection<DocumentItem> _items = new();
-    private readonly DocumentRouter _renderer = new((IPdfRenderer?)null);
+    private readonly DocumentRouter _renderer = new(null);
     private AppSettings _settings = SettingsStore.Load();
     private bool _loading = true;
     private readonly PrintQueue _fila = new();
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
         AplicarTiposDeArquivo();
 
         _preview = new SheetPreviewService(_renderer, BuildCoverBuilder());
-        _preparer = new DocumentPreparer(_renderer, (ColorAnalyzer?)null)
+        _preparer = new DocumentPreparer(_renderer, null)
         {
             CostTable = _settings.CostTable,
             PreflightOptions = _settings.Preflight,
