@@ -290,7 +290,7 @@ public partial class MainWindow : Window
             ComboItem.Of("Colorido", ColorMode.Color),
             ComboItem.Of("Preto e branco", ColorMode.Grayscale),
         };
-        // Any mode other than Bw is shown as "Colorido".
+        // Any mode other than Grayscale is shown as "Colorido".
         ColorMode corDoTrecho = seg.ColorMode == ColorMode.Grayscale ? ColorMode.Grayscale : ColorMode.Color;
         var corCombo = new ComboBox
         {
