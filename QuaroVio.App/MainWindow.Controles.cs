@@ -91,7 +91,7 @@ public partial class MainWindow : Window
     internal Grid Box_Cost = new();
     internal TextBlock Lbl_Cost = new();
     internal Run Run_SizeOriginal = new();
-    internal Grid Lbl_SizeFitted = new();
+    internal Grid Box_SizeFitted = new();
     internal Run Run_FittedLabel = new();
     internal Run Run_FittedValue = new();
     internal Border Box_Finding = new();

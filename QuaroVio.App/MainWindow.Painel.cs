@@ -185,7 +185,7 @@ public partial class MainWindow
         var primeira = item.Pages.FirstOrDefault();
         Run_SizeOriginal.Text = primeira is null ? "-" : $"{primeira.WidthMm:0} × {primeira.HeightMm:0} mm";
         var papel = item.Settings.PaperSize;
-        Lbl_SizeFitted.Visibility = string.IsNullOrWhiteSpace(papel) ? Visibility.Collapsed : Visibility.Visible;
+        Box_SizeFitted.Visibility = string.IsNullOrWhiteSpace(papel) ? Visibility.Collapsed : Visibility.Visible;
         Run_FittedLabel.Text = "Sai em: ";
         Run_FittedValue.Text = PaperMatch.NomeCurto(papel);
 
