@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         _loading = true;
         FillDocCombos();
         FillPresetCombo();
-        RefreshPrinterChips();
+        RefreshOrderColumn();
         _loading = false;
 
         RestoreColumnWidths();
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
             MostrarPredefinicaoDoArquivo(SelectedItems());
     }
 
-    private void RefreshPrinterChips()
+    private void RefreshOrderColumn()
     {
         AtualizarColunaDeOrdem();
     }

@@ -63,7 +63,7 @@ public partial class MainWindow
         _preparer.Reestimate(item);
         MarcarMexidos(new[] { item });
         UpdateTotals();
-        RefreshPrinterChips();
+        RefreshOrderColumn();
         LoadPanel(SelectedItems());
         MostrarAbaDividir();
         RefreshPreview();

@@ -611,7 +611,7 @@ public partial class MainWindow
             UpdateTotals();
             UpdatePreviewColumn();
             UpdateFilePosition();
-            RefreshPrinterChips();
+            RefreshOrderColumn();
         }
         AplicarOrdemDasPastas();
 

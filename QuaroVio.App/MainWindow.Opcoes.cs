@@ -241,7 +241,7 @@ public partial class MainWindow : Window
         }
 
         UpdateTotals();
-        RefreshPrinterChips();
+        RefreshOrderColumn();
         LoadPanel(SelectedItems());
         Aviso.Show(tocados == 0
                 ? "Nenhum arquivo da lista casou com os perfis cadastrados."

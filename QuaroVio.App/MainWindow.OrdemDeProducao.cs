@@ -307,7 +307,7 @@ public partial class MainWindow
                     temObservacao ? ", com observação." : ".",
                     ordens > 1 ? $"  Este pedido vai sair em {ordens} folhas." : "");
 
-        RefreshPrinterChips();
+        RefreshOrderColumn();
     }
 
     /// <summary>Mostra a ordem de produção dos arquivos como ela vai sair; com <paramref name="paraImprimir"/>, dá para mandar à impressora.</summary>

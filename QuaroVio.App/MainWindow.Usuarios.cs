@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             UpdateTotals();
             UpdatePreviewColumn();
             UpdateFilePosition();
-            RefreshPrinterChips();
+            RefreshOrderColumn();
         }
 
         // This runs after the bulk block so that the folders activated or created above already
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
         AtualizarPastaAtiva();
         _preview.Clear();
         ShowPreview(null, 0);
-        RefreshPrinterChips();
+        RefreshOrderColumn();
     }
 
     private void Exit_Click(object sender, RoutedEventArgs e) => Close();
