@@ -162,15 +162,15 @@ public partial class MainWindow : Window
         {
             // 66 ticks of 120 ms is about 7.9 s before giving up.
             if (++tentativa > 66) { relogio.Stop(); return; }   // ~8 s
-            var dono = GetWindow(nossa, GwEnabledPopup);
+            var dialogo = GetWindow(nossa, GwEnabledPopup);
             // The timer keeps running until an enabled popup owned by our window is visible.
-            if (dono == IntPtr.Zero || !IsWindowVisible(dono)) return;   // ainda não apareceu: tenta no próximo tique
+            if (dialogo == IntPtr.Zero || !IsWindowVisible(dialogo)) return;   // ainda não apareceu: tenta no próximo tique
             relogio.Stop();
             try
             {
                 // With MONITOR_DEFAULTTONULL, MonitorFromRect returns zero only when the rectangle
                 // touches no monitor. Only then is the dialog moved.
-                if (GetWindowRect(dono, out Retangulo quadro) && MonitorFromRect(ref quadro, MonitorDefaultToNull) == IntPtr.Zero
+                if (GetWindowRect(dialogo, out Retangulo quadro) && MonitorFromRect(ref quadro, MonitorDefaultToNull) == IntPtr.Zero
                     && GetWindowRect(nossa, out Retangulo nossaCaixa))
                 {
                     int cx = quadro.Right - quadro.Left, cy = quadro.Bottom - quadro.Top;
@@ -180,11 +180,11 @@ public partial class MainWindow : Window
                     // position changes. Math.Max stops a dialog larger than ours from going above
                     // or left of our window. Example: ours at x=100, 800 wide, dialog 1000 wide
                     // gives novoX=0, which is clamped to 100.
-                    SetWindowPos(dono, IntPtr.Zero, Math.Max(novoX, nossaCaixa.Left), Math.Max(novoY, nossaCaixa.Top), 0, 0, SwpNoSize | SwpNoZOrder | SwpNoActivate);
+                    SetWindowPos(dialogo, IntPtr.Zero, Math.Max(novoX, nossaCaixa.Left), Math.Max(novoY, nossaCaixa.Top), 0, 0, SwpNoSize | SwpNoZOrder | SwpNoActivate);
                     Passo("janela de arquivos trazida de volta para a tela");
                 }
                 // The dialog is brought forward whether or not it had to be moved.
-                SetForegroundWindow(dono);
+                SetForegroundWindow(dialogo);
             }
             catch { }
         };
