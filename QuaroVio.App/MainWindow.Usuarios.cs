@@ -87,61 +87,61 @@ public partial class MainWindow : Window
         _bulkAdd = true;
         try
         {
-            foreach (var p in sessao.Pedidos)
+            foreach (var pedido in sessao.Pedidos)
             {
                 OrderGroup grupo;
-                if (p.Soltos)
+                if (pedido.Soltos)
                 {
                     // Avulsos guardados numa sessão anterior: notas, avisos e produção
                     // voltam junto.
-                    grupo = new OrderGroup(p.Titulo, "", null) { Manual = true, Subtitle = p.Subtitulo, SettingsLine = p.LinhaDaFicha, Production = p.Producao ?? new() };
-                    grupo.AddNotes(p.Notas);
-                    foreach (var a in p.Avisos) grupo.AddAlert(a);
-                    grupo.Fixada = p.Fixada;
-                    grupo.Ordem = p.Ordem;
+                    grupo = new OrderGroup(pedido.Titulo, "", null) { Manual = true, Subtitle = pedido.Subtitulo, SettingsLine = pedido.LinhaDaFicha, Production = pedido.Producao ?? new() };
+                    grupo.AddNotes(pedido.Notas);
+                    foreach (var a in pedido.Avisos) grupo.AddAlert(a);
+                    grupo.Fixada = pedido.Fixada;
+                    grupo.Ordem = pedido.Ordem;
                     AtivarPasta(grupo);
                 }
                 else
                 {
-                    grupo = new OrderGroup(p.Titulo, p.Pasta, LerFicha(p.Ficha)) { Subtitle = p.Subtitulo, SettingsLine = p.LinhaDaFicha, ConferenceBadge = p.Conferencia, ConferenceDetail = p.ConferenciaDetalhe, ConferenceWarning = p.ConferenciaAviso, Production = p.Producao ?? new() };
-                    grupo.AddNotes(p.Notas);
-                    foreach (var a in p.Avisos) grupo.AddAlert(a);
-                    grupo.Fixada = p.Fixada;
-                    grupo.Ordem = p.Ordem;
+                    grupo = new OrderGroup(pedido.Titulo, pedido.Pasta, LerFicha(pedido.Ficha)) { Subtitle = pedido.Subtitulo, SettingsLine = pedido.LinhaDaFicha, ConferenceBadge = pedido.Conferencia, ConferenceDetail = pedido.ConferenciaDetalhe, ConferenceWarning = pedido.ConferenciaAviso, Production = pedido.Producao ?? new() };
+                    grupo.AddNotes(pedido.Notas);
+                    foreach (var a in pedido.Avisos) grupo.AddAlert(a);
+                    grupo.Fixada = pedido.Fixada;
+                    grupo.Ordem = pedido.Ordem;
                 }
 
-                var partes = p.Partes.ToDictionary(
+                var partes = pedido.Partes.ToDictionary(
                     sp => sp.Numero,
                     sp => new OrderPart(sp.Numero, sp.Titulo, sp.Pasta, LerFicha(sp.Ficha)) { IsExpanded = sp.Aberta });
 
-                foreach (var f in p.Arquivos)
+                foreach (var arquivo in pedido.Arquivos)
                 {
                     // The existence check runs first so a missing path is never added to the set.
                     // That keeps it out of the repeat count and puts it only in the missing-file
                     // warning.
-                    if (!File.Exists(f.Caminho))   { faltando.Add(f.Caminho); continue; }
+                    if (!File.Exists(arquivo.Caminho))   { faltando.Add(arquivo.Caminho); continue; }
                     // This catches files already in the list and also a path that appears twice
                     // inside the saved job. The second copy is counted as a repeat and skipped.
-                    if (!ja.Add(f.Caminho))        { repetidos++; continue; }   // já está na lista
+                    if (!ja.Add(arquivo.Caminho))        { repetidos++; continue; }   // já está na lista
 
-                    var item = new DocumentItem(f.Caminho, f.Configuracao ?? NewDocumentSettings())
+                    var item = new DocumentItem(arquivo.Caminho, arquivo.Configuracao ?? NewDocumentSettings())
                     {
-                        Production = f.Ordem >= 0 && f.Ordem < p.Ordens.Count ? p.Ordens[f.Ordem] : null,
+                        Production = arquivo.Ordem >= 0 && arquivo.Ordem < pedido.Ordens.Count ? pedido.Ordens[arquivo.Ordem] : null,
                         Group      = grupo,
-                        Part       = f.Parte > 0 && partes.TryGetValue(f.Parte, out var pa) ? pa : OrderPart.Nenhuma,
-                        Subfolder  = f.Subpasta ?? "",
-                        OrderNumber = f.Pedido,
-                        CustomerName = f.Cliente,
-                        ExpectedPages = f.PaginasDaFicha,
-                        RoutedBy = f.RoteadoPor,
-                        PrintCount = f.VezesImpresso,
-                        PrintedAt = f.ImpressoEm,
-                        Pendente = f.Pendente & ~Pendencia.ConfigPadrao,
+                        Part       = arquivo.Parte > 0 && partes.TryGetValue(arquivo.Parte, out var pa) ? pa : OrderPart.Nenhuma,
+                        Subfolder  = arquivo.Subpasta ?? "",
+                        OrderNumber = arquivo.Pedido,
+                        CustomerName = arquivo.Cliente,
+                        ExpectedPages = arquivo.PaginasDaFicha,
+                        RoutedBy = arquivo.RoteadoPor,
+                        PrintCount = arquivo.VezesImpresso,
+                        PrintedAt = arquivo.ImpressoEm,
+                        Pendente = arquivo.Pendente & ~Pendencia.ConfigPadrao,
                     };
                     // Driver gravado no momento da captura da impressora.
-                    if (f.Driver is { Length: > 0 } && !string.IsNullOrWhiteSpace(f.DriverImpressora))
-                        item.SetDriverSettings(f.Driver, f.DriverImpressora, f.DriverResumo ?? "");
-                    item.SheetChanges.AddRange(f.DaFicha ?? []);            // o que a ficha mandou
+                    if (arquivo.Driver is { Length: > 0 } && !string.IsNullOrWhiteSpace(arquivo.DriverImpressora))
+                        item.SetDriverSettings(arquivo.Driver, arquivo.DriverImpressora, arquivo.DriverResumo ?? "");
+                    item.SheetChanges.AddRange(arquivo.DaFicha ?? []);            // o que a ficha mandou
                     // Every restored item goes into the analysis set as well as the list, so the
                     // analysis below treats it as touched.
                     _mexidosNaAnalise.Add(item);
