@@ -483,20 +483,20 @@ public partial class MainWindow
     /// impressora dela; os outros juntam as impressoras dos trechos para o usuario
     /// saber para onde cada pedaco foi.
     /// </summary>
-    private static string RecadoDoAvulso(PedidoDeParte p)
+    private static string RecadoDoAvulso(PedidoDeParte pedido)
     {
-        var impressoras = p.Montagem is null
-            ? p.Trechos.Select(t => t.PrinterName).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.CurrentCultureIgnoreCase).ToList()
-            : [p.Montagem.Impressora];
+        var impressoras = pedido.Montagem is null
+            ? pedido.Trechos.Select(t => t.PrinterName).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.CurrentCultureIgnoreCase).ToList()
+            : [pedido.Montagem.Impressora];
         var quais = string.Join(" + ", impressoras);
 
-        return p.Nome switch
+        return pedido.Nome switch
         {
             "Somente a capa" => QuaroVio.Core.Idiomas.Idioma.F("Capa impressa em: {0}", quais),
             "Somente o miolo" => QuaroVio.Core.Idiomas.Idioma.F("Miolo impresso em: {0}", quais),
-            _ when p.Nome.StartsWith("Páginas ", StringComparison.Ordinal) =>
-                QuaroVio.Core.Idiomas.Idioma.F("Páginas {0} impressas em: {1}", p.Nome["Páginas ".Length..], quais),
-            _ => QuaroVio.Core.Idiomas.Idioma.F("{0} impresso em: {1}", QuaroVio.Core.Idiomas.Idioma.T(p.Nome), quais),
+            _ when pedido.Nome.StartsWith("Páginas ", StringComparison.Ordinal) =>
+                QuaroVio.Core.Idiomas.Idioma.F("Páginas {0} impressas em: {1}", pedido.Nome["Páginas ".Length..], quais),
+            _ => QuaroVio.Core.Idiomas.Idioma.F("{0} impresso em: {1}", QuaroVio.Core.Idiomas.Idioma.T(pedido.Nome), quais),
         };
     }
 
