@@ -110,15 +110,15 @@ public partial class MainWindow : Window
             .GroupBy(j => j.Profile.PrinterName, StringComparer.CurrentCultureIgnoreCase)
             .Select(g =>
             {
-                var pg = g.Sum(j => j.Pages.Count);
+                var paginas = g.Sum(j => j.Pages.Count);
                 // In duplex a sheet takes two pages, so each job rounds up: 5 pages give (5+1)/2 =
                 // 3 sheets. The count is per job before summing, so two 5-page segments on the
                 // same printer give 6 sheets, not 5. The total is then multiplied by the copies,
                 // which count as at least 1.
-                var fl = g.Sum(j => j.Profile.Duplex is Duplex.Vertical or Duplex.Horizontal ? (j.Pages.Count + 1) / 2 : j.Pages.Count) * copias;
+                var folhas = g.Sum(j => j.Profile.Duplex is Duplex.Vertical or Duplex.Horizontal ? (j.Pages.Count + 1) / 2 : j.Pages.Count) * copias;
                 var trechos = string.Join(" e ", g.Select(j => j.Segment.Name.ToLowerInvariant()));
                 var porDriver = g.Any(j => j.Segment.DriverServePara(j.Profile.PrinterName)) ? "  ·  driver" : "";
-                return $"●  {g.Key}: {pg} página(s), {fl} folha(s)  ·  {trechos}{porDriver}";
+                return $"●  {g.Key}: {paginas} página(s), {folhas} folha(s)  ·  {trechos}{porDriver}";
             })
             .ToList();
 
