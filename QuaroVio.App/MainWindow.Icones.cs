@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         /// Shared static brushes are used by every icon, so they must not be modified after
         /// creation.
         /// </summary>
-        private static readonly Brush Azul    = new SolidColorBrush(Color.FromRgb(13, 71, 161));
+        private static readonly Brush Azul    = Paint.Blue;
         private static readonly Brush Aco     = new SolidColorBrush(Color.FromRgb(68, 107, 158));
         private static readonly Brush Dourado = new SolidColorBrush(Color.FromRgb(207, 148, 22));
         private static readonly Brush Laranja = new SolidColorBrush(Color.FromRgb(222, 118, 28));
