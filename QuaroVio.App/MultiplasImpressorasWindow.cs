@@ -268,25 +268,25 @@ public sealed class MultiplasImpressorasWindow : Window
     private readonly Dictionary<CopyTarget, HashSet<string>> _falta = [];
 
     private bool Falta(CopyTarget t, string campo) =>
-        _falta.TryGetValue(t, out HashSet<string>? p) && p.Contains(campo);
+        _falta.TryGetValue(t, out HashSet<string>? pendentes) && pendentes.Contains(campo);
 
     private void Escolhido(CopyTarget t, string campo)
     {
-        if (_falta.TryGetValue(t, out HashSet<string>? p))
+        if (_falta.TryGetValue(t, out HashSet<string>? pendentes))
         {
-            p.Remove(campo);
+            pendentes.Remove(campo);
         }
     }
 
     private void PedirDeNovo(CopyTarget t, string campo)
     {
         // A line with no entry (for example, a reopened saved line) gets one created on demand.
-        if (!_falta.TryGetValue(t, out HashSet<string>? p))
+        if (!_falta.TryGetValue(t, out HashSet<string>? pendentes))
         {
-            _falta[t] = p = [];
+            _falta[t] = pendentes = [];
         }
 
-        p.Add(campo);
+        pendentes.Add(campo);
     }
 
     // "bandeja, lado e cor", para o aviso.
