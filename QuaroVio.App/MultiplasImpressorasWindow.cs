@@ -1295,7 +1295,7 @@ public sealed class MultiplasImpressorasWindow : Window
 
         // O driver abre com o que esta linha define. Uma linha sem ajustes próprios herda
         // os do pedido, quando são da mesma impressora.
-        byte[]? base_ = linha.HasDriver
+        byte[]? ajustesDeBase = linha.HasDriver
             ? linha.DriverSettings
             : _ancora.HasDriverSettings
               && string.Equals(_ancora.DriverSettingsPrinter, impressora, StringComparison.CurrentCultureIgnoreCase)
@@ -1329,7 +1329,7 @@ public sealed class MultiplasImpressorasWindow : Window
 
         try
         {
-            atualizado = DevModeManager.BuildJobDevMode(impressora, estado, base_, false);
+            atualizado = DevModeManager.BuildJobDevMode(impressora, estado, ajustesDeBase, false);
         }
         catch (Exception)
         {
@@ -1346,7 +1346,7 @@ public sealed class MultiplasImpressorasWindow : Window
         {
             // If building the DEVMODE failed, the dialog falls back to the base DEVMODE, which may
             // be null.
-            resultado = DevModeManager.ShowDialog(new WindowInteropHelper(this).Handle, impressora, atualizado ?? base_);
+            resultado = DevModeManager.ShowDialog(new WindowInteropHelper(this).Handle, impressora, atualizado ?? ajustesDeBase);
         }
         finally
         {
