@@ -1077,7 +1077,7 @@ public sealed class MultiplasImpressorasWindow : Window
         corpoCartao.Children.Add(linhaDois);
 
         // Terceira linha: as configurações do driver, com um resumo quando já há ajustes guardados.
-        WrapPanel camada = new() { Margin = new Thickness(0, 8, 0, 0) };
+        WrapPanel linhaTres = new() { Margin = new Thickness(0, 8, 0, 0) };
 
         Button driver = LinkBotao(
             linha.HasDriver ? "Mudar configurações da impressora..." : "Configurações da impressora...",
@@ -1090,7 +1090,7 @@ public sealed class MultiplasImpressorasWindow : Window
             : "Escolha a impressora primeiro";
 
         driver.Click += (_, _) => AbrirDriver(linha);
-        camada.Children.Add(driver);
+        linhaTres.Children.Add(driver);
 
         if (linha.HasDriver)
         {
@@ -1106,9 +1106,9 @@ public sealed class MultiplasImpressorasWindow : Window
                 Redesenhar();
             };
 
-            camada.Children.Add(esquecer);
+            linhaTres.Children.Add(esquecer);
 
-            camada.Children.Add(new TextBlock
+            linhaTres.Children.Add(new TextBlock
             {
                 Text = "✓ " + (string.IsNullOrWhiteSpace(linha.DriverSummary)
                     ? "Ajustes do driver guardados para esta impressora."
@@ -1120,7 +1120,7 @@ public sealed class MultiplasImpressorasWindow : Window
             });
         }
 
-        corpoCartao.Children.Add(camada);
+        corpoCartao.Children.Add(linhaTres);
 
         // The colour cycles by card position. The strip and the table use the same index, so the
         // colours match across them.
