@@ -1497,7 +1497,7 @@ public sealed class MultiplasImpressorasWindow : Window
     }
 
     /// <summary>
-    /// Repinta só o que depende do total: a faixa, as porcentagens e o rodapé.
+    /// Repinta só o que depende do total: a faixa, as porcentagens e a linha do total.
     /// </summary>
     private void Recalcular()
     {
