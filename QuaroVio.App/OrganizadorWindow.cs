@@ -321,11 +321,10 @@ public sealed class OrganizadorWindow : WpfWindow
         atalhos.Children.Add(Atalho("Limpar", false, "A máquina volta a imprimir o arquivo inteiro."));
         raiz.Children.Add(atalhos);
 
-        var padraoCores = padrao.ColorMode;
         _cor = new WpfCombo { Height = 30, FontSize = 12.5, ItemsSource = CoresPermitidas() };
         // If the preferred color is blocked by the permissions, the box falls back to its first
         // allowed option.
-        _cor.SelectedItem = PrimeiroPermitido(_cor, padraoCores);
+        _cor.SelectedItem = PrimeiroPermitido(_cor, padrao.ColorMode);
         _cor.SelectionChanged += (_, _) => { Recalcular(); _ = DesenharAFolhaAsync(); };
 
         _lado = new WpfCombo { Height = 30, FontSize = 12.5, ItemsSource = LadosPermitidos() };
