@@ -1061,7 +1061,7 @@ public sealed class OrganizadorWindow : WpfWindow
     private System.Windows.UIElement Bloco(string titulo, WpfBrush corDoTitulo, WpfBrush corDoQuadrado,
         WpfBrush fundo, WpfBrush borda, WpfTextBox campo, WpfCombo bandeja, string dica, WpfBrush corDaDica)
     {
-        var c = new WpfStackPanel();
+        var conteudo = new WpfStackPanel();
         var cabecalho = new WpfStackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         cabecalho.Children.Add(new System.Windows.Controls.Border
         {
@@ -1080,7 +1080,7 @@ public sealed class OrganizadorWindow : WpfWindow
             Foreground = corDoTitulo,
             VerticalAlignment = System.Windows.VerticalAlignment.Center,
         });
-        c.Children.Add(cabecalho);
+        conteudo.Children.Add(cabecalho);
 
         // O campo é o que cresce; a bandeja tem sempre a mesma largura.
         var linha = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 7, 0, 0) };
@@ -1091,9 +1091,9 @@ public sealed class OrganizadorWindow : WpfWindow
         System.Windows.Controls.Grid.SetColumn(bandeja, 1);
         linha.Children.Add(campo);
         linha.Children.Add(bandeja);
-        c.Children.Add(linha);
+        conteudo.Children.Add(linha);
 
-        c.Children.Add(new WpfTextBlock
+        conteudo.Children.Add(new WpfTextBlock
         {
             Text = dica,
             FontSize = 10.5,
@@ -1110,7 +1110,7 @@ public sealed class OrganizadorWindow : WpfWindow
             CornerRadius = new System.Windows.CornerRadius(8),
             Padding = new System.Windows.Thickness(12, 11, 12, 12),
             Margin = new System.Windows.Thickness(0, 11, 0, 0),
-            Child = c,
+            Child = conteudo,
         };
     }
 
