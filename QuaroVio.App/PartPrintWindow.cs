@@ -1523,17 +1523,17 @@ public sealed class PartPrintWindow : Window
         if (ehEscolhida && _itens.Count > 1)
         {
             // Vários arquivos: a divisão da tela pode valer para todos, ou todas podem ser limpas.
-            var largo = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            largo.Children.Add(Atalho("Usar esta divisão em todos os arquivos", EspalharIntervalo));
-            largo.Children.Add(Atalho("Limpar todas as divisões", LimparIntervalos));
+            var atalhos = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            atalhos.Children.Add(Atalho("Usar esta divisão em todos os arquivos", EspalharIntervalo));
+            atalhos.Children.Add(Atalho("Limpar todas as divisões", LimparIntervalos));
             var rodape = new Grid { Margin = new Thickness(0, 18, 0, 0) };
             rodape.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             rodape.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             botoes.Margin = new Thickness(0);
             botoes.VerticalAlignment = VerticalAlignment.Bottom;
-            Grid.SetColumn(largo, 0);
+            Grid.SetColumn(atalhos, 0);
             Grid.SetColumn(botoes, 1);
-            rodape.Children.Add(largo);
+            rodape.Children.Add(atalhos);
             rodape.Children.Add(botoes);
             pilha.Children.Add(rodape);
         }
