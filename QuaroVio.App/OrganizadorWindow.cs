@@ -168,7 +168,7 @@ public sealed class OrganizadorWindow : WpfWindow
         bool comPrevia = previa is not null;
         // The window opens wide enough to hold the preview column: 856 = 560 + 296, the closed
         // width plus `LarguraDaPrevia`.
-        Lic.Janela(this, "Organizador de Impressão", comPrevia ? 856 : LarguraFechada);
+        Lic.Janela(this, "Organizador de Impressão", comPrevia ? LarguraFechada + LarguraDaPrevia : LarguraFechada);
         WindowStyle = WindowStyle.SingleBorderWindow;
 
         var raiz = new WpfStackPanel { Margin = new System.Windows.Thickness(24, 20, 24, 18) };
