@@ -268,25 +268,25 @@ public sealed class MultiplasImpressorasWindow : Window
     private readonly Dictionary<CopyTarget, HashSet<string>> _falta = [];
 
     private bool Falta(CopyTarget t, string campo) =>
-        _falta.TryGetValue(t, out HashSet<string>? p) && p.Contains(campo);
+        _falta.TryGetValue(t, out HashSet<string>? pendentes) && pendentes.Contains(campo);
 
     private void Escolhido(CopyTarget t, string campo)
     {
-        if (_falta.TryGetValue(t, out HashSet<string>? p))
+        if (_falta.TryGetValue(t, out HashSet<string>? pendentes))
         {
-            p.Remove(campo);
+            pendentes.Remove(campo);
         }
     }
 
     private void PedirDeNovo(CopyTarget t, string campo)
     {
         // A line with no entry (for example, a reopened saved line) gets one created on demand.
-        if (!_falta.TryGetValue(t, out HashSet<string>? p))
+        if (!_falta.TryGetValue(t, out HashSet<string>? pendentes))
         {
-            _falta[t] = p = [];
+            _falta[t] = pendentes = [];
         }
 
-        p.Add(campo);
+        pendentes.Add(campo);
     }
 
     // "bandeja, lado e cor", para o aviso.
@@ -1077,7 +1077,7 @@ public sealed class MultiplasImpressorasWindow : Window
         corpoCartao.Children.Add(linhaDois);
 
         // Terceira linha: as configurações do driver, com um resumo quando já há ajustes guardados.
-        WrapPanel camada = new() { Margin = new Thickness(0, 8, 0, 0) };
+        WrapPanel linhaTres = new() { Margin = new Thickness(0, 8, 0, 0) };
 
         Button driver = LinkBotao(
             linha.HasDriver ? "Mudar configurações da impressora..." : "Configurações da impressora...",
@@ -1090,7 +1090,7 @@ public sealed class MultiplasImpressorasWindow : Window
             : "Escolha a impressora primeiro";
 
         driver.Click += (_, _) => AbrirDriver(linha);
-        camada.Children.Add(driver);
+        linhaTres.Children.Add(driver);
 
         if (linha.HasDriver)
         {
@@ -1106,9 +1106,9 @@ public sealed class MultiplasImpressorasWindow : Window
                 Redesenhar();
             };
 
-            camada.Children.Add(esquecer);
+            linhaTres.Children.Add(esquecer);
 
-            camada.Children.Add(new TextBlock
+            linhaTres.Children.Add(new TextBlock
             {
                 Text = "✓ " + (string.IsNullOrWhiteSpace(linha.DriverSummary)
                     ? "Ajustes do driver guardados para esta impressora."
@@ -1120,7 +1120,7 @@ public sealed class MultiplasImpressorasWindow : Window
             });
         }
 
-        corpoCartao.Children.Add(camada);
+        corpoCartao.Children.Add(linhaTres);
 
         // The colour cycles by card position. The strip and the table use the same index, so the
         // colours match across them.
@@ -1295,7 +1295,7 @@ public sealed class MultiplasImpressorasWindow : Window
 
         // O driver abre com o que esta linha define. Uma linha sem ajustes próprios herda
         // os do pedido, quando são da mesma impressora.
-        byte[]? base_ = linha.HasDriver
+        byte[]? ajustesDeBase = linha.HasDriver
             ? linha.DriverSettings
             : _ancora.HasDriverSettings
               && string.Equals(_ancora.DriverSettingsPrinter, impressora, StringComparison.CurrentCultureIgnoreCase)
@@ -1329,7 +1329,7 @@ public sealed class MultiplasImpressorasWindow : Window
 
         try
         {
-            atualizado = DevModeManager.BuildJobDevMode(impressora, estado, base_, false);
+            atualizado = DevModeManager.BuildJobDevMode(impressora, estado, ajustesDeBase, false);
         }
         catch (Exception)
         {
@@ -1346,7 +1346,7 @@ public sealed class MultiplasImpressorasWindow : Window
         {
             // If building the DEVMODE failed, the dialog falls back to the base DEVMODE, which may
             // be null.
-            resultado = DevModeManager.ShowDialog(new WindowInteropHelper(this).Handle, impressora, atualizado ?? base_);
+            resultado = DevModeManager.ShowDialog(new WindowInteropHelper(this).Handle, impressora, atualizado ?? ajustesDeBase);
         }
         finally
         {
@@ -1497,7 +1497,7 @@ public sealed class MultiplasImpressorasWindow : Window
     }
 
     /// <summary>
-    /// Repinta só o que depende do total: a faixa, as porcentagens e o rodapé.
+    /// Repinta só o que depende do total: a faixa, as porcentagens e a linha do total.
     /// </summary>
     private void Recalcular()
     {
