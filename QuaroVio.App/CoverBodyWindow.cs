@@ -318,7 +318,7 @@ public sealed class CoverBodyWindow : Window
         var numeros = new List<TextBlock>();
         for (int n = 0; n < passos.Length; n++)
         {
-            var igualAoMiolo = passos[n] != "Miolo";
+            var ehCapa = passos[n] != "Miolo";
             var numero = new TextBlock { Text = (n + 1).ToString(), FontSize = 10, FontWeight = FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             var marca = new Border { Width = 17, Height = 17, CornerRadius = new CornerRadius(9), Child = numero, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
             marcadores.Add(marca);
@@ -327,7 +327,7 @@ public sealed class CoverBodyWindow : Window
             linha.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(24) });
             linha.ColumnDefinitions.Add(new ColumnDefinition());
             linha.Children.Add(marca);
-            var texto = new TextBlock { Text = passos[n], FontSize = 12.5, Foreground = igualAoMiolo ? Lic.Ambar : Paint.Ink, FontWeight = igualAoMiolo ? FontWeights.SemiBold : FontWeights.Normal, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+            var texto = new TextBlock { Text = passos[n], FontSize = 12.5, Foreground = ehCapa ? Lic.Ambar : Paint.Ink, FontWeight = ehCapa ? FontWeights.SemiBold : FontWeights.Normal, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
             Grid.SetColumn(texto, 1);
             linha.Children.Add(texto);
             pilha.Children.Add(linha);
@@ -641,10 +641,10 @@ public sealed class CoverBodyWindow : Window
         public void Redesenhar()
         {
             _linhaDoDriver.Children.Clear();
-            var aberta = ServeParaAMaquina;
+            var temAjustes = ServeParaAMaquina;
             var abrir = new Button
             {
-                Content = aberta ? "Mudar configurações da impressora..." : "Configurações da impressora...",
+                Content = temAjustes ? "Mudar configurações da impressora..." : "Configurações da impressora...",
                 Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = Paint.Blue,
                 Cursor = System.Windows.Input.Cursors.Hand, FontSize = 12, Padding = new Thickness(0),
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
@@ -654,7 +654,7 @@ public sealed class CoverBodyWindow : Window
             abrir.Click += (_, _) => Abrir();
             var linha = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             linha.Children.Add(abrir);
-            if (aberta)
+            if (temAjustes)
             {
                 var limpar = new Button
                 {
@@ -667,7 +667,7 @@ public sealed class CoverBodyWindow : Window
                 linha.Children.Add(limpar);
             }
             _linhaDoDriver.Children.Add(linha);
-            if (aberta)
+            if (temAjustes)
                 _linhaDoDriver.Children.Add(new TextBlock
                 {
                     Text = string.IsNullOrWhiteSpace(_driverResumo) ? "Ajustes do driver guardados para este pedaço." : _driverResumo,
