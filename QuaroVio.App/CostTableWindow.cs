@@ -28,16 +28,16 @@ public sealed class CostTableWindow : Window
         var salvar = Lic.Botao("Salvar", "PrimaryButton", (_, _) =>
         {
             var c = CultureInfo.CurrentCulture;
-            if (!decimal.TryParse(mono.Text, NumberStyles.Number, c, out var m) ||
-                !decimal.TryParse(cor.Text, NumberStyles.Number, c, out var k) ||
-                !decimal.TryParse(papel.Text, NumberStyles.Number, c, out var f) ||
-                !decimal.TryParse(acabamento.Text, NumberStyles.Number, c, out var a) ||
+            if (!decimal.TryParse(mono.Text, NumberStyles.Number, c, out var valorMono) ||
+                !decimal.TryParse(cor.Text, NumberStyles.Number, c, out var valorCor) ||
+                !decimal.TryParse(papel.Text, NumberStyles.Number, c, out var valorPapel) ||
+                !decimal.TryParse(acabamento.Text, NumberStyles.Number, c, out var valorAcabamento) ||
                 !int.TryParse(ritmo.Text, NumberStyles.Integer, c, out var ppm))
             {
                 Lic.MostrarErro(erro, "Confira os valores: só números, sem o símbolo da moeda.");
                 return;
             }
-            Result = new CostTable { ClickMono = m, ClickColor = k, SheetPaper = f, FinishingPerDocument = a, PagesPerMinute = ppm };
+            Result = new CostTable { ClickMono = valorMono, ClickColor = valorCor, SheetPaper = valorPapel, FinishingPerDocument = valorAcabamento, PagesPerMinute = ppm };
             DialogResult = true;
         });
         salvar.IsDefault = true;

@@ -101,10 +101,10 @@ public sealed class FlipEdgeWindow : Window
 
         _imgPrevia = new System.Windows.Controls.Image { MaxHeight = 210, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, Visibility = Visibility.Collapsed };
         _aviso = new TextBlock { FontSize = 12, Foreground = Paint.Muted, TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 26, 0, 26), Text = "montando a folha..." };
-        var antes = new Grid { MinHeight = 120 };
-        antes.Children.Add(_aviso);
-        antes.Children.Add(_imgPrevia);
-        raiz.Children.Add(Lic.Cartao(antes, false));
+        var areaDaPrevia = new Grid { MinHeight = 120 };
+        areaDaPrevia.Children.Add(_aviso);
+        areaDaPrevia.Children.Add(_imgPrevia);
+        raiz.Children.Add(Lic.Cartao(areaDaPrevia, false));
 
         var barraBotoes = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
         barraBotoes.Children.Add(Lic.Botao("Cancelar", null, (_, _) => { DialogResult = false; Close(); }));

@@ -111,16 +111,16 @@ public sealed class SettingsWindow : Window
         raiz.Children.Add(analisarCor);
 
         // ---------- a conferência ----------
-        var o = settings.Preflight;
+        var conferencia = settings.Preflight;
         raiz.Children.Add(Lic.Rotulo("CONFERÊNCIA DAS PÁGINAS"));
         raiz.Children.Add(Lic.Texto("O tamanho esperado vale quando o arquivo não tem impressora e papel escolhidos.", 11.5, marginBottom: 0));
-        var largura = Lic.Caixa(Numero(o.ExpectedWidthMm));
-        var altura = Lic.Caixa(Numero(o.ExpectedHeightMm));
-        var tolerancia = Lic.Caixa(Numero(o.ToleranceMm));
-        var longo = Lic.Caixa(o.LongJobPageThreshold.ToString(CultureInfo.CurrentCulture));
+        var largura = Lic.Caixa(Numero(conferencia.ExpectedWidthMm));
+        var altura = Lic.Caixa(Numero(conferencia.ExpectedHeightMm));
+        var tolerancia = Lic.Caixa(Numero(conferencia.ToleranceMm));
+        var longo = Lic.Caixa(conferencia.LongJobPageThreshold.ToString(CultureInfo.CurrentCulture));
         raiz.Children.Add(Lic.Par(Lic.Rotulo("LARGURA ESPERADA (MM)"), largura, Lic.Rotulo("ALTURA ESPERADA (MM)"), altura));
         raiz.Children.Add(Lic.Par(Lic.Rotulo("TOLERÂNCIA (MM)"), tolerancia, Lic.Rotulo("TRABALHO LONGO A PARTIR DE (PÁGINAS)"), longo));
-        var paginasEmBranco = Marca("Avisar quando o livreto ganhar páginas em branco", o.WarnBookletPadding);
+        var paginasEmBranco = Marca("Avisar quando o livreto ganhar páginas em branco", conferencia.WarnBookletPadding);
         raiz.Children.Add(paginasEmBranco);
 
         // ---------- moeda e atualização ----------
@@ -179,11 +179,11 @@ public sealed class SettingsWindow : Window
             settings.FileTypes = grupos.Where(g => g.Marca.IsChecked == true).SelectMany(g => g.Grupo.Extensoes).ToList();
             settings.AnalyzeColorOnImport = analisarCor.IsChecked == true;
 
-            o.ExpectedWidthMm = l;
-            o.ExpectedHeightMm = a;
-            o.ToleranceMm = t;
-            o.LongJobPageThreshold = paginas;
-            o.WarnBookletPadding = paginasEmBranco.IsChecked == true;
+            conferencia.ExpectedWidthMm = l;
+            conferencia.ExpectedHeightMm = a;
+            conferencia.ToleranceMm = t;
+            conferencia.LongJobPageThreshold = paginas;
+            conferencia.WarnBookletPadding = paginasEmBranco.IsChecked == true;
 
             settings.Moeda = (string)moeda.SelectedValue;
             Moeda.Definir(settings.Moeda);
