@@ -42,17 +42,17 @@ public sealed class App : Application
     }
 
     private static readonly Brush Laranja = new SolidColorBrush(Color.FromRgb(255, 107, 0));
-    private static readonly Brush Azul = new SolidColorBrush(Color.FromRgb(13, 71, 161));
-    private static readonly Brush Vermelho = new SolidColorBrush(Color.FromRgb(185, 28, 28));
+    private static readonly Brush Azul = Paint.Blue;
+    private static readonly Brush Vermelho = Lic.Vermelho;
 
     private void Estilos()
     {
-        Resources["BorderBrushSoft"] = new SolidColorBrush(Color.FromRgb(227, 231, 237));
+        Resources["BorderBrushSoft"] = Paint.Line;
         Resources["PrimaryButton"] = Botao(Azul, Brushes.White, Azul);
         Resources["AccentButton"] = Botao(Laranja, Brushes.White, Laranja);
         Resources["DangerButton"] = Botao(Vermelho, Brushes.White, Vermelho);
         Resources["PageChip"] = Botao(Brushes.White, Paint.Ink, Paint.Line);
-        Resources["PageChipOn"] = Botao(new SolidColorBrush(Color.FromRgb(232, 240, 254)), Azul, Azul);
+        Resources["PageChipOn"] = Botao(Lic.FundoAzul, Azul, Azul);
 
         var cartao = new Style(typeof(RadioButton));
         cartao.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.White));

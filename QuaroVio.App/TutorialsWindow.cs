@@ -23,7 +23,7 @@ namespace QuaroVio.App;
 /// </summary>
 public sealed class TutorialsWindow : Window
 {
-    private static readonly SolidColorBrush Cabecalho = new(Color.FromRgb(13, 71, 161));
+    private static readonly SolidColorBrush Cabecalho = Paint.Blue;
     private static readonly SolidColorBrush SobreAzul = new(Color.FromRgb(168, 196, 236));
     private static readonly SolidColorBrush LadoFundo = new(Color.FromRgb(248, 250, 252));
 
