@@ -12,9 +12,9 @@ namespace QuaroVio.App;
 
 /// <summary>Tradução automática da interface.</summary>
 /// <remarks>
-/// As telas falam português dentro do XAML. Aqui a tradução é automática: cada elemento de
+/// As telas falam português no código que as monta. Aqui a tradução é automática: cada elemento de
 /// texto entregue à tela passa, uma única vez, por <see cref="Idioma.T"/> quando aparece. No
-/// português nada é ligado, e o texto fica como veio do XAML. Em inglês, o que é dicionário
+/// português nada é ligado, e o texto fica como veio da tela. Em inglês, o que é dicionário
 /// passa a inglês, o que não é (um nome de cliente, por exemplo) volta igual.
 /// <para>
 /// Em inglês fica também a vigia: basta algo alterar um texto depois de pintado, e ele é
@@ -166,7 +166,7 @@ internal static class Tradutor
             return;
         }
 
-        // Valor padrão: o XAML alimentou o TextBlock por conta própria, em Inlines.
+        // Valor padrão: a tela alimentou o TextBlock por conta própria, em Inlines.
         if (fonte.BaseValueSource != BaseValueSource.Default) return;
         // ToList takes a copy first, because setting Run.Text can change the collection being
         // walked.
