@@ -15,7 +15,7 @@ public sealed class PedidoNaFila
     public string Detalhe { get; init; } = "";
     // Os arquivos do pedido.
     public List<DocumentItem> Itens { get; init; } = new();
-    // Quantos pedaços do pedido já saíram do spooler.
+    // Quantos pedaços do pedido já estão no spooler.
     public int NoSpooler { get; init; }
     // Pedido que está passando pela impressora agora.
     public bool Imprimindo { get; init; }
