@@ -127,7 +127,7 @@ public sealed class AndamentoWindow : Window
     {
         var (estado, cor) = arquivo.Estado switch
         {
-            EstadoDoArquivo.Imprimindo => ("Imprimindo", (Brush)Lic.Ambar),
+            EstadoDoArquivo.Imprimindo => ("Imprimindo", Lic.Ambar),
             EstadoDoArquivo.Saiu => ("Saiu" + (arquivo.SaiuEm is { } em ? $" às {em:HH:mm}" : ""), Lic.Verde),
             EstadoDoArquivo.NaoSaiu => ("Não saiu", Lic.Vermelho),
             _ => ("Na fila", Paint.Blue),
