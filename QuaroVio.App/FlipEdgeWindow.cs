@@ -111,9 +111,7 @@ public sealed class FlipEdgeWindow : Window
         barraBotoes.Children.Add(Lic.Botao("Usar este lado", "AccentButton", (_, _) => { DialogResult = true; Close(); }));
         raiz.Children.Add(barraBotoes);
 
-        var rolar = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 760 };
-        rolar.Content = raiz;
-        Content = rolar;
+        Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 760, Content = raiz };
 
         // _pronto is raised only after the layout is built. Setting SelectedIndex during
         // construction therefore cannot trigger Desenhar before _imgPrevia and _aviso exist.
