@@ -79,10 +79,10 @@ public sealed class CoverBodyWindow : Window
         _capa.Folha.QuandoMudou += (q) => _miolo.Folha.Quando = q;
         _miolo.Folha.QuandoMudou += (q) => _capa.Folha.Quando = q;
 
-        var dois = new Grid { Margin = new Thickness(0, 14, 0, 0) };
-        dois.ColumnDefinitions.Add(new ColumnDefinition());
-        dois.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
-        dois.ColumnDefinitions.Add(new ColumnDefinition());
+        var capaEMiolo = new Grid { Margin = new Thickness(0, 14, 0, 0) };
+        capaEMiolo.ColumnDefinitions.Add(new ColumnDefinition());
+        capaEMiolo.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(14) });
+        capaEMiolo.ColumnDefinitions.Add(new ColumnDefinition());
         var capa = _capa.Montar();
         var miolo = _miolo.Montar();
         if (folhaAtual is not null)
@@ -91,9 +91,9 @@ public sealed class CoverBodyWindow : Window
             if (_miolo.Impressora.Length > 0) _miolo.Folha.Carregar(folhaAtual, new[] { _miolo.Impressora });
         }
         Grid.SetColumn(miolo, 2);
-        dois.Children.Add(capa);
-        dois.Children.Add(miolo);
-        raiz.Children.Add(dois);
+        capaEMiolo.Children.Add(capa);
+        capaEMiolo.Children.Add(miolo);
+        raiz.Children.Add(capaEMiolo);
 
         _contracapa = new ComboBox { Height = 30 };
         _contracapa.ItemsSource = new List<object> { Nada, ComboItem.Of("", false), ComboItem.Of("", true) };

@@ -130,15 +130,15 @@ public sealed class DestinoDosArquivosWindow : System.Windows.Window
 
         // Preselects the active folder, else the first one; with no folders this is null, which
         // selects "new folder" and focuses the name.
-        var ultima = semPastas ? null : pastas.FirstOrDefault(p => p.Ativa) ?? pastas.FirstOrDefault();
-        Escolher(ultima);
+        var inicial = semPastas ? null : pastas.FirstOrDefault(p => p.Ativa) ?? pastas.FirstOrDefault();
+        Escolher(inicial);
 
         // Focus is deferred to Loaded because the TextBox cannot take keyboard focus before the
         // window is shown; when an existing folder is preselected the name box stays collapsed and
         // unfocused.
         Loaded += (_, _) =>
         {
-            if (ultima is null)
+            if (inicial is null)
             {
                 _nome.SelectAll();
                 _nome.Focus();

@@ -144,9 +144,9 @@ public sealed class SettingsWindow : Window
         var salvar = Lic.Botao("Salvar", "PrimaryButton", (_, _) =>
         {
             var c = CultureInfo.CurrentCulture;
-            if (!double.TryParse(largura.Text, NumberStyles.Number, c, out var l) ||
-                !double.TryParse(altura.Text, NumberStyles.Number, c, out var a) ||
-                !double.TryParse(tolerancia.Text, NumberStyles.Number, c, out var t) ||
+            if (!double.TryParse(largura.Text, NumberStyles.Number, c, out var valorLargura) ||
+                !double.TryParse(altura.Text, NumberStyles.Number, c, out var valorAltura) ||
+                !double.TryParse(tolerancia.Text, NumberStyles.Number, c, out var valorTolerancia) ||
                 !int.TryParse(longo.Text, NumberStyles.Integer, c, out var paginas))
             {
                 Lic.MostrarErro(erro, "Confira os números da conferência das páginas.");
@@ -179,9 +179,9 @@ public sealed class SettingsWindow : Window
             settings.FileTypes = grupos.Where(g => g.Marca.IsChecked == true).SelectMany(g => g.Grupo.Extensoes).ToList();
             settings.AnalyzeColorOnImport = analisarCor.IsChecked == true;
 
-            conferencia.ExpectedWidthMm = l;
-            conferencia.ExpectedHeightMm = a;
-            conferencia.ToleranceMm = t;
+            conferencia.ExpectedWidthMm = valorLargura;
+            conferencia.ExpectedHeightMm = valorAltura;
+            conferencia.ToleranceMm = valorTolerancia;
             conferencia.LongJobPageThreshold = paginas;
             conferencia.WarnBookletPadding = paginasEmBranco.IsChecked == true;
 

@@ -670,13 +670,13 @@ public sealed class WelcomeWindow : Window
         };
         // An angle of 0 gives a horizontal gradient, from left to right.
         camada.Fill = new LinearGradientBrush(Color.FromRgb(45, 107, 214), Color.FromRgb(20, 70, 143), 0);
-        var polyCurto = new Path
+        var faixaLaranja = new Path
         {
             Data = Geometry.Parse("M 40 0 C 100 6 150 30 200 70 L 200 52 C 160 22 120 6 80 0 Z"),
             Fill = new LinearGradientBrush(Color.FromRgb(255, 160, 77), Color.FromRgb(237, 105, 35), 0)
         };
         tela.Children.Add(camada);
-        tela.Children.Add(polyCurto);
+        tela.Children.Add(faixaLaranja);
         return tela;
     }
 }
