@@ -369,23 +369,23 @@ public sealed class WelcomeWindow : Window
         DockPanel.SetDock(seguranca, Dock.Left);
         rodape.Children.Add(seguranca);
 
-        var rodapeDois = new StackPanel { Orientation = Orientation.Horizontal };
+        var rodapeDireito = new StackPanel { Orientation = Orientation.Horizontal };
         var iconeWifi = Icone(IcWifi, 16, AzulBotao);
         iconeWifi.Margin = new Thickness(0, 0, 8, 0);
-        rodapeDois.Children.Add(iconeWifi);
-        rodapeDois.Children.Add(Link("Ativar sem internet", () =>
+        rodapeDireito.Children.Add(iconeWifi);
+        rodapeDireito.Children.Add(Link("Ativar sem internet", () =>
         {
             // Only a dialog result of true goes on to Pronto. Cancelling the offline window leaves
             // this screen as it was.
             if (new OfflineWindow(_lm) { Owner = this }.ShowDialog() == true) Pronto();
         }));
-        rodapeDois.Children.Add(new Rectangle
+        rodapeDireito.Children.Add(new Rectangle
         {
             Width = 1, Height = 22, Fill = Linha, Margin = new Thickness(18, 0, 18, 0)
         });
         var iconeAjuda = Icone(IcAjuda, 16, AzulBotao);
         iconeAjuda.Margin = new Thickness(0, 0, 8, 0);
-        rodapeDois.Children.Add(iconeAjuda);
+        rodapeDireito.Children.Add(iconeAjuda);
         var ajuda = Link("Preciso de ajuda", () =>
         {
             // The machine code is shown in the text and in the tooltip so that it can be read out
@@ -397,9 +397,9 @@ public sealed class WelcomeWindow : Window
                 Lic.Abrir(LicenseKeys.SiteUrl);
         });
         ajuda.ToolTip = Idioma.F("Código desta máquina: {0}", _lm.MachineCode);
-        rodapeDois.Children.Add(ajuda);
-        DockPanel.SetDock(rodapeDois, Dock.Right);
-        rodape.Children.Add(rodapeDois);
+        rodapeDireito.Children.Add(ajuda);
+        DockPanel.SetDock(rodapeDireito, Dock.Right);
+        rodape.Children.Add(rodapeDireito);
         meio.Children.Add(rodape);
 
         Content = fundo;
