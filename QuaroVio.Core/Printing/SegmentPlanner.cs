@@ -62,39 +62,39 @@ public static class SegmentPlanner
 
             // Perfil derivado: parte do perfil do documento e entram as regras do segmento; as paginas
             // a imprimir viram a faixa do passo e a paridade ja foi aplicada acima.
-            var sj = p.CloneForJob();
+            var perfil = p.CloneForJob();
             // Parity is reset because pedidas already went through the document parity; applying
             // it again to the new range would drop pages a second time.
-            sj.Parity = PageParity.All;
-            sj.PageRange = ToRange(pedidas);
-            if (!string.IsNullOrWhiteSpace(seg.PrinterName)) sj.PrinterName = seg.PrinterName;
-            sj.ColorMode = seg.ColorMode;
-            sj.Duplex = seg.Duplex;
+            perfil.Parity = PageParity.All;
+            perfil.PageRange = ToRange(pedidas);
+            if (!string.IsNullOrWhiteSpace(seg.PrinterName)) perfil.PrinterName = seg.PrinterName;
+            perfil.ColorMode = seg.ColorMode;
+            perfil.Duplex = seg.Duplex;
             // Copies below 1, or unset, keep the document count.
-            if (seg.Copies is int c && c >= 1) sj.Copies = c;
-            if (!string.IsNullOrWhiteSpace(seg.PaperSize)) sj.PaperSize = seg.PaperSize;
-            if (seg.Scale is { } sc) sj.ScaleMode = sc;
-            if (seg.ZoomPercent is { } z && z > 0) sj.ZoomPercent = z;
+            if (seg.Copies is int c && c >= 1) perfil.Copies = c;
+            if (!string.IsNullOrWhiteSpace(seg.PaperSize)) perfil.PaperSize = seg.PaperSize;
+            if (seg.Scale is { } escala) perfil.ScaleMode = escala;
+            if (seg.ZoomPercent is { } z && z > 0) perfil.ZoomPercent = z;
             if (!string.IsNullOrWhiteSpace(seg.PaperSource))
-                sj.PaperSource = seg.PaperSource;      // bandeja do segmento sobrepoe a do documento
-            else if (!string.Equals(sj.PrinterName, p.PrinterName, StringComparison.CurrentCultureIgnoreCase))
-                sj.PaperSource = "";   // herdada de OUTRA impressora (do documento) nao vale aqui: "auto" e a bandeja dela
+                perfil.PaperSource = seg.PaperSource;      // bandeja do segmento sobrepoe a do documento
+            else if (!string.Equals(perfil.PrinterName, p.PrinterName, StringComparison.CurrentCultureIgnoreCase))
+                perfil.PaperSource = "";   // herdada de OUTRA impressora (do documento) nao vale aqui: "auto" e a bandeja dela
             if (seg.IccProfile is not null)
             {
-                sj.IccProfile = seg.IccProfile;
+                perfil.IccProfile = seg.IccProfile;
                 // An intent is only taken together with a segment profile; without one, the
                 // document intent stays.
-                if (seg.IccIntent is { } ii) sj.IccIntent = ii;
+                if (seg.IccIntent is { } intencao) perfil.IccIntent = intencao;
             }
-            else if (!string.Equals(sj.PrinterName, p.PrinterName, StringComparison.CurrentCultureIgnoreCase))
-                sj.IccProfile = "";      // mesmo principio: ICC do documento nao atravessa pra outra maquina
+            else if (!string.Equals(perfil.PrinterName, p.PrinterName, StringComparison.CurrentCultureIgnoreCase))
+                perfil.IccProfile = "";      // mesmo principio: ICC do documento nao atravessa pra outra maquina
             // O separador de operador entra no primeiro segmento que REALMENTE imprime paginas e morre
             // nos demais; um segmento sem pagina nenhuma nao leva separador.
-            if (!separadorPendente || pedidas.Count == 0) sj.InsertSeparatorSheet = false;
+            if (!separadorPendente || pedidas.Count == 0) perfil.InsertSeparatorSheet = false;
             if (pedidas.Count > 0) separadorPendente = false;
             // A job is added even when pedidas is empty, so the list always has one entry per
             // segment, in segment order.
-            jobs.Add(new SegmentJob(seg, sj, pedidas));
+            jobs.Add(new SegmentJob(seg, perfil, pedidas));
         }
 
         return jobs;
