@@ -101,8 +101,8 @@ public static class CopyPlanner
         if (!string.Equals(perfil.PrinterName, profile.PrinterName, StringComparison.CurrentCultureIgnoreCase))
             perfil.IccProfile = "";
 
-        if (alvo.Duplex is { } dd) perfil.Duplex = dd;
-        if (alvo.ColorMode is { } cc) perfil.ColorMode = cc;
+        if (alvo.Duplex is { } lado) perfil.Duplex = lado;
+        if (alvo.ColorMode is { } cor) perfil.ColorMode = cor;
         if (!string.IsNullOrWhiteSpace(alvo.PaperSize)) perfil.PaperSize = alvo.PaperSize;
         // This only turns the separator off. On the first job it stays whatever the document
         // profile says.
