@@ -165,7 +165,7 @@ public sealed partial class AndamentoDasImpressoes
         }
 
         // O que o Windows sabe de cada trabalho, perguntado fora do trava.
-        var leituras = new Dictionary<Impressora, (LeituraDaImpressora? L, string Problema)>();
+        var leituras = new Dictionary<Impressora, (LeituraDaImpressora? Leitura, string Problema)>();
         // Each printer is asked once per refresh, however many active files it has.
         foreach (var (imp, trabalhos) in reler)
         {
