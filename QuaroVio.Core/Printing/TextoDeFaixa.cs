@@ -42,7 +42,7 @@ public static class TextoDeFaixa
 
             var m = Pedaco.Match(p);
             if (!m.Success)
-                return Nao(p);
+                return NaoEntendi(p);
 
             var ladoA = m.Groups["a"].Value.Trim();
             string? ladoB = m.Groups["b"].Success ? m.Groups["b"].Value.Trim() : null;
@@ -71,7 +71,7 @@ public static class TextoDeFaixa
                 // Words like "fim" are not plain digits; the planner decides whether they mean
                 // something for this file.
                 if (!SheetPlanner.TryParsePageRange(lado, totalPaginas, out _))
-                    return Nao(lado);
+                    return NaoEntendi(lado);
             }
         }
 
@@ -82,7 +82,7 @@ public static class TextoDeFaixa
         return null;
     }
 
-    private static string Nao(string pedaco) =>
+    private static string NaoEntendi(string pedaco) =>
         "Não entendi \"" + pedaco + "\". Escreva 9-25 para um intervalo, 9,25 para páginas soltas, " +
         "ou 48-fim para ir até a última.";
 
