@@ -30,7 +30,7 @@ public static class SpoolerJobs
         try
         {
             if (!OpenPrinter(printerName, out queue, IntPtr.Zero) || queue == IntPtr.Zero)
-                return $"Não foi possível abrir a fila de '{printerName}' ({Ultimo()}).";
+                return $"Não foi possível abrir a fila de '{printerName}' ({UltimoErro()}).";
 
             if (SetJob(queue, jobId, 0, IntPtr.Zero, JOB_CONTROL_DELETE))
                 return null;
@@ -59,5 +59,5 @@ public static class SpoolerJobs
     /// <summary>
     /// Must run right after the failed call so the last error is not overwritten.
     /// </summary>
-    private static string Ultimo() => new Win32Exception(Marshal.GetLastWin32Error()).Message;
+    private static string UltimoErro() => new Win32Exception(Marshal.GetLastWin32Error()).Message;
 }
