@@ -295,20 +295,19 @@ public partial class MainWindow : Window
 
     private void AplicarCompacto()
     {
-        var compacto = _compacto;
-        var oculto = compacto ? Visibility.Collapsed : Visibility.Visible;
+        var oculto = _compacto ? Visibility.Collapsed : Visibility.Visible;
 
         // Mais altura para a lista de arquivos e a página: faixas e grades mais baixas.
-        Faixa_Cabecalho.Padding = compacto ? new Thickness(16, 5, 16, 5) : new Thickness(20, 11, 20, 11);
-        Vb_Simbolo.Width = Vb_Simbolo.Height = compacto ? 28 : 38;
-        Vb_Nome.Height  = compacto ? 16 : 21;
-        Lbl_Version.FontSize = compacto ? 10.5 : 12;
+        Faixa_Cabecalho.Padding = _compacto ? new Thickness(16, 5, 16, 5) : new Thickness(20, 11, 20, 11);
+        Vb_Simbolo.Width = Vb_Simbolo.Height = _compacto ? 28 : 38;
+        Vb_Nome.Height  = _compacto ? 16 : 21;
+        Lbl_Version.FontSize = _compacto ? 10.5 : 12;
         Lbl_UsuarioTitulo.Visibility = oculto;
         Lbl_IdiomaTitulo.Visibility  = oculto;
 
-        Faixa_Ferramentas.Padding = compacto ? new Thickness(16, 5, 16, 5) : new Thickness(16, 10, 16, 10);
-        Grade_Corpo.Margin = compacto ? new Thickness(12, 8, 12, 8) : new Thickness(16, 14, 16, 14);
-        Faixa_Rodape.Padding = compacto ? new Thickness(16, 6, 16, 6) : new Thickness(20, 12, 20, 12);
+        Faixa_Ferramentas.Padding = _compacto ? new Thickness(16, 5, 16, 5) : new Thickness(16, 10, 16, 10);
+        Grade_Corpo.Margin = _compacto ? new Thickness(12, 8, 12, 8) : new Thickness(16, 14, 16, 14);
+        Faixa_Rodape.Padding = _compacto ? new Thickness(16, 6, 16, 6) : new Thickness(20, 12, 20, 12);
     }
 
     private void CaberNaTela()
