@@ -416,7 +416,7 @@ public sealed class SheetPreviewService
         _order.AddLast(node);
     }
 
-    private static string BuildKey(DocumentItem item, int sheetIndex, int maxEdge)
+    private static string BuildKey(DocumentItem item, int sideIndex, int maxEdge)
     {
         var p = item.Settings;
         var sb = new StringBuilder();
@@ -426,7 +426,7 @@ public sealed class SheetPreviewService
         // reading the time fails it becomes 0, which still differs from a real write time.
         try { var fi = new FileInfo(item.FilePath); ticks = fi.LastWriteTimeUtc.Ticks; }
         catch { ticks = 0; }
-        sb.Append(ticks).Append('|').Append(sheetIndex).Append('|').Append(maxEdge).Append('|');
+        sb.Append(ticks).Append('|').Append(sideIndex).Append('|').Append(maxEdge).Append('|');
         sb.Append(p.PrinterName).Append('|').Append(p.PaperSize).Append('|');
         sb.Append((int)p.Duplex).Append('|').Append((int)p.BookletDuplex).Append('|').Append((int)p.Imposition).Append('|').Append((int)p.NUp).Append('|');
         sb.Append((int)p.ColorMode).Append('|').Append((int)p.ScaleMode).Append('|').Append(p.ZoomPercent).Append('|').Append(p.RotateDegrees).Append('|').Append(p.ForcePortrait?.ToString() ?? "auto").Append('|');
