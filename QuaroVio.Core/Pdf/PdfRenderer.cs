@@ -64,7 +64,7 @@ public sealed class PdfiumRenderer : IPdfRenderer
     // Desenho direto no HDC. Se a export não resolver, o render cai em
     // BITMAP — e um flag evita tentar de novo.
     [DllImport("pdfium", EntryPoint = "FPDF_RenderPage", CallingConvention = CallingConvention.Cdecl)]
-    private static extern void FPDF_RenderPageNoDc(IntPtr dc, IntPtr page,
+    private static extern void FPDF_RenderPage(IntPtr dc, IntPtr page,
         int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
 
     /// <summary>
@@ -93,7 +93,7 @@ public sealed class PdfiumRenderer : IPdfRenderer
         catch { return IntPtr.Zero; }
     }
 
-    private const int BITMAP_FORMAT_BGRA = 4;
+    private const int FPDFBitmap_BGRA = 4;
     private const ulong FPDF_ERR_PASSWORD = 4;
 
     public IPdfDocument Open(string path, string? password = null)
@@ -196,7 +196,7 @@ public sealed class PdfiumRenderer : IPdfRenderer
                     // scan0 encosta no bitmap DIRETO em BGRA — PDFium escreve nele.
                     var pdfiumBitmap = Pdfium.FPDFBitmapCreateEx(
                         pixelWidth, pixelHeight,
-                        BITMAP_FORMAT_BGRA,
+                        FPDFBitmap_BGRA,
                         dstData.Scan0, dstData.Stride);
                     if (pdfiumBitmap is not null)
                     {
@@ -251,7 +251,7 @@ public sealed class PdfiumRenderer : IPdfRenderer
                     if (grayscale) flags |= FPDF_GRAYSCALE; // P/B INTERNO do pdfium
                     // Always renders with the printing flag, unlike RenderPage, where printing is
                     // optional.
-                    FPDF_RenderPageNoDc(hdc, pagePtr, x, y, largura, altura, rotateQuarters & 3, flags);
+                    FPDF_RenderPage(hdc, pagePtr, x, y, largura, altura, rotateQuarters & 3, flags);
                     return true;
                 }
                 catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
