@@ -8,8 +8,8 @@ public sealed record CostEstimate(decimal Total, int PhysicalSheets, int ColorSi
 {
     public static readonly CostEstimate Zero = new(0m, 0, 0, 0, TimeSpan.Zero);
 
-    public CostEstimate Mais(CostEstimate o) => new(Total + o.Total, PhysicalSheets + o.PhysicalSheets,
-        ColorSides + o.ColorSides, MonoSides + o.MonoSides, EstimatedTime + o.EstimatedTime);
+    public CostEstimate Mais(CostEstimate outra) => new(Total + outra.Total, PhysicalSheets + outra.PhysicalSheets,
+        ColorSides + outra.ColorSides, MonoSides + outra.MonoSides, EstimatedTime + outra.EstimatedTime);
 }
 
 /// <summary>

@@ -161,7 +161,7 @@ public static class PreflightChecker
     /// tamanho das opções, com o nome do papel do perfil (ou "padrão").
     /// </summary>
     private static (double Width, double Height, string Label) ExpectedSheetMm(
-        PrintProfile profile, PreflightOptions o)
+        PrintProfile profile, PreflightOptions options)
     {
         if (!string.IsNullOrWhiteSpace(profile.PrinterName) && !string.IsNullOrWhiteSpace(profile.PaperSize))
         {
@@ -174,7 +174,7 @@ public static class PreflightChecker
         }
 
         var label = string.IsNullOrWhiteSpace(profile.PaperSize) ? "padrão" : profile.PaperSize;
-        return (o.ExpectedWidthMm, o.ExpectedHeightMm, label);
+        return (options.ExpectedWidthMm, options.ExpectedHeightMm, label);
     }
 
     private static bool Matches(PdfPageInfo p, double expW, double expH, double tolerance)
