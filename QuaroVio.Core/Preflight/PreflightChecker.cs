@@ -110,8 +110,8 @@ public static class PreflightChecker
         // Sem impressora no perfil (e sem cópias divididas entre impressoras) o arquivo
         // não tem onde imprimir.
         var separado = Printing.CopyPlanner.IsSplit(profile);
-        var semPerfil = !separado && string.IsNullOrWhiteSpace(profile.PrinterName);
-        if (semPerfil)
+        var semImpressora = !separado && string.IsNullOrWhiteSpace(profile.PrinterName);
+        if (semImpressora)
         {
             findings.Add(new PreflightFinding(PreflightSeverity.Warning, "SEM_IMPRESSORA",
                 "Nenhum perfil de impressão reconheceu onde imprimir. Escolha " + item.OQueFalta +
@@ -119,7 +119,7 @@ public static class PreflightChecker
         }
 
         // Falta escolher lado, cor ou cópias: só conta quando já há onde imprimir.
-        var falta = !semPerfil && (item.FaltaLado || item.FaltaCor || item.FaltaCopias);
+        var falta = !semImpressora && (item.FaltaLado || item.FaltaCor || item.FaltaCopias);
 
         if (falta)
         {
@@ -139,7 +139,7 @@ public static class PreflightChecker
             findings.Add(new PreflightFinding(PreflightSeverity.Blocking, "MONTAGEM", montagem));
 
         // Ajustes de driver salvos numa impressora que não é a do perfil. Não bloqueia, só avisa.
-        if (!semPerfil && item.DriverSettings is { Length: > 0 } && !item.HasDriverSettings)
+        if (!semImpressora && item.DriverSettings is { Length: > 0 } && !item.HasDriverSettings)
         {
             findings.Add(new PreflightFinding(PreflightSeverity.Warning, "DRIVER_OUTRA_IMPRESSORA",
                 $"Os ajustes de driver salvos eram de '{item.DriverSettingsPrinter}' e não valem para " +
@@ -150,7 +150,7 @@ public static class PreflightChecker
         // Precedence is Blocking, then missing input, then Warning, then Ready; a missing printer
         // is NeedsInput even though its finding is only a Warning.
         item.Status = findings.Any(f => f.Severity == PreflightSeverity.Blocking) ? ItemStatus.Error
-            : semPerfil || falta                                                   ? ItemStatus.NeedsInput
+            : semImpressora || falta                                               ? ItemStatus.NeedsInput
             : findings.Any(f => f.Severity == PreflightSeverity.Warning)          ? ItemStatus.Warning
             : ItemStatus.Ready;
     }
