@@ -147,11 +147,11 @@ namespace QuaroVio.Core.Persistence
         /// não tem o que fazer na conta.</summary>
         static System.Collections.Generic.Dictionary<string, string> Locais()
         {
-            var linhas = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+            var hashes = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
             try
             {
                 // A missing folder means no local profiles, not an error.
-                if (!System.IO.Directory.Exists(Printing.PerfisDeCor.PastaDoPrograma)) return linhas;
+                if (!System.IO.Directory.Exists(Printing.PerfisDeCor.PastaDoPrograma)) return hashes;
                 foreach (var f in System.IO.Directory.EnumerateFiles(Printing.PerfisDeCor.PastaDoPrograma))
                 {
                     var ext = System.IO.Path.GetExtension(f);
@@ -159,12 +159,12 @@ namespace QuaroVio.Core.Persistence
                         && !ext.Equals(".icm", System.StringComparison.OrdinalIgnoreCase)) continue;
                     // An unreadable file is left out of the dictionary, so it is neither uploaded
                     // nor protected from being overwritten by the account's copy.
-                    try { linhas[System.IO.Path.GetFileName(f)] = Sha1(System.IO.File.ReadAllBytes(f)); }
+                    try { hashes[System.IO.Path.GetFileName(f)] = Sha1(System.IO.File.ReadAllBytes(f)); }
                     catch { }
                 }
             }
             catch { }
-            return linhas;
+            return hashes;
         }
 
         /// <summary>

@@ -110,12 +110,12 @@ namespace QuaroVio.Core.Persistence
 
             try
             {
-                var destino = await LicenseClient.PostAsync<Resposta>("predefinicoes",
+                var resposta = await LicenseClient.PostAsync<Resposta>("predefinicoes",
                     new { codigo, segredo, acao = "gravar", dados = SettingsStore.Serializar(s.Profiles) });
 
                 // The stamp of this write is kept so the following sync does not pull back the
                 // list just sent.
-                s.PredefinicoesCarimbo = destino.Carimbo ?? "";
+                s.PredefinicoesCarimbo = resposta.Carimbo ?? "";
                 s.PredefinicoesPendentes = false;
                 /* Gravada a lista na conta, daqui em diante um cadastro em outra máquina chega até aqui, e
                    mudanças aqui chegam até lá. */
