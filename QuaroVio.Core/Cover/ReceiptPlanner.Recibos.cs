@@ -39,14 +39,14 @@ public static partial class ReceiptPlanner
         foreach (var grupo in baldes)
         {
             var chave = grupo[0].GroupKey ?? (object)grupo;
-            var ordem = total[chave];
+            var quantas = total[chave];
             var rotulo = "";
             // An order that came out in a single production order gets no label.
-            if (ordem > 1)
+            if (quantas > 1)
             {
                 var n = posicao.GetValueOrDefault(chave) + 1;
                 posicao[chave] = n;
-                rotulo = $"Ordem {n} de {ordem}";
+                rotulo = $"Ordem {n} de {quantas}";
             }
 
             recibos.Add(Montar(grupo, OrderReceiptMode.PorPedido, catalogo, usuario, previsto, rotulo, ocultos));

@@ -141,11 +141,11 @@ public static class FolderScanner
         var comArquivo = order.Parts.Where(p => order.Files.Any(f => f.Part == p)).ToList();
         if (comArquivo.Count <= 1)
         {
-            var so = comArquivo.FirstOrDefault();
+            var unica = comArquivo.FirstOrDefault();
             // A strong order sheet is kept even when the lone part has its own sheet.
             if (order.Sheet == null || order.SheetIsWeak)
             {
-                if (so?.Sheet != null)
+                if (unica?.Sheet != null)
                 {
                     // A ficha fraca da raiz não é descartada pela parte: vira observação.
                     if (order.SheetIsWeak && order.Sheet != null)
@@ -153,7 +153,7 @@ public static class FolderScanner
                         order.IgnoredSheets.Add(Path.GetFileName(order.Sheet.SourcePath));
                         order.ExtraNotes.AddRange(order.Sheet.Notes);
                     }
-                    order.Sheet = so.Sheet;
+                    order.Sheet = unica.Sheet;
                     // The part sheet passed the minimum of 2, so it is not weak.
                     order.SheetIsWeak = false; // veio de pasta de pedido completo
                 }

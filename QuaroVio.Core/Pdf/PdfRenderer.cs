@@ -85,10 +85,10 @@ public sealed class PdfiumRenderer : IPdfRenderer
         {
             // Reflection reads the wrapper's native handle so it can be passed to the
             // hand-declared FPDF_RenderPage import.
-            var f = obj.GetType().GetProperty("__Instance",
+            var instancia = obj.GetType().GetProperty("__Instance",
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 ?.GetValue(obj);
-            return f is IntPtr p ? p : IntPtr.Zero;
+            return instancia is IntPtr p ? p : IntPtr.Zero;
         }
         catch { return IntPtr.Zero; }
     }
