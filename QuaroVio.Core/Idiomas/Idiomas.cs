@@ -172,8 +172,8 @@ public static class Moeda
         /// <summary>O nome no idioma atual; português quando o idioma não é inglês nem espanhol.</summary>
         public string Nome => Idioma.Atual switch
         {
-            "en" => NomeEn,
-            "es" => NomeEs,
+            Idioma.Ingles => NomeEn,
+            Idioma.Espanhol => NomeEs,
             _ => NomePt,
         };
 
