@@ -10,7 +10,7 @@ public class OrdemDeProducaoTests
 {
     private static readonly OrderGroup Pedido = new("Pedido 512", "", null);
 
-    private static ReceiptItem Receita(string arquivo, ColorMode cor, int folhas, int copias, ProductionChoice? escolha = null)
+    private static ReceiptItem ArquivoDaOrdem(string arquivo, ColorMode cor, int folhas, int copias, ProductionChoice? escolha = null)
     {
         var item = new DocumentItem(arquivo, new PrintProfile { PrinterName = "HP", PaperSize = "A4", ColorMode = cor, Copies = copias });
         return new ReceiptItem
@@ -22,7 +22,7 @@ public class OrdemDeProducaoTests
     }
 
     private static List<ReceiptItem> DoisArquivos(ProductionChoice? escolha = null) =>
-        [Receita("miolo.pdf", ColorMode.Grayscale, 10, 2, escolha), Receita("capa.pdf", ColorMode.Color, 1, 2, escolha)];
+        [ArquivoDaOrdem("miolo.pdf", ColorMode.Grayscale, 10, 2, escolha), ArquivoDaOrdem("capa.pdf", ColorMode.Color, 1, 2, escolha)];
 
     [Fact]
     public void Pedido_junta_o_comum_e_cada_arquivo_mostra_o_que_difere()
