@@ -145,7 +145,7 @@ public class ArquivosTests : IDisposable
     /// <summary>Um TIFF RGB sem compressão, escrito à mão, de duas páginas: a 1ª em cinza, a 2ª azul.</summary>
     private string Tiff()
     {
-        const int L = 60, A = 84;
+        const int Largura = 60, Altura = 84;
         var caminho = Path.Combine(_pasta, "duas.tif");
         using var w = new BinaryWriter(File.Create(caminho));
         w.Write("II*\0"u8);
@@ -155,15 +155,15 @@ public class ArquivosTests : IDisposable
             long inicio = w.BaseStream.Position, dados = inicio + 2 + 9 * 12 + 4 + 6;
             bool ultima = b == 255;
             w.Write((ushort)9);
-            foreach (var (tag, tipo, valor) in new (ushort, ushort, uint)[] { (256, 4, L), (257, 4, A), (258, 3, (uint)(dados - 6)), (259, 3, 1),
-                     (262, 3, 2), (273, 4, (uint)dados), (277, 3, 3), (278, 4, A), (279, 4, L * A * 3) })
+            foreach (var (tag, tipo, valor) in new (ushort, ushort, uint)[] { (256, 4, Largura), (257, 4, Altura), (258, 3, (uint)(dados - 6)), (259, 3, 1),
+                     (262, 3, 2), (273, 4, (uint)dados), (277, 3, 3), (278, 4, Altura), (279, 4, Largura * Altura * 3) })
             {
                 w.Write(tag); w.Write(tipo); w.Write(tag == 258 ? 3u : 1u); w.Write(valor);
             }
-            w.Write(ultima ? 0u : (uint)(dados + L * A * 3));
+            w.Write(ultima ? 0u : (uint)(dados + Largura * Altura * 3));
             w.Write(new byte[] { 8, 0, 8, 0, 8, 0 });
-            for (int y = 0; y < A; y++)
-                for (int x = 0; x < L; x++)
+            for (int y = 0; y < Altura; y++)
+                for (int x = 0; x < Largura; x++)
                     w.Write(x is > 10 and < 50 && y is > 10 and < 50 ? new[] { (byte)r, (byte)g, (byte)b } : new byte[] { 255, 255, 255 });
         }
         return caminho;
