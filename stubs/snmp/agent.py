@@ -57,15 +57,15 @@ def oid(valor):
 
 
 def main():
-    a = argparse.ArgumentParser()
-    a.add_argument("--endereco", default="127.0.0.1")
-    a.add_argument("--porta", type=int, default=161)
-    a.add_argument("--comunidade", default="public")
-    a.add_argument("--contador", type=int, default=1000)
-    a.add_argument("--passo", type=int, default=1)
-    a.add_argument("--unidade", type=int, default=7)
-    a.add_argument("--erros", default="")
-    args = a.parse_args()
+    parser = argparse.ArgumentParser()
+    parser.add_argument("--endereco", default="127.0.0.1")
+    parser.add_argument("--porta", type=int, default=161)
+    parser.add_argument("--comunidade", default="public")
+    parser.add_argument("--contador", type=int, default=1000)
+    parser.add_argument("--passo", type=int, default=1)
+    parser.add_argument("--unidade", type=int, default=7)
+    parser.add_argument("--erros", default="")
+    args = parser.parse_args()
     contador = args.contador
 
     s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
