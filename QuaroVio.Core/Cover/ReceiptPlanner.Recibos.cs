@@ -30,7 +30,7 @@ public static partial class ReceiptPlanner
         {
             // A file with no GroupKey falls back to its own group list as the key, so it always
             // counts as an order of one.
-            var chave = grupo[0].GroupKey ?? (object)grupo;
+            var chave = grupo[0].GroupKey ?? grupo;
             total[chave] = total.GetValueOrDefault(chave) + 1;
         }
 
@@ -38,7 +38,7 @@ public static partial class ReceiptPlanner
         var recibos = new List<ReceiptData>();
         foreach (var grupo in baldes)
         {
-            var chave = grupo[0].GroupKey ?? (object)grupo;
+            var chave = grupo[0].GroupKey ?? grupo;
             var quantas = total[chave];
             var rotulo = "";
             // An order that came out in a single production order gets no label.
@@ -62,14 +62,14 @@ public static partial class ReceiptPlanner
         var total = new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
         foreach (var grupo in baldes)
         {
-            var chave = grupo[0].GroupKey ?? (object)grupo;
+            var chave = grupo[0].GroupKey ?? grupo;
             total[chave] = total.GetValueOrDefault(chave) + 1;
         }
 
         var guardados = new List<List<ReceiptItem>>();
         foreach (var grupo in baldes)
         {
-            var chave = grupo[0].GroupKey ?? (object)grupo;
+            var chave = grupo[0].GroupKey ?? grupo;
             // A lone order is always kept; once split, an order whose production choice was never
             // touched is dropped, so an order split only into untouched choices yields no receipt
             // at all.
@@ -97,7 +97,7 @@ public static partial class ReceiptPlanner
         {
             // Each file without an order gets a fresh key object, so it can never match another
             // bucket.
-            var pedido = r.GroupKey ?? (object)new AvulsoKey(avulso++);
+            var pedido = r.GroupKey ?? new AvulsoKey(avulso++);
             var chave = new Chave(pedido, r.Choice);
 
             // Linear search with reference matching on both the order and the choice, so
