@@ -12,7 +12,7 @@ namespace QuaroVio.Core.Tests;
 public class ArquivosTests : IDisposable
 {
     private readonly string _pasta = Directory.CreateTempSubdirectory("quarovio-").FullName;
-    private readonly DocumentRouter _router = new((IPdfRenderer?)null);
+    private readonly DocumentRouter _router = new(null);
 
     public void Dispose() => Directory.Delete(_pasta, true);
 
